@@ -1,0 +1,13 @@
+using System.Windows;
+using CADFramework;
+
+namespace ExpressTools
+{
+    /// <summary>
+    /// ExpressToolsDesigner.xaml 的交互逻辑
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+
+}

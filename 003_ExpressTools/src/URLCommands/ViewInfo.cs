@@ -1,0 +1,16 @@
+using Gssoft.Gscad.Geometry;
+
+namespace ExpressTools.URLCommands
+{
+    /// <summary>
+    /// Holds one view state. A null Height means no center or height has been saved yet.
+    /// </summary>
+    public class ViewInfo
+    {
+        public string? TabName;
+        public ViewType ViewType;
+        public int CVprot;
+        public Point2d PtCenter;
+        public double? Height;
+    }
+}
