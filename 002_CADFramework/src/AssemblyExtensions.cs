@@ -26,9 +26,9 @@ public static class AssemblyExtensions
                 return string.Empty;
             }
 
-            // The trailing backslash is kept, so "C:\a\b.dll" gives "C:\a\". A path with no
-            // backslash gives "" because LastIndexOf returns -1 and Remove(0) clears everything.
-            return dllPath.Remove(dllPath.LastIndexOf('\\') + 1);
+            // The trailing separator is kept, so "C:\a\b.dll" gives "C:\a\". A path with no
+            // separator gives "" because LastIndexOf returns -1 and Remove(0) clears everything.
+            return dllPath.Remove(dllPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
         }
         catch (System.Exception)
         {

@@ -72,7 +72,7 @@ namespace CADFramework
 
                 // Default mode skips the whole offset step. The entities keep their coordinates
                 // and the returned base point is the origin.
-                if (basePotMode != DefBasePotMode.Default)
+                if (basePotMode != DefBasePotMode.Origin)
                 {
                     #region 设置块基准点
                     if (basePotMode == DefBasePotMode.SpecifyPot)
@@ -174,7 +174,7 @@ namespace CADFramework
             }, trans, db);
 
             //返回块原点
-            if (basePotMode==DefBasePotMode.Default)
+            if (basePotMode==DefBasePotMode.Origin)
             {
                 // Default mode reports the origin, whatever point was passed in.
                 retBlockBasePot = Point3d.Origin;

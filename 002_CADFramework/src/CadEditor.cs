@@ -171,8 +171,12 @@ namespace CADFramework
         /// Lets the caller supply a fully built options object. It is used only if its type matches
         /// the next Get call, and is cleared after that call.
         /// </summary>
-        public static object Option
+        public static dynamic Option
         {
+            get
+            {
+                return AdvancedOptions.option;
+            }
             set
             {
                 AdvancedOptions.option = value;

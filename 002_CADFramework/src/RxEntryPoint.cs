@@ -111,7 +111,7 @@ namespace CADFramework
         /// <summary>
         /// Starts as expired, so commands stay blocked until Initialize assigns the real state.
         /// </summary>
-        public static ApplicationAuthorization authorType = Gssoft.Gscad.Runtime.ApplicationAuthorization.kExpired;
+        public static ApplicationAuthorization authorType = ApplicationAuthorization.kExpired;
         public static TLocalSetting localSetting = default(TLocalSetting);
         public static LanguageSetting lanSetting = null;
     }

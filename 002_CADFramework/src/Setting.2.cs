@@ -22,7 +22,7 @@ namespace CADFramework
         public static bool InitEnvironment<TLocalSetting>(Assembly assembly) where TLocalSetting : LocalSetting
         {
             var assemblyName = assembly.GetName().Name;
-            string szPathResources = "Resources" + "\\" + assemblyName;
+            string szPathResources = "Resources" + System.IO.Path.DirectorySeparatorChar + assemblyName;
 
             // AppSetting is shared by every add-in and only the first caller loads it.
             if (appSetting == null)

@@ -171,11 +171,11 @@ public static class StringExtensions
 
     public static string ConnectPath(this string src, string szConnectWith)
     {
-        // All backslashes at the join are trimmed so exactly one is left. For example, "C:\a\"
+        // All separators at the join are trimmed so exactly one is left. For example, "C:\a\"
         // joined with "\b" gives "C:\a\b".
-        string szTemp = src.TrimEnd('\\');
-        string szRight = szConnectWith.TrimStart('\\');
-        return szTemp + @"\" + szRight;
+        string szTemp = src.TrimEnd(System.IO.Path.DirectorySeparatorChar);
+        string szRight = szConnectWith.TrimStart(System.IO.Path.DirectorySeparatorChar);
+        return szTemp + System.IO.Path.DirectorySeparatorChar + szRight;
     }
 
     /// <summary>
@@ -184,8 +184,9 @@ public static class StringExtensions
     /// </summary>
     public static string EnsurePathExist(this string src, bool bFile = true)
     {
-        string[] parts = src.Split('\\', StringSplitOptions.None);
-        string strTemp = "";
+        string[] parts = src.Split(System.IO.Path.DirectorySeparatorChar, StringSplitOptions.None);
+        // A path from the root of a Unix file system keeps its leading separator.
+        string strTemp = src.StartsWith("/") ? "/" : "";
         for (int i = 0; i < parts.Length; ++i)
         {
             string szPart = parts[i];
@@ -198,7 +199,7 @@ public static class StringExtensions
                     break;
                 }
 
-                strTemp += szPart + @"\";
+                strTemp += szPart + System.IO.Path.DirectorySeparatorChar;
             }
         }
 
