@@ -1,20 +1,10 @@
 using CADFramework;
-using CADFramework.UI;
-using ExpressTools.Dim;
-using ExpressTools.Modify;
-using ExpressTools.PropertyBackup;
-using ExpressTools.SelectAndMatch;
 using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
 using System.Reflection;
 using System.Xml.Serialization;
-using ExpressTools.Markup.ViewModels;
-using ExpressTools.Markup;
-using ExpressTools.Markup.Reentry;
-using ExpressTools.Markup.RepairingPoints;
-using ExpressTools.Check.CADAttribute;
 using Gssoft.Gscad.Colors;
 
 namespace ExpressTools
@@ -30,7 +20,7 @@ namespace ExpressTools
         /// </summary>
         public override Assembly assembly() => Assembly.GetExecutingAssembly();
 
-        public override ApplicationSoftID appId() => ApplicationSoftID.ExpressTools;
+        public override ApplicationSoftID appId() => ApplicationSoftID.kExpressTools;
 
         [CommandMethod("TS_TSPACEINVADERS")]
         public void CheckOverlapping() => RunCommand(() => { TSpaceInvaders.ExecuteCalc(); return 0; });

@@ -1,7 +1,5 @@
 using CADFramework;
 using System.Xml.Serialization;
-using ExpressTools.Markup.Attendances;
-using ExpressTools.Markup.ViewModels;
 
 namespace ExpressTools
 {
@@ -21,6 +19,11 @@ namespace ExpressTools
         public override void SetDefault()
         {
         }
+
+        /// <summary>
+        /// The language-table lookup of this plug-in (RxEntryPoint&lt;ExpressToolsLocalSetting&gt;.L).
+        /// </summary>
+        public static string L(string szSrc) => RxEntryPoint<ExpressToolsLocalSetting>.L(szSrc);
     }
 
 }

@@ -2,7 +2,6 @@ using CADFramework;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
-using static CADFramework.CadApplication;
 using static ExpressTools.SystemVariablesControl;
 
 namespace ExpressTools

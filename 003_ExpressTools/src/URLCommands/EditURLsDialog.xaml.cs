@@ -2,7 +2,6 @@ using static ExpressTools.URLCommands.URLHelper;
 using Gssoft.Gscad.DatabaseServices;
 using System.Collections.Generic;
 
-using static CADFramework.CadApplication;
 using System.Windows;
 
 namespace ExpressTools.URLCommands

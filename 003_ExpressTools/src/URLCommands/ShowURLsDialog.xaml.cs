@@ -7,7 +7,6 @@ using System.Windows.Input;
 using static ExpressTools.URLCommands.URLHelper;
 
 using Entity = Gssoft.Gscad.DatabaseServices.Entity;
-using static CADFramework.CadApplication;
 
 namespace ExpressTools.URLCommands
 {

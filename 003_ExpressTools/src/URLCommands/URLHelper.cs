@@ -1,5 +1,4 @@
 using CADFramework;
-using CADFramework.Colors;
 using ExpressTools.URLCommands;
 using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.Colors;

@@ -13,4 +13,14 @@ namespace ExpressTools.URLCommands
         public Point2d PtCenter;
         public double? Height;
     }
+
+    /// <summary>
+    /// Where a saved view lies: model space, a model-space viewport of a layout, or paper space.
+    /// </summary>
+    public enum ViewType
+    {
+        Modelspace,
+        ModelVPort,
+        Paperspace
+    }
 }
