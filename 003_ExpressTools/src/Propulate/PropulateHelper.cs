@@ -128,7 +128,7 @@ namespace ExpressTools.Propulate
                 lastName = lastName.Substring(5);
             }
 
-            return outerDir + "\\" + lastName;
+            return outerDir + System.IO.Path.DirectorySeparatorChar + lastName;
         }
 
         public static bool GetSubDirFlag()
@@ -932,7 +932,7 @@ namespace ExpressTools.Propulate
             // example, "C:\a\b.dwg" gives "C:\a" here and "b.dwg" from FileFromFullPath.
             src = src.TrimStart('\\');
             src = src.TrimEnd('\\');
-            int idx = src.LastIndexOf('\\');
+            int idx = src.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 
             return idx < 0 ? "" : src.Substring(0, idx);
         }
@@ -941,7 +941,7 @@ namespace ExpressTools.Propulate
         {
             src = src.TrimStart('\\');
             src = src.TrimEnd('\\');
-            int idx = src.LastIndexOf('\\');
+            int idx = src.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 
             return idx < 0 ? src : src.Substring(idx + 1);
         }

@@ -328,12 +328,12 @@ namespace ExpressTools.Propulate
 
         #region 私有函数
         /// <summary>
-        /// An unsaved drawing's name carries no directory, so a backslash is taken to mean it has a
-        /// saved path.
+        /// An unsaved drawing's name carries no directory, so a directory separator is taken to mean
+        /// it has a saved path.
         /// </summary>
         bool IsCurrentDwgSaved()
         {
-            if (Cad.ActiveDocument.Name.Contains("\\"))
+            if (Cad.ActiveDocument.Name.Contains(Path.DirectorySeparatorChar))
             {
                 return true;
             }
