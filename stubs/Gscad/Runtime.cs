@@ -88,7 +88,7 @@ namespace Gssoft.Gscad.Runtime
         int m_nLimit;
         public int Position { get; private set; }
         public void SetLimit(int max) => m_nLimit = max;
-        public void Start(string displayString) { Position = 0; Console.WriteLine(displayString); }
+        public void Start(string displayString) { Position = 0; Console.Write("\n" + displayString); }
         public void MeterProgress() => Position = Math.Min(Position + 1, Math.Max(m_nLimit, Position + 1));
         public void Stop() { }
         public void Dispose() { }
