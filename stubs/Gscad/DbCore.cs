@@ -134,7 +134,7 @@ namespace Gssoft.Gscad.DatabaseServices
         public void UpgradeOpen() => m_db?.TransactionManager.TopTransaction?.Track(this, true);
         public void DowngradeOpen() { }
         public void Erase() => Erase(true);
-        public void Erase(bool erasing)
+        public virtual void Erase(bool erasing)
         {
             m_db?.TransactionManager.TopTransaction?.Track(this, true);
             m_bErased = erasing;

@@ -178,6 +178,16 @@ namespace Gssoft.Gscad.DatabaseServices
 
         public void Unload(bool modifyDatabase) => IsLoaded = false;
 
+        /// <summary>Erasing the definition erases the images that show it, as the host's image reactors do.</summary>
+        public override void Erase(bool erasing)
+        {
+            base.Erase(erasing);
+            foreach (RasterImage image in erasing && m_db != null ? m_db.AllObjects.OfType<RasterImage>().Where(i => i.ImageDefId == ObjectId && !i.IsErased) : [])
+            {
+                image.Erase();
+            }
+        }
+
         public static ObjectId GetImageDictionary(Database db)
         {
             DBDictionary nod = (DBDictionary)db.Lookup(db.NamedObjectsDictionaryId.Handle.Value);

@@ -24,11 +24,14 @@ namespace Gssoft.Gscad.DatabaseServices
 
         public ObjectId Add(SymbolTableRecord record)
         {
-            if (string.IsNullOrEmpty(record.Name))
+            // The host takes unnamed block records (RedirXrefs adds one as a placeholder) and unnamed
+            // shape-file styles, as loading a shape file makes them.
+            bool bUnnamed = string.IsNullOrEmpty(record.Name);
+            if (bUnnamed && record is not BlockTableRecord && record is not TextStyleTableRecord { IsShapeFile: true })
             {
                 throw new Runtime.Exception(ErrorStatus.InvalidInput, "A record needs a name.");
             }
-            if (Has(record.Name))
+            if (!bUnnamed && Has(record.Name))
             {
                 throw new Runtime.Exception(ErrorStatus.DuplicateKey, record.Name);
             }
@@ -44,7 +47,7 @@ namespace Gssoft.Gscad.DatabaseServices
 
     public abstract class SymbolTableRecord : DBObject
     {
-        public string Name { get; set; }
+        public string Name { get; set; } = "";
     }
 
     public class BlockTable : SymbolTable { }
