@@ -827,6 +827,7 @@ namespace ExpressTools.Redir
         private static string FormatStr(string tag, string name, string pathNames)
         {
             int len = 30;
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var encoding = Encoding.GetEncoding("gb2312");
             // The name is padded to 30 bytes in gb2312, not 30 characters, so double-byte names
             // still line up. A two-character Chinese name takes 4 bytes, so it gets 26 spaces.
@@ -905,7 +906,7 @@ namespace ExpressTools.Redir
 
         private static string RenewStr(string path2)
         {
-            return path2.Replace('/', '\\');
+            return path2.Replace('/', Path.DirectorySeparatorChar);
         }
         #endregion
 
