@@ -145,7 +145,7 @@ namespace ArcGIS
 
         public override ApplicationSoftID appId()
         {
-            return ApplicationSoftID.ArcGIS;
+            return ApplicationSoftID.kArcGIS;
         }
 
         public override Assembly assembly()

@@ -1,5 +1,4 @@
 using Gssoft.Gscad.DatabaseServices;
-using Gssoft.Gscad.DocumentManager;
 using Gssoft.Gscad.Runtime;
 
 namespace ArcGIS.Common

@@ -2,7 +2,6 @@ using ArcGIS.Common;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.GraphicsInterface;
-using Gssoft.Gscad.GraphicsSystem;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Windows;
 using System.Windows;

@@ -1,8 +1,6 @@
-using ArcGIS.Data;
 using ArcGIS.Forms;
 using ArcGIS.WebFeature;
 using ArcGIS.WorldMapImage;
-using ArcGIS.WorldWebMaps.TreeNode;
 using CADFramework;
 using System;
 using System.Collections.Generic;
@@ -233,7 +231,7 @@ namespace ArcGIS.UserControls
 			// Each transparency menu item carries its value as a numeric string in Tag, and
 			// int.Parse throws on anything else.
 			int transparency = int.Parse((string)(sender as MenuItem).Tag);
-			List<Node> mapNodeList = this.viewModel.MapNodeList;
+			System.Collections.ObjectModel.ObservableCollection<Node> mapNodeList = this.viewModel.MapNodeList;
 			foreach (Node node in mapNodeList)
 			{
 				JsonMapImageDetail mapDetail = node.WrappedContent as JsonMapImageDetail;
