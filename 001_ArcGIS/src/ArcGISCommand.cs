@@ -118,7 +118,7 @@ namespace ArcGIS
             Gssoft.Gscad.ApplicationServices.Core.Application.SystemVariableChanged += CADApplication_SystemVariableChanged;
 
             // Per-session temp folder, uniquely named by GUID. Terminate deletes it recursively.
-            ImageDirectoryTempPath = string.Format("{0}\\{1}", Environment.GetEnvironmentVariable("TEMP"), Guid.NewGuid().ToString());
+            ImageDirectoryTempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             ImageDirectoryTempPath.EnsurePathExist();
 
             ContentPalette = new ContentPaletteSet("ArcGIS Contents", PaletteGuid);

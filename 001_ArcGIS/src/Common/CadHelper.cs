@@ -215,6 +215,25 @@ namespace ArcGIS.Common
 
 
         /// <summary>
+        /// 所有活动视口的视口号
+        /// </summary>
+        public static List<int> GetAllViewportNumber()
+        {
+            List<int> lstVpNum = new List<int>();
+            using (var trans = Cad.StartTransaction)
+            {
+                var vpTable = (ViewportTable)trans.GetObject(Cad.Database.ViewportTableId, OpenMode.ForRead);
+                foreach (ObjectId id in vpTable)
+                {
+                    if (trans.GetObject(id, OpenMode.ForRead) is ViewportTableRecord vpRecord && vpRecord.Name == "*Active")
+                        lstVpNum.Add(vpRecord.Number);
+                }
+            }
+
+            return lstVpNum;
+        }
+
+        /// <summary>
         /// Keeps the current view's width/height ratio and adds a 10% margin. With ratio 2 and a
         /// 600 x 600 box: 600*2*1.1 = 1320 is not &lt; 600, so the view becomes 1320 x 660. With a
         /// 1000 x 100 box: 220 &lt; 1000, so the view becomes 1100 x 550.

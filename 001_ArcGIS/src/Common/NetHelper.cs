@@ -44,6 +44,10 @@ namespace ArcGIS.Common
         /// </summary>
         public class HttpRequestParameters
         {
+            public HttpRequestParameters()
+            {
+                Initialize();
+            }
             public HttpRequestParameters(CookieCollection cookies, HttpRequestMethod method = HttpRequestMethod.GET)
             {
                 // Initialize must run first; otherwise it would overwrite the cookies and method
@@ -78,6 +82,7 @@ namespace ArcGIS.Common
             public int ContentLength { get; set; }
             public System.Uri Uri { get; set; }
             public HttpRequestMethod RequestMethod { get; set; }
+            public HttpRequestMethod Method { get => RequestMethod; set => RequestMethod = value; }
             public string ContentType { get; set; }
             public string If_Match { get; set; }
             public string X_Http_Method { get; set; }

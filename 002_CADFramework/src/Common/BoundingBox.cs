@@ -51,5 +51,7 @@ namespace CADFramework.Common
         public Point3d Center => new Point3d(Pt3dLB.X + Width / 2, Pt3dLB.Y + Height / 2, 0);
         //测试空矩形范围 2021-05-19
         public bool IsInvalid => XMin == 0 && YMin == 0 && XMax == 0 && YMax == 0;
+
+        public bool IsEquals(BoundingBox other) => other != null && XMin == other.XMin && YMin == other.YMin && XMax == other.XMax && YMax == other.YMax;
     }
 }
