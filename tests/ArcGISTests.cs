@@ -18,4 +18,15 @@ public class ArcGISTests
         Assert.Equal("4326", CoordinateHelper.GetJsonCoordiante(wgs84, false));
         Assert.True(string.IsNullOrEmpty(CoordinateHelper.GetJsonCoordiante(null, true)));
     }
+
+    [Fact]
+    public void StartGoesThroughTheLicenceCheckAndTheDocumentSetUpUpToThePalette()
+    {
+        using ArcGISSession session = new ArcGISSession("<Drawing />");
+
+        Assert.Contains("试用期已过", session.Output);
+        Assert.Contains(3857, ArcGIS.ArcGISCommand.ProjectedCoordinate.Select(crdn => crdn.WKID));
+        Assert.True(ArcGIS.ArcGISCommand.ArcGISInfoDic.ContainsKey(CADFramework.CadDocument.FullPath));
+        Assert.True(Directory.Exists(ArcGIS.ArcGISCommand.ImageDirectoryTempPath));
+    }
 }

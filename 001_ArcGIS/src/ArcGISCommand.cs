@@ -119,7 +119,7 @@ namespace ArcGIS
 
             // Per-session temp folder, uniquely named by GUID. Terminate deletes it recursively.
             ImageDirectoryTempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            ImageDirectoryTempPath.EnsurePathExist();
+            ImageDirectoryTempPath.EnsurePathExist(false);
 
             ContentPalette = new ContentPaletteSet("ArcGIS Contents", PaletteGuid);
             EnsurePaletteGuidRecorded();
@@ -1321,9 +1321,9 @@ namespace ArcGIS
                 double dTotalDownloadTime = 0d;
                 List<string> lstMapUrl = new List<string>
                 {
-                    "https://services.arcgisonline.com/ArcGIS/rest/services/World_Imagery/MapServer",
-                    "https://services.arcgisonline.com/ArcGIS/rest/services/World_Street_Map/MapServer",
-                    "https://services.arcgisonline.com/ArcGIS/rest/services/World_Topo_Map/MapServer"
+                    NetHelper.OnlineUrl("https://services.arcgisonline.com/ArcGIS/rest/services/World_Imagery/MapServer"),
+                    NetHelper.OnlineUrl("https://services.arcgisonline.com/ArcGIS/rest/services/World_Street_Map/MapServer"),
+                    NetHelper.OnlineUrl("https://services.arcgisonline.com/ArcGIS/rest/services/World_Topo_Map/MapServer")
                 };
 
                 ImageProperty imageProperty = new ImageProperty();

@@ -50,6 +50,13 @@ namespace ArcGIS
         public AuthorizeSuccessed AuthorizeInfo { get; set; }
 
         /// <summary>
+        /// The server that answers in place of the ArcGIS Online addresses (sign-in, token,
+        /// geocoder, world maps), as scheme and host; empty keeps the ArcGIS Online addresses.
+        /// </summary>
+        [XmlElement("OnlineServer")]
+        public string OnlineServer { get; set; }
+
+        /// <summary>
         /// No defaults are set, so every window entry stays null until that window is first saved.
         /// </summary>
         public override void SetDefault()

@@ -9,7 +9,11 @@ namespace ArcGIS
     /// </summary>
     public class FormContainer : UserControl
     {
-        public ContentDisplayControl Ctrl { get; } = new ContentDisplayControl();
+        /// <summary>
+        /// The hosted ContentDisplayControl. Typed dynamic, so that code reading its resources and
+        /// view model compiles without loading the WPF presentation types before they are needed.
+        /// </summary>
+        public dynamic Ctrl { get; } = new ContentDisplayControl();
 
         public FormContainer()
         {

@@ -222,6 +222,20 @@ namespace ArcGIS.Common
             szCodeChanllenge = HttpUtility.UrlEncode(szCodeChallengeTemp);
         }
 
+        /// <summary>
+        /// An ArcGIS Online address, moved to the server that the setting OnlineServer names (scheme
+        /// and host, for example http://127.0.0.1:5000) when one is set; otherwise unchanged.
+        /// </summary>
+        public static string OnlineUrl(string szUrl)
+        {
+            string szServer = CADFramework.RxEntryPoint<ArcGISLocalSetting>.localSetting?.OnlineServer;
+            if (string.IsNullOrEmpty(szServer))
+            {
+                return szUrl;
+            }
+            return szServer.TrimEnd('/') + szUrl.Substring(szUrl.IndexOf('/', szUrl.IndexOf("//") + 2));
+        }
+
         public static void InitRequestDictionary()
         {
             RequestDict = new Dictionary<RequestType, RequestMethod>();
@@ -231,19 +245,19 @@ namespace ArcGIS.Common
             RequestDict[RequestType.kLogin] = (formatter) => // 参数：client_id、code_challenge
             {
                 return new Uri(string.Format(CultureInfo.InvariantCulture,
-            @"https://www.arcgis.com/sharing/oauth2/authorize?response_type=code&redirect_uri=urn%3Aietf%3Awg%3Aoauth%3A2.0%3Aoob&client_id={0}&code_challenge={1}&code_challenge_method=S256&locale={2}&style={3}", formatter));
+            OnlineUrl(@"https://www.arcgis.com/sharing/oauth2/authorize?response_type=code&redirect_uri=urn%3Aietf%3Awg%3Aoauth%3A2.0%3Aoob&client_id={0}&code_challenge={1}&code_challenge_method=S256&locale={2}&style={3}"), formatter));
             };
             RequestDict[RequestType.kRequestToken] = (formatter) => // 参数：client_id、authcode、code_verifier
             {
                 // The redirect_uri here must match the one sent to kLogin, or the code exchange is
                 // rejected.
                 return new Uri(string.Format(CultureInfo.InvariantCulture,
-            @"https://www.arcgis.com/sharing/oauth2/token?client_id={0}&grant_type=authorization_code&redirect_uri=urn%3Aietf%3Awg%3Aoauth%3A2.0%3Aoob&code={1}&code_verifier={2}", formatter));
+            OnlineUrl(@"https://www.arcgis.com/sharing/oauth2/token?client_id={0}&grant_type=authorization_code&redirect_uri=urn%3Aietf%3Awg%3Aoauth%3A2.0%3Aoob&code={1}&code_verifier={2}"), formatter));
             };
             RequestDict[RequestType.kRequestRefreshToken] = (formatter) => // 参数：client_id、refresh_token
             {
                 return new Uri(string.Format(CultureInfo.InvariantCulture,
-            @"https://www.arcgis.com/sharing/oauth2/token?client_id={0}&grant_type=refresh_token&refresh_token={1}", formatter));
+            OnlineUrl(@"https://www.arcgis.com/sharing/oauth2/token?client_id={0}&grant_type=refresh_token&refresh_token={1}"), formatter));
             };
             RequestDict[RequestType.kRequestWebFeature] = (formatter) => // 参数：url
             {

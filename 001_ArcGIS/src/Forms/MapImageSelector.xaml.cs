@@ -22,7 +22,7 @@ namespace ArcGIS.Forms
             lst_maps.ItemsSource = new[] { "World_Imagery", "World_Street_Map", "World_Topo_Map" }.Select(szService => new MapImageSample
             {
                 Name = szService.Replace('_', ' '),
-                MapUri = string.Format(MapServiceUri, szService)
+                MapUri = ArcGIS.Common.NetHelper.OnlineUrl(string.Format(MapServiceUri, szService))
             }).ToList();
         }
 

@@ -19,7 +19,7 @@ namespace ArcGIS.UserControls
 
     public partial class LocationServiceControl : UserControl
     {
-        private readonly string m_LocationRequestUrl = "https://geocode.arcgis.com/arcgis/rest/services/World/GeocodeServer/findAddressCandidates?";
+        private readonly string m_LocationRequestUrl = OnlineUrl("https://geocode.arcgis.com/arcgis/rest/services/World/GeocodeServer/findAddressCandidates?");
         public LocationServiceControl()
         {
             InitializeComponent();
