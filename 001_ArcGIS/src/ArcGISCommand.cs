@@ -1350,7 +1350,7 @@ namespace ArcGIS
                 for (int iTest = 0; iTest < 3; iTest++)
                 {
                     progressMeter.MeterProgress();
-                    string szImagePath = string.Format("{0}\\{1}.png", ImageDirectoryTempPath, Guid.NewGuid().ToString());
+                    string szImagePath = Path.Combine(ImageDirectoryTempPath, Guid.NewGuid().ToString() + ".png");
                     imageProperty.MapDomain = lstMapUrl[iTest];
 
                     NetHelper.HttpRequestParameters httpParas = new NetHelper.HttpRequestParameters(null, NetHelper.HttpRequestMethod.GET);

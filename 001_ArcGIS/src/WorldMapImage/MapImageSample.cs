@@ -98,7 +98,7 @@ namespace ArcGIS.WorldMapImage
             {
                 // A new GUID file name is used on every call, so downloads never overwrite an
                 // image that is being displayed.
-                CurrentImagePath = string.Format(CultureInfo.InvariantCulture, "{0}\\{1}.png", ArcGISCommand.ImageDirectoryTempPath, Guid.NewGuid().ToString());
+                CurrentImagePath = System.IO.Path.Combine(ArcGISCommand.ImageDirectoryTempPath, Guid.NewGuid().ToString() + ".png");
 
                 #region 参数设置 
 
