@@ -11,7 +11,8 @@ namespace RxManaged
 
     public static class RxUtils
     {
-        static readonly Dictionary<string, TransientImage> s_dicImages = new Dictionary<string, TransientImage>();
+        // A map layer's images are drawn when their downloads end, on whichever thread that is.
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<string, TransientImage> s_dicImages = new System.Collections.Concurrent.ConcurrentDictionary<string, TransientImage>();
 
         /// <summary>The transient images drawn and not erased, by their GUID.</summary>
         public static IReadOnlyDictionary<string, TransientImage> TransientImages => s_dicImages;
@@ -39,7 +40,7 @@ namespace RxManaged
             s_dicImages[guid] = new TransientImage(imagePath, insertLowerLeft, width, height, alpha, viewportNumber);
         }
 
-        public static void GsEraseTransientImage(string guid) => s_dicImages.Remove(guid);
+        public static void GsEraseTransientImage(string guid) => s_dicImages.TryRemove(guid, out _);
 
         public static void GsDrawProjectArea(Point3d lowerLeft, Point3d upperRight) => ProjectArea = (lowerLeft, upperRight);
     }
