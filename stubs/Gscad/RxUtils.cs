@@ -1,6 +1,6 @@
 // Stand-in for the host's native drawing bridge (RxManaged.RxUtils): redraw of one entity, the
-// transient raster images drawn over the drawing and the project-area rectangle. Nothing is shown;
-// the bridge keeps what it is given so that a run can see it.
+// transient raster images drawn over the drawing, the project-area rectangle and the location
+// markers. Nothing is shown; the bridge keeps what it is given so that a run can see it.
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 
@@ -8,6 +8,9 @@ namespace RxManaged
 {
     /// <summary>A transient raster image as last drawn.</summary>
     public sealed record TransientImage(string ImagePath, Point3d InsertLowerLeft, double Width, double Height, int Alpha, int ViewportNumber);
+
+    /// <summary>A transient location marker: the address it is labelled with and the point it marks.</summary>
+    public sealed record TransientMarker(string Address, Point3d Location);
 
     public static class RxUtils
     {
@@ -40,6 +43,15 @@ namespace RxManaged
         }
 
         public static void GsEraseTransientImage(string guid) => s_dicImages.Remove(guid);
+
+        static readonly Dictionary<string, TransientMarker> s_dicMarkers = new Dictionary<string, TransientMarker>();
+
+        /// <summary>The location markers drawn and not erased, by their GUID.</summary>
+        public static IReadOnlyDictionary<string, TransientMarker> LocationMarkers => s_dicMarkers;
+
+        public static void GsDrawLocationMarker(string guid, string address, Point3d location) => s_dicMarkers[guid] = new TransientMarker(address, location);
+
+        public static void GsEraseLocationMarker(string guid) => s_dicMarkers.Remove(guid);
 
         public static void GsDrawProjectArea(Point3d lowerLeft, Point3d upperRight) => ProjectArea = (lowerLeft, upperRight);
     }

@@ -1,5 +1,7 @@
 using CADFramework;
 using Gssoft.Gscad.Runtime;
+using Gssoft.Gscad.Geometry;
+using RxManaged;
 
 namespace ArcGIS.TransientHelper
 {
@@ -36,6 +38,7 @@ namespace ArcGIS.TransientHelper
         /// </summary>
         public void DrawLocationMarker()
         {
+            RxUtils.GsDrawLocationMarker(MarkerGUID, m_szAddress, new Point3d(m_dCenterX, m_dCenterY, 0));
         }
 
         /// <summary>
@@ -43,6 +46,7 @@ namespace ArcGIS.TransientHelper
         /// </summary>
         public void EraseLocationMarker()
         {
+            RxUtils.GsEraseLocationMarker(MarkerGUID);
         }
     }
 }
