@@ -1,7 +1,11 @@
+using System.Reflection;
 using ArcGIS;
 using ArcGIS.Common;
 using ArcGIS.TransientHelper;
+using ArcGIS.WebFeature;
+using ArcGIS.WorldMapImage;
 using CADFramework;
+using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using RxManaged;
@@ -10,6 +14,78 @@ namespace Tests;
 
 public class ArcGISPaletteTests
 {
+    /// <summary>What importing the SampleTown feature service leaves in a drawing, saved.</summary>
+    static readonly string FeatureLayerDwg = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "data", "FeatureLayer.dwg");
+
+    /// <summary>Opens a drawing beside the session's one, so that the plug-in's document reactor restores its GIS data.</summary>
+    static ArcGISInformation OpenBeside(string szPath)
+    {
+        Application.DocumentManager.Open(szPath);
+        return ArcGISCommand.ArcGISInfoDic[CadDocument.FullPath];
+    }
+
+    static Entity[] ModelSpace(Transaction tr)
+    {
+        BlockTable bt = (BlockTable)tr.GetObject(Cad.Database.BlockTableId, OpenMode.ForRead);
+        return ((BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead)).Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToArray();
+    }
+
+    [Fact]
+    public void LockStatusControlLocksAndUnlocksAFeaturesLayersTheirLeavesOrAllFeatures()
+    {
+        using ArcGISSession session = new ArcGISSession("<Drawing />");
+        OpenBeside(FeatureLayerDwg);
+
+        // A feature's node, one of its subtype leaves, then the "lock all" menu.
+        ArcGISCommand.WebFeatureLayerLockStatusControl(false, false, "Parcels");
+        Assert.False(ArcGISCommand.GetLayerLockStatus("ESRI_Parcels") || ArcGISCommand.GetLayerLockStatus("ESRI_Parcels_Park"));
+        Assert.True(ArcGISCommand.GetLayerLockStatus("ESRI_Roads"));
+        ArcGISCommand.WebFeatureLayerLockStatusControl(false, true, "Park");
+        Assert.True(ArcGISCommand.GetLayerLockStatus("ESRI_Parcels_Park"));
+        Assert.False(ArcGISCommand.GetLayerLockStatus("ESRI_Parcels_Residential"));
+        ArcGISCommand.WebFeatureLayerLockStatusControl(true, true);
+        Assert.True(ArcGISCommand.GetLayerLockStatus("ESRI_Parcels") && ArcGISCommand.GetLayerLockStatus("ESRI_Parcels_Residential"));
+        Assert.False(ArcGISCommand.GetLayerLockStatus("0"));
+    }
+
+    [Fact]
+    public void RemoveWebFeatureErasesItsEntitiesAndGroupsUnlocksItsLayersAndDropsItsRecord()
+    {
+        using ArcGISSession session = new ArcGISSession("<Drawing />");
+        Dictionary<string, WebFeatureLayerInfo> dicLayers = OpenBeside(FeatureLayerDwg).WebFeatureLayers;
+
+        Assert.Contains("Remove web feature Parcels seccessed!", Drawing.Run(() => ArcGISCommand.RemoveWebFeature(dicLayers["Parcels"])));
+
+        Assert.Equal(["Roads"], dicLayers.Keys);
+        Assert.False(ArcGISCommand.GetLayerLockStatus("ESRI_Parcels") || ArcGISCommand.GetLayerLockStatus("ESRI_Parcels_Commercial"));
+        Cad.DoTran(tr =>
+        {
+            Assert.All(ModelSpace(tr), entity => Assert.Equal("ESRI_Roads", entity.Layer));
+            // The group left is the one of a two-part road.
+            Assert.Equal(1, ((DBDictionary)tr.GetObject(Cad.Database.GroupDictionaryId, OpenMode.ForRead)).Count);
+            CadHelper.GetDictionaryContentByName(tr, "ESRI_WEBFEATURELAYERS", out ObjectId featuresId);
+            Assert.Equal(["Roads"], ((DBDictionary)tr.GetObject(featuresId, OpenMode.ForRead)).Cast<DBDictionaryEntry>().Select(entry => entry.Key));
+        });
+    }
+
+    [Fact]
+    public void ZoomToFeatureLayerCentresTheViewOnTheEntitiesOfTheSubtypeLayer()
+    {
+        using ArcGISSession session = new ArcGISSession("<Drawing />");
+        Dictionary<string, WebFeatureLayerInfo> dicLayers = OpenBeside(FeatureLayerDwg).WebFeatureLayers;
+        // The view-change handler arms the DispatcherTimer that Initialize makes after the palette;
+        // neither can be made here.
+        object reactor = typeof(ArcGISCommand).GetField("m_docReactor", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        typeof(DocReactor).GetField("OnViewChanged", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(reactor, null);
+
+        // The park is a two-part feature: a group of two parcels, 100 wide and 200 high together.
+        ArcGISCommand.ZoomToFeatureLayer(dicLayers["Parcels"].OriginalIDs, "ESRI_Parcels_Park");
+
+        Assert.True(CadHelper.GetCurrentViewBounding(out CADFramework.Common.BoundingBox view));
+        Assert.Equal(new Point3d(1000290, 6000100, 0), view.Center);
+        Assert.Equal(220, view.Height, 6);
+    }
+
     [Fact]
     public void LocationMarkerIsDrawnAtItsAddressAndPointThenCleared()
     {
@@ -20,6 +96,23 @@ public class ArcGISPaletteTests
 
         marker.EraseLocationMarker();
         Assert.False(RxUtils.LocationMarkers.ContainsKey(marker.MarkerGUID));
+    }
+
+    [Fact]
+    public void RemoveMapLayerTakesTheMapLayerRestoredWithTheDrawingOutOfItsMapLayers()
+    {
+        using ArcGISSession session = new ArcGISSession("<Drawing />");
+        string szPath = Path.Combine(Drawing.NewFolder(), "map.dwg");
+        File.WriteAllText(szPath, """
+            <Drawing><DBDictionary><Xrecord Key="ESRI_MAPLAYERS">
+              <Value Code="1" Type="String">{"LayerSettings":[{"Name":"World","SourceUri":"http://127.0.0.1:9/MapServer","Visible":true}]}</Value>
+            </Xrecord></DBDictionary></Drawing>
+            """);
+        List<JsonMapImageDetail> lstMaps = OpenBeside(szPath).WorldMapLayers;
+
+        Assert.Contains("Remove map Layer failed!", Drawing.Run(() => ArcGISCommand.RemoveMapLayer(null)));
+        Assert.Contains("Remove World map layer successed!", Drawing.Run(() => ArcGISCommand.RemoveMapLayer(lstMaps[0])));
+        Assert.Empty(lstMaps);
     }
 
     [Fact]
@@ -35,8 +128,7 @@ public class ArcGISPaletteTests
         {
             DBDictionary images = (DBDictionary)tr.GetObject(RasterImageDef.GetImageDictionary(Cad.Database), OpenMode.ForRead);
             RasterImageDef imageDef = (RasterImageDef)tr.GetObject(images.GetAt("snap"), OpenMode.ForRead);
-            BlockTable bt = (BlockTable)tr.GetObject(Cad.Database.BlockTableId, OpenMode.ForRead);
-            RasterImage image = ((BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead)).Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<RasterImage>().Single();
+            RasterImage image = ModelSpace(tr).OfType<RasterImage>().Single();
             Assert.Equal(szImage, imageDef.SourceFileName);
             Assert.Equal(imageDef.ObjectId, image.ImageDefId);
             Assert.Equal(new Point3d(10, 20, 0), image.GeometricExtents.MinPoint);
@@ -56,7 +148,7 @@ public class ArcGISPaletteTests
         // Both corners given, the desktop is captured through user32/gdi32, which this machine lacks.
         Drawing.Run(() => Assert.Throws<DllNotFoundException>(() => ArcGISCommand.Entry_Snapshot()), "0,0", "100,50");
 
-        Gssoft.Gscad.ApplicationServices.Application.DocumentManager.Add("");
+        Application.DocumentManager.Add("");
         Assert.Contains("Please save the DWG file first.", Drawing.Run(() => iResult = ArcGISCommand.Entry_Snapshot()));
         Assert.Equal(0, iResult);
     }
