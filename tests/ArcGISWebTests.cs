@@ -88,7 +88,7 @@ public class ArcGISWebTests
         ArcGISLocalSetting setting = RxEntryPoint<ArcGISLocalSetting>.localSetting;
         string szSecure = server.Url + "/arcgis/rest/services/SampleTownSecure/FeatureServer";
         // The token pair as the sign-in stores it; its access token has gone stale.
-        setting.AuthorizeInfo = JsonConvert.DeserializeObject<AuthorizeSuccessed>(Get(RequestDict[RequestType.kRequestToken]("arcgisforautocad", "code", "verifier")));
+        setting.AuthorizeInfo = JsonConvert.DeserializeObject<AuthorizeSuccessed>(Get(RequestDict[RequestType.kRequestToken](ArcGISCommand.ClientId, "code", "verifier")));
         setting.AuthorizeInfo.AccessToken = "STALE";
 
         Assert.Equal(499, JsonConvert.DeserializeObject<AuthorizeError>(Get(RequestDict[RequestType.kRequestWebFeature](szSecure))).ErrorDetails.Code);

@@ -61,6 +61,10 @@ namespace ArcGIS
         private ResourceDictionary commonStyle;
         private string m_currentDocName;
         private const string PaletteGuid = "{93053715-452F-46E9-8872-EA01A0E28A33}";
+        /// <summary>
+        /// The OAuth client the sign-in and the token refresh both name.
+        /// </summary>
+        public const string ClientId = "arcgisforautocad";
 
         private static List<XmlCoordinateSystem> m_CoordinateList;
         private static List<XmlCoordinateSystem> m_ProjectedCoordinateList;
@@ -2460,7 +2464,7 @@ namespace ArcGIS
         {
             NetHelper.HttpRequestParameters httpParas = new NetHelper.HttpRequestParameters();
             httpParas.Method = NetHelper.HttpRequestMethod.GET;
-            httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestRefreshToken].Invoke(new string[] { "arcgisforautocad", localSetting.AuthorizeInfo.RefreshToken });
+            httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestRefreshToken].Invoke(new string[] { ClientId, localSetting.AuthorizeInfo.RefreshToken });
             NetHelper.WebRequestInvoke(httpParas, out NetHelper.HttpResponseResult httpResult);
             if (httpResult.StatusCode != HttpStatusCode.OK)
             {

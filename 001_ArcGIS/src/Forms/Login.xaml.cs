@@ -20,7 +20,6 @@ namespace ArcGIS.Forms
         /// <summary>
         /// The client the token refresh also names.
         /// </summary>
-        private const string ClientId = "arcgisforautocad";
         private readonly string m_szVerifier;
         private readonly Uri m_loginUri;
 
@@ -29,7 +28,7 @@ namespace ArcGIS.Forms
             InitializeComponent();
             NetHelper.GenerateCodeChallenge(out m_szVerifier, out string szCodeChallenge);
             // The page follows the host's colour theme: COLORTHEME 0 is dark.
-            m_loginUri = NetHelper.RequestDict[NetHelper.RequestType.kLogin].Invoke(ClientId, szCodeChallenge,
+            m_loginUri = NetHelper.RequestDict[NetHelper.RequestType.kLogin].Invoke(ArcGISCommand.ClientId, szCodeChallenge,
                 ArcGISCommand.LocalCultureName, Convert.ToInt32(Cad.SysVar["COLORTHEME"]) == 0 ? "dark" : "light");
         }
 
@@ -45,7 +44,7 @@ namespace ArcGIS.Forms
         private void Btn_ok_Click(object sender, RoutedEventArgs e)
         {
             NetHelper.HttpRequestParameters httpParas = new NetHelper.HttpRequestParameters(null, NetHelper.HttpRequestMethod.GET);
-            httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestToken].Invoke(ClientId, HttpUtility.UrlEncode(txt_authCode.Text.Trim()), m_szVerifier);
+            httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestToken].Invoke(ArcGISCommand.ClientId, HttpUtility.UrlEncode(txt_authCode.Text.Trim()), m_szVerifier);
             NetHelper.WebRequestInvoke(httpParas, out NetHelper.HttpResponseResult httpResult);
             NetHelper.AuthorizeSuccessed authorizeInfo = httpResult.StatusCode == HttpStatusCode.OK ? JsonConvert.DeserializeObject<NetHelper.AuthorizeSuccessed>(httpResult.Body) : null;
             if (string.IsNullOrEmpty(authorizeInfo?.AccessToken))
