@@ -841,10 +841,8 @@ namespace ArcGIS
                                 ArcGISInfoDic[CadDocument.FullPath].WorldMapLayers.Add(map);
                             });
 
-                            // This indexes element 0 without checking the count. An empty
-                            // MapDetails list makes this throw, and the catch reports
-                            // InitMapImageryLayerError.
-                            RedrawTopMapLayer(ArcGISInfoDic[CadDocument.FullPath].WorldMapLayers[0]);
+                            if (ArcGISInfoDic[CadDocument.FullPath].WorldMapLayers.Count > 0)
+                                RedrawTopMapLayer(ArcGISInfoDic[CadDocument.FullPath].WorldMapLayers[0]);
                             ContentPalette?.UpdateWorldImageLayer(mapLayerSetting.MapDetails);
                         }
                     }
