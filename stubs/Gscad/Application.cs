@@ -190,7 +190,7 @@ namespace Gssoft.Gscad.ApplicationServices.Core
 {
     /// <summary>
     /// The host session. System variables live in one table; integers are returned boxed as
-    /// short, as on the host. DWGTITLED, DWGNAME, DWGPREFIX, CTAB, TILEMODE and CLAYER are read
+    /// short, as on the host. DWGTITLED, DWGNAME, DWGPREFIX, CTAB, TILEMODE, CVPORT and CLAYER are read
     /// from the active drawing, and CTAB and TILEMODE switch its layout.
     /// </summary>
     public static class Application
@@ -238,6 +238,8 @@ namespace Gssoft.Gscad.ApplicationServices.Core
                     return db == null || db.TileMode ? "Model" : db.m_szPaperLayout;
                 case "CLAYER":
                     return db == null ? "0" : ((SymbolTableRecord)db.Lookup(db.m_nClayer)).Name;
+                case "CVPORT" when db != null:
+                    return db.m_nCvport;
             }
             return s_dicVariables.TryGetValue(name, out object value) ? value : null;
         }
@@ -255,7 +257,7 @@ namespace Gssoft.Gscad.ApplicationServices.Core
                     throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, name + " is read-only.");
                 case "TILEMODE":
                     db.TileMode = Convert.ToInt32(value) != 0;
-                    s_dicVariables["CVPORT"] = (short)(db.TileMode ? 2 : 1);
+                    db.m_nCvport = (short)(db.TileMode ? 2 : 1);
                     break;
                 case "CTAB":
                     string szLayout = (string)value;
@@ -268,7 +270,10 @@ namespace Gssoft.Gscad.ApplicationServices.Core
                     {
                         db.m_szPaperLayout = szLayout;
                     }
-                    s_dicVariables["CVPORT"] = (short)(db.TileMode ? 2 : 1);
+                    db.m_nCvport = (short)(db.TileMode ? 2 : 1);
+                    break;
+                case "CVPORT":
+                    db.m_nCvport = Convert.ToInt16(value);
                     break;
                 case "CLAYER":
                     db.Clayer = ((LayerTable)db.Lookup(db.LayerTableId.Handle.Value))[(string)value];

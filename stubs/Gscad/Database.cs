@@ -77,6 +77,9 @@ namespace Gssoft.Gscad.DatabaseServices
         /// <summary>The name of the paper layout shown when TileMode is off.</summary>
         internal string m_szPaperLayout = "Layout1";
 
+        /// <summary>CVPORT of this drawing: 1 for paper space, 2 or more for a model-space viewport.</summary>
+        internal short m_nCvport = 2;
+
         public ObjectId CurrentSpaceId => TileMode ? Blocks[BlockTableRecord.ModelSpace] : LayoutBlock(m_szPaperLayout);
 
         public DatabaseSummaryInfo SummaryInfo

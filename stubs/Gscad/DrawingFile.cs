@@ -230,6 +230,7 @@ namespace Gssoft.Gscad.DatabaseServices
             if (root.Attribute("Layout") != null)
             {
                 db.TileMode = false;
+                db.m_nCvport = 1;
                 db.m_szPaperLayout = (string)root.Attribute("Layout");
             }
         }
