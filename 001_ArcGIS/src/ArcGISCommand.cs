@@ -2207,7 +2207,7 @@ namespace ArcGIS
                     {
                         LayerTableRecord subLayerTblRec;
                         string szSubLayerName = string.Format("{0}_{1}", mainLayerTblRec.Name, cadSubLayer.Value);
-                        if (!layerTbl.Has(layerTbl[szSubLayerName]))
+                        if (!layerTbl.Has(szSubLayerName))
                         {
                             subLayerTblRec = new LayerTableRecord();
                             subLayerTblRec.Name = szSubLayerName;
@@ -2299,7 +2299,7 @@ namespace ArcGIS
                         }
                         // A part whose layer name is missing from the layer table keeps the
                         // database's current layer.
-                        if (layerTbl.Has(layerTbl[szEntityLayerName]))
+                        if (layerTbl.Has(szEntityLayerName))
                             polyline.LayerId = layerTbl[szEntityLayerName];
                         polyline.ColorIndex = 256;
                         polyline.LineWeight = LineWeight.ByLayer;
@@ -2532,7 +2532,7 @@ namespace ArcGIS
 
                 string szMainLayerName = string.Format("ESRI_{0}", wflInfo.ServiceFullName);
                 LayerTable layerTbl = trans.GetObject(Cad.Database.LayerTableId, OpenMode.ForRead) as LayerTable;
-                if (layerTbl.Has(layerTbl[szMainLayerName]))
+                if (layerTbl.Has(szMainLayerName))
                 {
                     LayerTableRecord mainLayerTblRec = trans.GetObject(layerTbl[string.Format("ESRI_{0}", wflInfo.ServiceFullName)], OpenMode.ForWrite) as LayerTableRecord;
                     //没有法删除层，因为INSERT组引用这个层
@@ -2542,7 +2542,7 @@ namespace ArcGIS
                 wflInfo.ESRI_Subtypes.Keys.ToList().ForEach(subLayer =>
                 {
                     string szSubLayerName = string.Format("{0}_{1}", szMainLayerName, subLayer);
-                    if (layerTbl.Has(layerTbl[szSubLayerName]))
+                    if (layerTbl.Has(szSubLayerName))
                     {
                         LayerTableRecord subLayerTblRec = trans.GetObject(layerTbl[szSubLayerName], OpenMode.ForWrite) as LayerTableRecord;
                         subLayerTblRec.IsLocked = false;
