@@ -1710,7 +1710,7 @@ namespace ArcGIS
 
             string url = $"{szMapUri}?f=json";
             httpParas = new NetHelper.HttpRequestParameters();
-            httpParas.Method = NetHelper.HttpRequestMethod.GET;
+            httpParas.RequestMethod = NetHelper.HttpRequestMethod.GET;
             try
             {
                 httpParas.Uri = new Uri(url);
@@ -1842,7 +1842,7 @@ namespace ArcGIS
             });
 
             NetHelper.HttpRequestParameters httpParas = new NetHelper.HttpRequestParameters();
-            httpParas.Method = NetHelper.HttpRequestMethod.GET;
+            httpParas.RequestMethod = NetHelper.HttpRequestMethod.GET;
             try
             {
                 httpParas.Uri = url;
@@ -1918,7 +1918,7 @@ namespace ArcGIS
             NetHelper.HttpRequestParameters httpParas;
             NetHelper.HttpResponseResult httpResult;
             httpParas = new NetHelper.HttpRequestParameters();
-            httpParas.Method = NetHelper.HttpRequestMethod.GET;
+            httpParas.RequestMethod = NetHelper.HttpRequestMethod.GET;
             //获取FeatureLayers
             if (bRequestToken)
                 httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestWebFeatureWithToken]
@@ -2463,7 +2463,7 @@ namespace ArcGIS
         public static bool RefreshToken()
         {
             NetHelper.HttpRequestParameters httpParas = new NetHelper.HttpRequestParameters();
-            httpParas.Method = NetHelper.HttpRequestMethod.GET;
+            httpParas.RequestMethod = NetHelper.HttpRequestMethod.GET;
             httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestRefreshToken].Invoke(new string[] { ClientId, localSetting.AuthorizeInfo.RefreshToken });
             NetHelper.WebRequestInvoke(httpParas, out NetHelper.HttpResponseResult httpResult);
             if (httpResult.StatusCode != HttpStatusCode.OK)

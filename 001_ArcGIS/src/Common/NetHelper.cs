@@ -82,7 +82,6 @@ namespace ArcGIS.Common
             public int ContentLength { get; set; }
             public System.Uri Uri { get; set; }
             public HttpRequestMethod RequestMethod { get; set; }
-            public HttpRequestMethod Method { get => RequestMethod; set => RequestMethod = value; }
             public string ContentType { get; set; }
             public string If_Match { get; set; }
             public string X_Http_Method { get; set; }
