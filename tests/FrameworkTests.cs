@@ -98,6 +98,17 @@ public class FrameworkTests
     }
 
     [Fact]
+    public void XDataWrittenInAGivenTransactionIsNotCommittedByTheHelper()
+    {
+        Drawing.Open(Empty);
+        using (Transaction outer = Cad.StartTransaction)
+        {
+            CadXData.InsertorUpdateXData(outer, new Dictionary<string, TypedValue[]> { ["K"] = [new TypedValue(1, "v")] }, true);
+        }
+        Assert.Empty(CadXData.QueryXData(null, "K"));
+    }
+
+    [Fact]
     public void HostOpensDrawingAndSavesItBackUnchanged()
     {
         string szFolder = Drawing.NewFolder();

@@ -83,12 +83,8 @@ namespace CADFramework
                         iSuccessfulCount++;
                     }
                 }
-                // Commits only when the caller passed a transaction, so the caller's transaction
-                // is committed here as well.
-                if (trans != null)
-                {
-                    _trans.Commit();
-                }
+                // Cad.DoTran commits the transaction it opens; a transaction the caller passed is
+                // left for the caller to commit.
                 return iSuccessfulCount;
             },trans,dbObj);
         }
