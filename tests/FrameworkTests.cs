@@ -109,6 +109,18 @@ public class FrameworkTests
     }
 
     [Fact]
+    public void DictionaryPathCreatesMissingKeysAndGivesNullForAMissingLastKey()
+    {
+        Drawing.Open(Empty);
+        ObjectId nod = Cad.Database.NamedObjectsDictionaryId;
+        ObjectId id = CadDictionary.SetXrecordToDict(null, "A/B/C", nod, new ResultBuffer(new TypedValue(1, "v")));
+
+        Assert.False(id.IsNull);
+        Assert.Equal(id, CadDictionary.GetAtByPath(null, "A/B/C", nod));
+        Assert.Equal(ObjectId.Null, CadDictionary.GetAtByPath(null, "A/B/D", nod));
+    }
+
+    [Fact]
     public void HostOpensDrawingAndSavesItBackUnchanged()
     {
         string szFolder = Drawing.NewFolder();

@@ -94,9 +94,10 @@ namespace CADFramework
 
         /// <summary>
         /// Walks every segment except the last and returns the dictionary that should hold the last
-        /// key; the caller looks up that key itself.
+        /// key; the caller looks up that key itself. With bCreate, missing dictionaries on the way
+        /// are created.
         /// </summary>
-        private static DBDictionary TrackPathToNameDict(Transaction trans, string[] paths, ObjectId dictID)
+        private static DBDictionary TrackPathToNameDict(Transaction trans, string[] paths, ObjectId dictID, bool bCreate = false)
         {
             // Shows an alert and returns null rather than throwing, matching the rest of this
             // class.
@@ -109,9 +110,16 @@ namespace CADFramework
             // With a single segment the loop does not run and the starting dictionary is returned.
             for (int i = 0; i < paths.Length - 1; i++)
             {
-                // A missing intermediate key returns null without an alert; only non-dictionary
-                // nodes are reported.
-                if (_dict.Contains(paths[i]) == false) return null;
+                // A missing intermediate key returns null without an alert, unless bCreate asks for
+                // it to be created; only non-dictionary nodes are reported.
+                if (_dict.Contains(paths[i]) == false)
+                {
+                    if (bCreate == false) return null;
+                    _dict.UpgradeOpen();
+                    DBDictionary newDict = new DBDictionary();
+                    _dict.SetAt(paths[i], newDict);
+                    trans.AddNewlyCreatedDBObject(newDict, true);
+                }
                 _dict = _dict.GetAt(paths[i]).GetObject<DBDictionary>(trans);
                 if (_dict == null)
                 {
@@ -139,7 +147,7 @@ namespace CADFramework
                 DBDictionary _dict = TrackPathToNameDict(_trans, paths, dictID);
                 if (_dict == null) return ObjectId.Null;
                 // A last key that is not present gives ObjectId.Null instead of throwing.
-                var retValue = _dict.GetAt(lastKey) as ObjectId? ?? ObjectId.Null;
+                var retValue = _dict.Contains(lastKey) ? _dict.GetAt(lastKey) : ObjectId.Null;
                 _dict.Dispose();
                 return retValue;
             }, trans, dictID.Database);
@@ -155,10 +163,10 @@ namespace CADFramework
             {
                 string[] paths = path.Split('/');
                 string lastKey = paths[paths.Length - 1];
-                DBDictionary _dict = TrackPathToNameDict(_trans, paths, dictID);
+                DBDictionary _dict = TrackPathToNameDict(_trans, paths, dictID, true);
                 if (_dict == null) return ObjectId.Null;
-                // Opened for read while walking; write access is taken only once the target
-                // dictionary is found.
+                // Opened for read while walking (a dictionary is upgraded only to create a missing
+                // key); write access to the target is taken only once it is found.
                 _dict.UpgradeOpen();
                 // The old entry is detached and erased before SetAt so the key holds exactly one
                 // object and nothing is left orphaned.
