@@ -121,6 +121,17 @@ public class FrameworkTests
     }
 
     [Fact]
+    public void BlockWithAGivenBasePointAndNoEntitiesIsAdded()
+    {
+        Drawing.Open(Empty);
+        Point3d ptBase = new Point3d(1, 2, 0);
+        ObjectId id = CadBlock.AddBlockTableRecord(null, "B", DefBasePotMode.SpecifyPot, null, ref ptBase);
+
+        Assert.Equal(id, CadBlock.GetBlockTableRecord(null, "B"));
+        Assert.Equal(new Point3d(1, 2, 0), ptBase);
+    }
+
+    [Fact]
     public void HostOpensDrawingAndSavesItBackUnchanged()
     {
         string szFolder = Drawing.NewFolder();

@@ -160,7 +160,7 @@ namespace CADFramework
                     #endregion
                     //设置块基准点 
                     Matrix3d matrix = Matrix3d.Displacement(Point3d.Origin - blockBasePot);
-                    for (int i = 0; i < ents.Count; i++)
+                    for (int i = 0; ents != null && i < ents.Count; i++)
                     {
                         ents[i].TransformBy(matrix);
                     }
