@@ -132,6 +132,18 @@ public class FrameworkTests
     }
 
     [Fact]
+    public void GetObjectOpensAnErasedObjectWhenAsked()
+    {
+        Drawing.Open(Empty);
+        ObjectId id = new Line(Point3d.Origin, new Point3d(1, 0, 0)).AppendToModelSpace(null);
+        id.Erase(null);
+        Line line = null;
+        Drawing.Run(() => line = id.GetObject<Line>(null, OpenMode.ForRead, true));
+
+        Assert.True(line?.IsErased);
+    }
+
+    [Fact]
     public void HostOpensDrawingAndSavesItBackUnchanged()
     {
         string szFolder = Drawing.NewFolder();

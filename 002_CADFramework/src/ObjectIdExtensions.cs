@@ -88,7 +88,7 @@ public static class ObjectIdExtensions
         {
             obj = (DBObject)CADFramework.Cad.DoTran(_trans =>
             {
-                return _trans.GetObject(id, mode);
+                return _trans.GetObject(id, mode, openErased, forceOpenOnLockedLayer);
             }, trans, id.Database);
         }
         catch (Exception ex)

@@ -267,6 +267,9 @@ namespace Gssoft.Gscad.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
 
+        /// <summary>Layers are never refused here, so forceOpenOnLockedLayer changes nothing.</summary>
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) => GetObject(id, mode, openErased);
+
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
         {
             if (id.IsNull)
