@@ -54,7 +54,7 @@ namespace CADFramework
                 }
                 try
                 {
-                    XmlTextReader xtr = new XmlTextReader(resourcePath);
+                    using XmlTextReader xtr = new XmlTextReader(resourcePath);
                     XmlReaderSettings xrs = new XmlReaderSettings();
                     System.Windows.ResourceDictionary dic = XamlReader.Load(XmlReader.Create(xtr, xrs)) as System.Windows.ResourceDictionary;
                     if (dic is null)

@@ -32,7 +32,7 @@ namespace CADFramework
             try
             {
                 // FileMode.Create truncates an existing file first.
-                FileStream fs = new FileStream(xmlSavePath, FileMode.Create, FileAccess.ReadWrite);
+                using FileStream fs = new FileStream(xmlSavePath, FileMode.Create, FileAccess.ReadWrite);
                 XmlSerializer serializer = new XmlSerializer(obj.GetType());
                 XmlWriterSettings setting = new XmlWriterSettings() { Indent = true, OmitXmlDeclaration = true, Encoding = Encoding.UTF8 };
                 XmlWriter writer = XmlWriter.Create(fs, setting);
