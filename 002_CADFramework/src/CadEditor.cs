@@ -286,8 +286,8 @@ namespace CADFramework
                 // already starts with a newline does not leave a blank line on the command line.
                 message = message.TrimLeftOne(Environment.NewLine, false);//防控制台换行
                 message = Environment.NewLine + message;//提示前加换行
-                // Any failure while building the option is swallowed, so the prompt still runs
-                // with whatever option state was reached.
+                // Any failure while building the option is shown, and the prompt still runs with
+                // whatever option state was reached.
                 try
                 {
                     // An option already set through the Option property is kept if it matches the
@@ -371,7 +371,7 @@ namespace CADFramework
                 }
                 catch (Exception ex)
                 {
-
+                    Cad.ShowErrorAlertDialog("设置提示选项失败，{0}", ex.Message);
                 }
             }
 

@@ -73,14 +73,15 @@ namespace CADFramework
                 return;
             }
 
-            // All command exceptions are swallowed so a failing command cannot bring down the host
-            // application.
+            // All command exceptions are caught so a failing command cannot bring down the host
+            // application; their message is written to the command line.
             try
             {
                 command();
             }
-            catch 
+            catch (System.Exception ex)
             {
+                CADFramework.CadConsole.WriteLine(ex.Message);
             }
         }
 
