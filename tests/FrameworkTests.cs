@@ -98,6 +98,52 @@ public class FrameworkTests
     }
 
     [Fact]
+    public void XDataWrittenInAGivenTransactionIsNotCommittedByTheHelper()
+    {
+        Drawing.Open(Empty);
+        using (Transaction outer = Cad.StartTransaction)
+        {
+            CadXData.InsertorUpdateXData(outer, new Dictionary<string, TypedValue[]> { ["K"] = [new TypedValue(1, "v")] }, true);
+        }
+        Assert.Empty(CadXData.QueryXData(null, "K"));
+    }
+
+    [Fact]
+    public void DictionaryPathCreatesMissingKeysAndGivesNullForAMissingLastKey()
+    {
+        Drawing.Open(Empty);
+        ObjectId nod = Cad.Database.NamedObjectsDictionaryId;
+        ObjectId id = CadDictionary.SetXrecordToDict(null, "A/B/C", nod, new ResultBuffer(new TypedValue(1, "v")));
+
+        Assert.False(id.IsNull);
+        Assert.Equal(id, CadDictionary.GetAtByPath(null, "A/B/C", nod));
+        Assert.Equal(ObjectId.Null, CadDictionary.GetAtByPath(null, "A/B/D", nod));
+    }
+
+    [Fact]
+    public void BlockWithAGivenBasePointAndNoEntitiesIsAdded()
+    {
+        Drawing.Open(Empty);
+        Point3d ptBase = new Point3d(1, 2, 0);
+        ObjectId id = CadBlock.AddBlockTableRecord(null, "B", DefBasePotMode.SpecifyPot, null, ref ptBase);
+
+        Assert.Equal(id, CadBlock.GetBlockTableRecord(null, "B"));
+        Assert.Equal(new Point3d(1, 2, 0), ptBase);
+    }
+
+    [Fact]
+    public void GetObjectOpensAnErasedObjectWhenAsked()
+    {
+        Drawing.Open(Empty);
+        ObjectId id = new Line(Point3d.Origin, new Point3d(1, 0, 0)).AppendToModelSpace(null);
+        id.Erase(null);
+        Line line = null;
+        Drawing.Run(() => line = id.GetObject<Line>(null, OpenMode.ForRead, true));
+
+        Assert.True(line?.IsErased);
+    }
+
+    [Fact]
     public void HostOpensDrawingAndSavesItBackUnchanged()
     {
         string szFolder = Drawing.NewFolder();
