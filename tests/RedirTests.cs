@@ -92,4 +92,13 @@ public class RedirTests
         Assert.Contains("*Invalid*", szOut);
         Assert.Equal(2, szOut.Split("Replace directories in Styles,Xrefs,Images,Rtext.").Length - 1);
     }
+
+    /// <summary>Visibility lives in PresentationCore, which cannot load here, so only the bool converter runs.</summary>
+    [Fact]
+    public void BoolConverterCountsUnsetAndNonBoolValuesAsFalse()
+    {
+        object[] values = [System.Windows.DependencyProperty.UnsetValue, "x", false];
+
+        Assert.Equal(false, new MultiBoolsToBoolConverter().Convert(values, typeof(bool), null, null));
+    }
 }

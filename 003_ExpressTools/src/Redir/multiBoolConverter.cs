@@ -18,9 +18,9 @@ namespace ExpressTools.Redir
         {
             foreach (var t in values)
             {
-                // The cast through bool? makes a null or unset binding count as false instead of
-                // throwing; a value of another type still throws.
-                if (((bool?)t).GetValueOrDefault())
+                // Only a boxed true counts: null, an unset binding or a value of another type
+                // counts as false.
+                if (t is true)
                 {
                     return Visibility.Hidden;
                 }
@@ -49,7 +49,7 @@ namespace ExpressTools.Redir
         {
             foreach (var t in values)
             {
-                if (((bool?)t).GetValueOrDefault())
+                if (t is true)
                 {
                     return true;
                 }
