@@ -11,19 +11,19 @@ public class RedirTests
 {
     /// <summary>
     /// Does what Initialize does up to the licence check and opens a drawing whose text style, shape
-    /// style, xref and image name files in folder A; folder B holds copies of them. The folders are
-    /// relative, as typed at the prompts, because the steps write the new folder upper-cased.
+    /// style, xref and image name files in folder A (or szOld); folder B holds copies of them. The
+    /// folders are relative, as typed at the prompts, because the steps write the new folder upper-cased.
     /// </summary>
-    static Database Open()
+    static Database Open(string szOld = "A")
     {
         Setting.InitEnvironment<ExpressToolsLocalSetting>(typeof(ExpressToolsCommand).Assembly);
         RxEntryPoint<ExpressToolsLocalSetting>.localSetting = (ExpressToolsLocalSetting)Setting.dictLocalSetting["ExpressTools"];
         Directory.SetCurrentDirectory(Drawing.NewFolder());
-        Directory.CreateDirectory("A");
+        Directory.CreateDirectory(szOld);
         Directory.CreateDirectory("B");
         foreach (string szFile in new[] { "f.shx", "p.shx", "x.dwg", "i.png" })
         {
-            File.WriteAllText(Path.Combine("A", szFile), "");
+            File.WriteAllText(Path.Combine(szOld, szFile), "");
             File.WriteAllText(Path.Combine("B", szFile), "");
         }
         return Drawing.Open(@"<Drawing>
@@ -39,7 +39,7 @@ public class RedirTests
   <DBDictionary>
     <DBDictionary Key=""ACAD_IMAGE_DICT""><RasterImageDef Key=""I"" Handle=""40"" SourceFileName=""A/i.png"" /></DBDictionary>
   </DBDictionary>
-</Drawing>").Database;
+</Drawing>".Replace("A/", szOld + "/")).Database;
     }
 
     /// <summary>The report or listing lines with their padding collapsed.</summary>
@@ -70,6 +70,16 @@ public class RedirTests
         Assert.Equal(xref.ObjectId, lstEntities.OfType<BlockReference>().Single().BlockTableRecord);
         Assert.Equal(Path.Combine("B", "p.shx"), ((TextStyleTableRecord)tr.GetObject(lstEntities.OfType<Shape>().Single().StyleId, OpenMode.ForRead)).FileName);
         Assert.Equal(Path.Combine("B", "i.png"), lstEntities.OfType<RasterImage>().Single().Path);
+    }
+
+    [Fact]
+    public void RedirMatchesOldFolderWithBracketsAsTyped()
+    {
+        Open("A(1)");
+
+        string szReport = Call("RedirXrefs", "a(1)", "B", new int[4]);
+
+        Assert.Equal(new[] { $"XREF X A(1)/x.dwg->B{Path.DirectorySeparatorChar}x.dwg" }, Lines(szReport));
     }
 
     [Fact]

@@ -794,13 +794,13 @@ namespace ExpressTools.Redir
 
         private static string ReplacePath(string fileName, string path1, string path2)
         {
-            path1 = StdStr(path1);
+            path1 = Regex.Escape(StdStr(path1)).Replace(@"\.\*", ".*");
             path2 = StdStr(path2);
 
             string filePath = StdStr(Path.GetDirectoryName(fileName));
 
-            // Only the directory part is rewritten. path1 is used as a case-insensitive regular
-            // expression, with '*' widened to ".*". For example C:\OLD\x.shx with path1 "c:\old"
+            // Only the directory part is rewritten. path1 is matched as typed, case-insensitively,
+            // with only '*' widened to ".*". For example C:\OLD\x.shx with path1 "c:\old"
             // and path2 "d:\new" gives D:/NEW, and then D:\NEW\x.shx.
             string newFilePath = Regex.Replace(filePath, path1, path2, RegexOptions.IgnoreCase);
             // If nothing matched, the path is unchanged and "" is returned, so the file is not
