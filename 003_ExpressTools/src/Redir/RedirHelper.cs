@@ -52,8 +52,8 @@ namespace ExpressTools.Redir
                 {//验证输入命令的有效性。
                     // Each token the user types is used as a prefix. It is matched
                     // case-insensitively after a comma in the option list, so "x" or "XR" selects
-                    // Xrefs. The token goes into the pattern unescaped.
-                    string pattern = @",(" + nArrStr[i] + @"\w*),?";
+                    // Xrefs. The token goes into the pattern escaped, so it is matched as typed.
+                    string pattern = @",(" + Regex.Escape(nArrStr[i]) + @"\w*),?";
                     string matcheStr = Regex.Match(options, pattern, RegexOptions.IgnoreCase).Groups[1].Value;
                     if (optnStrList.Contains(matcheStr))
                     {
@@ -845,7 +845,7 @@ namespace ExpressTools.Redir
         private static bool IsPathMatched(string filePath, string regStr)
         {
             filePath = StdStr(filePath);
-            Regex reg = new Regex(StdStr(regStr));
+            Regex reg = new Regex(Regex.Escape(StdStr(regStr)).Replace(@"\.\*", ".*"));
             return reg.Match(filePath).Success;
         }
         private static string StdStr(string inputStr)
