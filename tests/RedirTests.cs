@@ -12,7 +12,9 @@ public class RedirTests
     /// <summary>
     /// Does what Initialize does up to the licence check and opens a drawing whose text style, shape
     /// style, xref and image name files in folder A (or szOld); folder B holds copies of them. The
-    /// folders are relative, as typed at the prompts, because the steps write the new folder upper-cased.
+    /// shape and the image are in model space; the shape also sits in paper space and block P, the
+    /// image in paper space. The folders are relative, as typed at the prompts, because the steps
+    /// write the new folder upper-cased.
     /// </summary>
     static Database Open(string szOld = "A")
     {
@@ -35,6 +37,8 @@ public class RedirTests
       <Shape StyleId=""30"" />
       <RasterImage ImageDefId=""40"" />
     </BlockTableRecord>
+    <BlockTableRecord Name=""*Paper_Space""><Shape StyleId=""30"" /><RasterImage ImageDefId=""40"" /></BlockTableRecord>
+    <BlockTableRecord Name=""P""><Shape StyleId=""30"" /></BlockTableRecord>
   </BlockTable>
   <DBDictionary>
     <DBDictionary Key=""ACAD_IMAGE_DICT""><RasterImageDef Key=""I"" Handle=""40"" SourceFileName=""A/i.png"" /></DBDictionary>
@@ -70,6 +74,23 @@ public class RedirTests
         Assert.Equal(xref.ObjectId, lstEntities.OfType<BlockReference>().Single().BlockTableRecord);
         Assert.Equal(Path.Combine("B", "p.shx"), ((TextStyleTableRecord)tr.GetObject(lstEntities.OfType<Shape>().Single().StyleId, OpenMode.ForRead)).FileName);
         Assert.Equal(Path.Combine("B", "i.png"), lstEntities.OfType<RasterImage>().Single().Path);
+    }
+
+    [Fact]
+    public void RedirStepsKeepShapesAndImagesOutsideModelSpaceInTheirBlock()
+    {
+        Database db = Open();
+        Drawing.Run(() => { Call("RedirStylesAndShapes", "A", "B", new int[4]); Call("RedirImages", "A", "B", new int[4]); });
+
+        using Transaction tr = db.TransactionManager.StartTransaction();
+        BlockTable blocks = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+        Entity[] Entities(string szBlock) => ((BlockTableRecord)tr.GetObject(blocks[szBlock], OpenMode.ForRead)).Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToArray();
+        foreach (string szBlock in new[] { BlockTableRecord.PaperSpace, "P" })
+        {
+            Assert.Equal(Path.Combine("B", "p.shx"), ((TextStyleTableRecord)tr.GetObject(Entities(szBlock).OfType<Shape>().Single().StyleId, OpenMode.ForRead)).FileName);
+        }
+        Assert.Equal(Path.Combine("B", "i.png"), Entities(BlockTableRecord.PaperSpace).OfType<RasterImage>().Single().Path);
+        Assert.Single(Entities(BlockTableRecord.ModelSpace).OfType<RasterImage>());
     }
 
     [Fact]

@@ -519,9 +519,9 @@ namespace ExpressTools.Redir
                 }
 
                 BlockTable blockTable = (BlockTable)transaction.GetObject(Cad.Database.BlockTableId, OpenMode.ForRead);
-                // Only Shape entities in model space are moved to the new style. Shapes in other
-                // blocks or layouts keep their old style id.
-                foreach (ObjectId id in transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord)
+                // Shape entities in every block, layouts and block definitions alike, are moved to
+                // the new style before the old one is erased.
+                foreach (ObjectId id in blockTable.Cast<ObjectId>().SelectMany(btrId => ((BlockTableRecord)transaction.GetObject(btrId, OpenMode.ForRead)).Cast<ObjectId>()))
                 {
                     Shape shape = transaction.GetObject(id, OpenMode.ForWrite) as Shape;
                     if (shape == null)
@@ -620,9 +620,6 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder();
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
-                BlockTable builtTable = (BlockTable)transaction.GetObject(Cad.Database.BlockTableId, OpenMode.ForRead);
-                BlockTableRecord modelSpace = transaction.GetObject(builtTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
-
                 DBDictionary dbDic = (DBDictionary)transaction.GetObject(RasterImageDef.GetImageDictionary(Cad.Database), OpenMode.ForWrite);
                 if (dbDic == null || dbDic.Count == 0)
                 {
@@ -634,17 +631,18 @@ namespace ExpressTools.Redir
                 });
 
                 PromptSelectionResult promptSelectionResult = Cad.Editor.SelectAll(filter);
-                var imgEnt = new List<RasterImage>();
+                var imgEnt = new Dictionary<RasterImage, ObjectId>();
                 if (promptSelectionResult.Status == PromptStatus.OK)
                 {
                     foreach (ObjectId id in promptSelectionResult.Value.GetObjectIds())
                     {
                         RasterImage image = transaction.GetObject(id, OpenMode.ForWrite) as RasterImage;
 
-                        // Clones of every image are taken before their definitions are swapped.
-                        // Only the clones whose definition was replaced are added back, to model
-                        // space.
-                        imgEnt.Add((RasterImage)image.Clone());
+                        // Clones of every image are taken, with the block that holds the image,
+                        // before their definitions are swapped: erasing a replaced definition
+                        // erases its images. Only the clones whose definition was replaced are
+                        // added back, each to the block its image was in.
+                        imgEnt.Add((RasterImage)image.Clone(), image.OwnerId);
 
                     }
                 }
@@ -702,11 +700,11 @@ namespace ExpressTools.Redir
                     return "";
                 }
 
-                foreach (RasterImage image in imgEnt)
+                foreach (RasterImage image in imgEnt.Keys)
                 {
                     if (oldNewImgDefDic.Keys.Contains(image.ImageDefId))
                     {
-                        modelSpace.AppendEntity(image);
+                        ((BlockTableRecord)transaction.GetObject(imgEnt[image], OpenMode.ForWrite)).AppendEntity(image);
                         transaction.AddNewlyCreatedDBObject(image, true);
 
                         RasterImageDef newImgDef = oldNewImgDefDic[image.ImageDefId];
