@@ -585,6 +585,7 @@ namespace ExpressTools.Redir
                 {
                     var pplhdr = new BlockTableRecord();
                     var pplhdr_id = builtTable.Add(pplhdr);
+                    transaction.AddNewlyCreatedDBObject(pplhdr, true);
 
                     var blockRefs = new List<BlockReference>();
                     var oldRefr = oldRefr_newfileName_dic.Keys.ElementAt(i);
