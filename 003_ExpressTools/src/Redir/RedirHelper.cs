@@ -942,7 +942,8 @@ namespace ExpressTools.Redir
                 // worth 2^i. All four flags set gives 15.
                 num += Convert.ToInt32(chkValues[i]) * Convert.ToInt32(Math.Pow(2, i));
             }
-            GetRegKey(true).SetValue("BNS_REDIRMODE", num.ToString());
+            using RegistryKey regKey = GetRegKey(true);
+            regKey.SetValue("BNS_REDIRMODE", num.ToString());
 
         }
         public static bool GetCurBoolMode(bool[] values)
@@ -959,7 +960,8 @@ namespace ExpressTools.Redir
             // BNS_REDIRMODE holds a 4-bit mask: bit 0 Styles, bit 1 Xrefs, bit 2 Images, bit 3
             // Rtext. For example 5 means Styles and Images. A missing value converts to 0, and 0
             // or a negative value means no object type is selected.
-            int num = Convert.ToInt32(GetRegKey(false).GetValue("BNS_REDIRMODE"));
+            using RegistryKey regKey = GetRegKey(false);
+            int num = Convert.ToInt32(regKey.GetValue("BNS_REDIRMODE"));
             if (num > 0)
             {
                 optionExist = true;
@@ -983,7 +985,7 @@ namespace ExpressTools.Redir
             // The active profile is the default value of the Profiles key. Its General subkey is
             // where the mode is stored, so the setting follows the user's current profile.
             string profilesPath = HostApplicationServices.Current.UserRegistryProductRootKey + @"\Profiles";
-            RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(profilesPath);
+            using RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(profilesPath);
             string generalPath = HostApplicationServices.Current.UserRegistryProductRootKey + @"\Profiles\" + rootKey.GetValue("").ToString() + @"\General";
             return Registry.CurrentUser.OpenSubKey(generalPath, writable);
         }
