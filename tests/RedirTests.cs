@@ -104,6 +104,14 @@ public class RedirTests
     }
 
     [Fact]
+    public void ImageStepsPassDrawingWithoutImages()
+    {
+        Drawing.Open("<Drawing />");
+
+        Assert.Equal("", Call("ListImages", "*") + Call("RedirImages", "A", "B", new int[4]));
+    }
+
+    [Fact]
     public void ListingsShowReferencesMatchingPattern()
     {
         Open();

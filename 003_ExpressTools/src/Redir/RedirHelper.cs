@@ -305,7 +305,9 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder();
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
-                DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(RasterImageDef.GetImageDictionary(Cad.Database), OpenMode.ForWrite);
+                // A drawing that never held an image has no image dictionary: its id is null.
+                ObjectId imgDicId = RasterImageDef.GetImageDictionary(Cad.Database);
+                DBDictionary dBDictionary = imgDicId.IsNull ? null : (DBDictionary)transaction.GetObject(imgDicId, OpenMode.ForWrite);
                 if (dBDictionary == null)
                 {
                     return "";
@@ -621,7 +623,8 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder();
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
-                DBDictionary dbDic = (DBDictionary)transaction.GetObject(RasterImageDef.GetImageDictionary(Cad.Database), OpenMode.ForWrite);
+                ObjectId imgDicId = RasterImageDef.GetImageDictionary(Cad.Database);
+                DBDictionary dbDic = imgDicId.IsNull ? null : (DBDictionary)transaction.GetObject(imgDicId, OpenMode.ForWrite);
                 if (dbDic == null || dbDic.Count == 0)
                 {
                     return "";
