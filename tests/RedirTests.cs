@@ -11,19 +11,21 @@ public class RedirTests
 {
     /// <summary>
     /// Does what Initialize does up to the licence check and opens a drawing whose text style, shape
-    /// style, xref and image name files in folder A; folder B holds copies of them. The folders are
-    /// relative, as typed at the prompts, because the steps write the new folder upper-cased.
+    /// style, xref and image name files in folder A (or szOld); folder B holds copies of them. The
+    /// shape and the image are in model space; the shape also sits in paper space and block P, the
+    /// image in paper space. The folders are relative, as typed at the prompts, because the steps
+    /// write the new folder upper-cased.
     /// </summary>
-    static Database Open()
+    static Database Open(string szOld = "A")
     {
         Setting.InitEnvironment<ExpressToolsLocalSetting>(typeof(ExpressToolsCommand).Assembly);
         RxEntryPoint<ExpressToolsLocalSetting>.localSetting = (ExpressToolsLocalSetting)Setting.dictLocalSetting["ExpressTools"];
         Directory.SetCurrentDirectory(Drawing.NewFolder());
-        Directory.CreateDirectory("A");
+        Directory.CreateDirectory(szOld);
         Directory.CreateDirectory("B");
         foreach (string szFile in new[] { "f.shx", "p.shx", "x.dwg", "i.png" })
         {
-            File.WriteAllText(Path.Combine("A", szFile), "");
+            File.WriteAllText(Path.Combine(szOld, szFile), "");
             File.WriteAllText(Path.Combine("B", szFile), "");
         }
         return Drawing.Open(@"<Drawing>
@@ -35,11 +37,13 @@ public class RedirTests
       <Shape StyleId=""30"" />
       <RasterImage ImageDefId=""40"" />
     </BlockTableRecord>
+    <BlockTableRecord Name=""*Paper_Space""><Shape StyleId=""30"" /><RasterImage ImageDefId=""40"" /></BlockTableRecord>
+    <BlockTableRecord Name=""P""><Shape StyleId=""30"" /></BlockTableRecord>
   </BlockTable>
   <DBDictionary>
     <DBDictionary Key=""ACAD_IMAGE_DICT""><RasterImageDef Key=""I"" Handle=""40"" SourceFileName=""A/i.png"" /></DBDictionary>
   </DBDictionary>
-</Drawing>").Database;
+</Drawing>".Replace("A/", szOld + "/")).Database;
     }
 
     /// <summary>The report or listing lines with their padding collapsed.</summary>
@@ -73,6 +77,41 @@ public class RedirTests
     }
 
     [Fact]
+    public void RedirStepsKeepShapesAndImagesOutsideModelSpaceInTheirBlock()
+    {
+        Database db = Open();
+        Drawing.Run(() => { Call("RedirStylesAndShapes", "A", "B", new int[4]); Call("RedirImages", "A", "B", new int[4]); });
+
+        using Transaction tr = db.TransactionManager.StartTransaction();
+        BlockTable blocks = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+        Entity[] Entities(string szBlock) => ((BlockTableRecord)tr.GetObject(blocks[szBlock], OpenMode.ForRead)).Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToArray();
+        foreach (string szBlock in new[] { BlockTableRecord.PaperSpace, "P" })
+        {
+            Assert.Equal(Path.Combine("B", "p.shx"), ((TextStyleTableRecord)tr.GetObject(Entities(szBlock).OfType<Shape>().Single().StyleId, OpenMode.ForRead)).FileName);
+        }
+        Assert.Equal(Path.Combine("B", "i.png"), Entities(BlockTableRecord.PaperSpace).OfType<RasterImage>().Single().Path);
+        Assert.Single(Entities(BlockTableRecord.ModelSpace).OfType<RasterImage>());
+    }
+
+    [Fact]
+    public void RedirMatchesOldFolderWithBracketsAsTyped()
+    {
+        Open("A(1)");
+
+        string szReport = Call("RedirXrefs", "a(1)", "B", new int[4]);
+
+        Assert.Equal(new[] { $"XREF X A(1)/x.dwg->B{Path.DirectorySeparatorChar}x.dwg" }, Lines(szReport));
+    }
+
+    [Fact]
+    public void ImageStepsPassDrawingWithoutImages()
+    {
+        Drawing.Open("<Drawing />");
+
+        Assert.Equal("", Call("ListImages", "*") + Call("RedirImages", "A", "B", new int[4]));
+    }
+
+    [Fact]
     public void ListingsShowReferencesMatchingPattern()
     {
         Open();
@@ -91,5 +130,14 @@ public class RedirTests
 
         Assert.Contains("*Invalid*", szOut);
         Assert.Equal(2, szOut.Split("Replace directories in Styles,Xrefs,Images,Rtext.").Length - 1);
+    }
+
+    /// <summary>Visibility lives in PresentationCore, which cannot load here, so only the bool converter runs.</summary>
+    [Fact]
+    public void BoolConverterCountsUnsetAndNonBoolValuesAsFalse()
+    {
+        object[] values = [System.Windows.DependencyProperty.UnsetValue, "x", false];
+
+        Assert.Equal(false, new MultiBoolsToBoolConverter().Convert(values, typeof(bool), null, null));
     }
 }

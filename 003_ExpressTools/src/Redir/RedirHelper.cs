@@ -52,8 +52,8 @@ namespace ExpressTools.Redir
                 {//验证输入命令的有效性。
                     // Each token the user types is used as a prefix. It is matched
                     // case-insensitively after a comma in the option list, so "x" or "XR" selects
-                    // Xrefs. The token goes into the pattern unescaped.
-                    string pattern = @",(" + nArrStr[i] + @"\w*),?";
+                    // Xrefs. The token goes into the pattern escaped, so it is matched as typed.
+                    string pattern = @",(" + Regex.Escape(nArrStr[i]) + @"\w*),?";
                     string matcheStr = Regex.Match(options, pattern, RegexOptions.IgnoreCase).Groups[1].Value;
                     if (optnStrList.Contains(matcheStr))
                     {
@@ -305,7 +305,9 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder();
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
-                DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(RasterImageDef.GetImageDictionary(Cad.Database), OpenMode.ForWrite);
+                // A drawing that never held an image has no image dictionary: its id is null.
+                ObjectId imgDicId = RasterImageDef.GetImageDictionary(Cad.Database);
+                DBDictionary dBDictionary = imgDicId.IsNull ? null : (DBDictionary)transaction.GetObject(imgDicId, OpenMode.ForWrite);
                 if (dBDictionary == null)
                 {
                     return "";
@@ -519,9 +521,9 @@ namespace ExpressTools.Redir
                 }
 
                 BlockTable blockTable = (BlockTable)transaction.GetObject(Cad.Database.BlockTableId, OpenMode.ForRead);
-                // Only Shape entities in model space are moved to the new style. Shapes in other
-                // blocks or layouts keep their old style id.
-                foreach (ObjectId id in transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord)
+                // Shape entities in every block, layouts and block definitions alike, are moved to
+                // the new style before the old one is erased.
+                foreach (ObjectId id in blockTable.Cast<ObjectId>().SelectMany(btrId => ((BlockTableRecord)transaction.GetObject(btrId, OpenMode.ForRead)).Cast<ObjectId>()))
                 {
                     Shape shape = transaction.GetObject(id, OpenMode.ForWrite) as Shape;
                     if (shape == null)
@@ -585,6 +587,7 @@ namespace ExpressTools.Redir
                 {
                     var pplhdr = new BlockTableRecord();
                     var pplhdr_id = builtTable.Add(pplhdr);
+                    transaction.AddNewlyCreatedDBObject(pplhdr, true);
 
                     var blockRefs = new List<BlockReference>();
                     var oldRefr = oldRefr_newfileName_dic.Keys.ElementAt(i);
@@ -620,10 +623,8 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder();
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
-                BlockTable builtTable = (BlockTable)transaction.GetObject(Cad.Database.BlockTableId, OpenMode.ForRead);
-                BlockTableRecord modelSpace = transaction.GetObject(builtTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
-
-                DBDictionary dbDic = (DBDictionary)transaction.GetObject(RasterImageDef.GetImageDictionary(Cad.Database), OpenMode.ForWrite);
+                ObjectId imgDicId = RasterImageDef.GetImageDictionary(Cad.Database);
+                DBDictionary dbDic = imgDicId.IsNull ? null : (DBDictionary)transaction.GetObject(imgDicId, OpenMode.ForWrite);
                 if (dbDic == null || dbDic.Count == 0)
                 {
                     return "";
@@ -634,17 +635,18 @@ namespace ExpressTools.Redir
                 });
 
                 PromptSelectionResult promptSelectionResult = Cad.Editor.SelectAll(filter);
-                var imgEnt = new List<RasterImage>();
+                var imgEnt = new Dictionary<RasterImage, ObjectId>();
                 if (promptSelectionResult.Status == PromptStatus.OK)
                 {
                     foreach (ObjectId id in promptSelectionResult.Value.GetObjectIds())
                     {
                         RasterImage image = transaction.GetObject(id, OpenMode.ForWrite) as RasterImage;
 
-                        // Clones of every image are taken before their definitions are swapped.
-                        // Only the clones whose definition was replaced are added back, to model
-                        // space.
-                        imgEnt.Add((RasterImage)image.Clone());
+                        // Clones of every image are taken, with the block that holds the image,
+                        // before their definitions are swapped: erasing a replaced definition
+                        // erases its images. Only the clones whose definition was replaced are
+                        // added back, each to the block its image was in.
+                        imgEnt.Add((RasterImage)image.Clone(), image.OwnerId);
 
                     }
                 }
@@ -702,11 +704,11 @@ namespace ExpressTools.Redir
                     return "";
                 }
 
-                foreach (RasterImage image in imgEnt)
+                foreach (RasterImage image in imgEnt.Keys)
                 {
                     if (oldNewImgDefDic.Keys.Contains(image.ImageDefId))
                     {
-                        modelSpace.AppendEntity(image);
+                        ((BlockTableRecord)transaction.GetObject(imgEnt[image], OpenMode.ForWrite)).AppendEntity(image);
                         transaction.AddNewlyCreatedDBObject(image, true);
 
                         RasterImageDef newImgDef = oldNewImgDefDic[image.ImageDefId];
@@ -794,13 +796,13 @@ namespace ExpressTools.Redir
 
         private static string ReplacePath(string fileName, string path1, string path2)
         {
-            path1 = StdStr(path1);
+            path1 = Regex.Escape(StdStr(path1)).Replace(@"\.\*", ".*");
             path2 = StdStr(path2);
 
             string filePath = StdStr(Path.GetDirectoryName(fileName));
 
-            // Only the directory part is rewritten. path1 is used as a case-insensitive regular
-            // expression, with '*' widened to ".*". For example C:\OLD\x.shx with path1 "c:\old"
+            // Only the directory part is rewritten. path1 is matched as typed, case-insensitively,
+            // with only '*' widened to ".*". For example C:\OLD\x.shx with path1 "c:\old"
             // and path2 "d:\new" gives D:/NEW, and then D:\NEW\x.shx.
             string newFilePath = Regex.Replace(filePath, path1, path2, RegexOptions.IgnoreCase);
             // If nothing matched, the path is unchanged and "" is returned, so the file is not
@@ -845,7 +847,7 @@ namespace ExpressTools.Redir
         private static bool IsPathMatched(string filePath, string regStr)
         {
             filePath = StdStr(filePath);
-            Regex reg = new Regex(StdStr(regStr));
+            Regex reg = new Regex(Regex.Escape(StdStr(regStr)).Replace(@"\.\*", ".*"));
             return reg.Match(filePath).Success;
         }
         private static string StdStr(string inputStr)
@@ -943,7 +945,8 @@ namespace ExpressTools.Redir
                 // worth 2^i. All four flags set gives 15.
                 num += Convert.ToInt32(chkValues[i]) * Convert.ToInt32(Math.Pow(2, i));
             }
-            GetRegKey(true).SetValue("BNS_REDIRMODE", num.ToString());
+            using RegistryKey regKey = GetRegKey(true);
+            regKey.SetValue("BNS_REDIRMODE", num.ToString());
 
         }
         public static bool GetCurBoolMode(bool[] values)
@@ -960,7 +963,8 @@ namespace ExpressTools.Redir
             // BNS_REDIRMODE holds a 4-bit mask: bit 0 Styles, bit 1 Xrefs, bit 2 Images, bit 3
             // Rtext. For example 5 means Styles and Images. A missing value converts to 0, and 0
             // or a negative value means no object type is selected.
-            int num = Convert.ToInt32(GetRegKey(false).GetValue("BNS_REDIRMODE"));
+            using RegistryKey regKey = GetRegKey(false);
+            int num = Convert.ToInt32(regKey.GetValue("BNS_REDIRMODE"));
             if (num > 0)
             {
                 optionExist = true;
@@ -984,7 +988,7 @@ namespace ExpressTools.Redir
             // The active profile is the default value of the Profiles key. Its General subkey is
             // where the mode is stored, so the setting follows the user's current profile.
             string profilesPath = HostApplicationServices.Current.UserRegistryProductRootKey + @"\Profiles";
-            RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(profilesPath);
+            using RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(profilesPath);
             string generalPath = HostApplicationServices.Current.UserRegistryProductRootKey + @"\Profiles\" + rootKey.GetValue("").ToString() + @"\General";
             return Registry.CurrentUser.OpenSubKey(generalPath, writable);
         }
