@@ -38,6 +38,7 @@ public class TSpaceInvadersTests
     {
         Open(Crossing);
         ViewTableRecord before = Cad.Editor.GetCurrentView();
+        object[] variables = [Core.Application.GetSystemVariable("HIGHLIGHT"), Core.Application.GetSystemVariable("PICKSTYLE")];
         List<string> lstSet = new List<string>();
         Gssoft.Gscad.ApplicationServices.SystemVariableChangedEventHandler record = (s, e) => lstSet.Add(e.Name + "=" + Core.Application.GetSystemVariable(e.Name));
         Core.Application.SystemVariableChanged += record;
@@ -54,6 +55,8 @@ public class TSpaceInvadersTests
         Assert.Equal((before.Width, before.Target), (Cad.Editor.GetCurrentView().Width, Cad.Editor.GetCurrentView().Target));
         Assert.Contains("HIGHLIGHT=1", lstSet);
         Assert.Contains("PICKSTYLE=0", lstSet);
+        // Both are back as soon as the command ends, not at some later collection.
+        Assert.Equal(variables, [Core.Application.GetSystemVariable("HIGHLIGHT"), Core.Application.GetSystemVariable("PICKSTYLE")]);
     }
 
     [Fact]

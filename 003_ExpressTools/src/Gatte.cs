@@ -13,10 +13,11 @@ namespace ExpressTools
     public class Gatte
     {
         /// <summary>
-        /// Sets CMDECHO to 0 on construction and restores the saved value only when the finalizer
-        /// runs, which happens at an unknown later time, not when the command ends.
+        /// Sets CMDECHO to 0 on construction and restores the saved value on Dispose, when the
+        /// command ends; if it is never disposed, only when the finalizer runs, at an unknown later
+        /// time.
         /// </summary>
-        public class SystemVariablesControl
+        public class SystemVariablesControl : IDisposable
         {
             object Cmdecho { get; set; }
             public SystemVariablesControl()
@@ -37,6 +38,11 @@ namespace ExpressTools
                     return;
                 }
             }
+            public void Dispose()
+            {
+                GC.SuppressFinalize(this);
+                Application.SetSystemVariable("CMDECHO", Cmdecho);
+            }
         }
         /// <summary>
         /// Flow: pick the block and tag, ask for the new text, count matching inserts in model
@@ -46,7 +52,7 @@ namespace ExpressTools
         public void GatteEntry()
         {
             int iChangedCount = 0;
-            SystemVariablesControl systemVariablesControl = new SystemVariablesControl();
+            using SystemVariablesControl systemVariablesControl = new SystemVariablesControl();
             string szBlkRefName, szAttRefName, szNewContent;
             List<ObjectId> lstId;
             // Used only to read the block and tag names; nothing is written in this transaction.

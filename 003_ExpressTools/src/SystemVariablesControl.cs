@@ -4,10 +4,10 @@ using Core = Gssoft.Gscad.ApplicationServices.Core;
 namespace ExpressTools
 {
     /// <summary>
-    /// Creating an instance sets HIGHLIGHT and PICKSTYLE; the old values come back only when the
-    /// garbage collector finalizes it.
+    /// Creating an instance sets HIGHLIGHT and PICKSTYLE; the old values come back on Dispose, or,
+    /// if it is never disposed, when the garbage collector finalizes it.
     /// </summary>
-    public class SystemVariablesControl
+    public class SystemVariablesControl : IDisposable
     {
         private object HighLight { get; set; }
 
@@ -24,6 +24,13 @@ namespace ExpressTools
 
         ~SystemVariablesControl()
         {
+            Core.Application.SetSystemVariable("HIGHLIGHT", HighLight);
+            Core.Application.SetSystemVariable("PICKSTYLE", PickStyle);
+        }
+
+        public void Dispose()
+        {
+            GC.SuppressFinalize(this);
             Core.Application.SetSystemVariable("HIGHLIGHT", HighLight);
             Core.Application.SetSystemVariable("PICKSTYLE", PickStyle);
         }

@@ -37,8 +37,8 @@ namespace ExpressTools
                     return;
 
                 // Switches HIGHLIGHT to 1 and PICKSTYLE to 0 for the run; the saved values are put
-                // back only in the finalizer, whenever the object is collected.
-                new SystemVariablesControl();
+                // back when the method returns, on every path.
+                using SystemVariablesControl systemVariablesControl = new SystemVariablesControl();
                 //step 1
                 using (Transaction trans = CADFramework.Cad.StartTransaction)
                 {
