@@ -28,14 +28,17 @@ public class PropulateTests
         // The default answer of GetOtherFiles for a drawing in this folder: every drawing in it.
         string[] files = PropulateHelper.GetOutsideFiles(PropulateHelper.GetLastDwg(szFolder), false).Order().ToArray();
         static bool ListProps(Database db) => true;
+        List<Database> lstRead = new List<Database>();
 
-        List<string> lstUpdated = PropulateHelper.ApplyFuncToDwgs(db => PropulateHelper.SetSummaryInforToDatabase(db, tpl), files);
+        List<string> lstUpdated = PropulateHelper.ApplyFuncToDwgs(db => { lstRead.Add(db); return PropulateHelper.SetSummaryInforToDatabase(db, tpl); }, files);
         List<string> lstListed = PropulateHelper.ApplyFuncToDwgs(ListProps, files);
         PropulateHelper.ApplyFuncToDwgs(db => PropulateHelper.RemoveSummaryInforFromDatabase(db), files);
         List<string> lstCleared = PropulateHelper.ApplyFuncToDwgs(ListProps, files);
 
         Assert.Equal(2, files.Length);
         Assert.Equal(files.Select(f => $"Writing {f} Drawing Properties Info."), lstUpdated);
+        // Each side database is released once its drawing is written.
+        Assert.All(lstRead, db => Assert.True(db.IsDisposed));
         Assert.All(lstListed, s => Assert.Contains("\r\nTitle: T\r\n", s));
         Assert.All(lstListed, s => Assert.EndsWith("Custom Drawing Properties: \r\nClient     ACME", s));
         Assert.Contains("\r\nAuthor: Ann\r\n", lstListed[0]);
@@ -44,6 +47,22 @@ public class PropulateTests
         Assert.Contains($"\r\nCommonts: Font:{Environment.NewLine}  romans.shx{Environment.NewLine}", lstListed[1]);
         Assert.All(lstCleared, s => Assert.Contains("\r\nTitle: \r\nSubject: \r\nAuthor: \r\n", s));
         Assert.All(lstCleared, s => Assert.EndsWith("\r\nCustom Drawing Properties", s));
+    }
+
+    [Fact]
+    public void OtherDrawingsNamedWithUpperCaseExtensionAreListed()
+    {
+        Drawing.Open("<Drawing />");
+        string szPath = Path.Combine(Drawing.NewFolder(), "A.DWG");
+        File.WriteAllText(szPath, "<Drawing />");
+        object files = null;
+
+        // The prompt for other drawings, as List, Remove and Update ask it after the registry step.
+        string szOut = Drawing.Run(() => files = typeof(PropulateEntry).GetMethod("GetOtherFiles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Invoke(new PropulateEntry(), null), szPath, "");
+
+        Assert.DoesNotContain("eBadDwgHeader", szOut);
+        Assert.Equal([szPath], (List<string>)files);
     }
 
     [Fact]

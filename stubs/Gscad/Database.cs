@@ -285,6 +285,9 @@ namespace Gssoft.Gscad.DatabaseServices
 
         public void DisableUndoRecording(bool disable) { }
 
-        public void Dispose() { }
+        /// <summary>True once Dispose has released the database.</summary>
+        public bool IsDisposed { get; private set; }
+
+        public void Dispose() => IsDisposed = true;
     }
 }

@@ -18,7 +18,7 @@ namespace ExpressTools.Propulate
             if (propulateKeys == null)
             {
                 string autoCADProfileKey = Gssoft.Gscad.DatabaseServices.HostApplicationServices.Current.UserRegistryProductRootKey + "\\Profiles";
-                Microsoft.Win32.RegistryKey proFileKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoCADProfileKey);
+                using Microsoft.Win32.RegistryKey proFileKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoCADProfileKey);
                 // The empty value name reads the key's default value, which is used here as the
                 // current profile name. The path is built as <product
                 // root>\Profiles\<profile>\General.
@@ -64,7 +64,8 @@ namespace ExpressTools.Propulate
                 //未选择新的预设图纸，使用默认预设图纸
                 if (!NewDefaultTemplate.Invoke(templatePath))
                 {
-                    SaveTemplateInfor(currentDefaultTemplatePath, new TemplateInfor());
+                    if (!IsFileTemplate(currentDefaultTemplatePath))
+                        SaveTemplateInfor(currentDefaultTemplatePath, new TemplateInfor());
                     template = currentDefaultTemplatePath;
                 }
             }
@@ -215,7 +216,7 @@ namespace ExpressTools.Propulate
             {
                 // Built with no default objects and no document, so it holds only what ReadDwgFile
                 // loads from the file.
-                Gssoft.Gscad.DatabaseServices.Database dbTarget = new Gssoft.Gscad.DatabaseServices.Database(false, false);
+                using Gssoft.Gscad.DatabaseServices.Database dbTarget = new Gssoft.Gscad.DatabaseServices.Database(false, false);
                 if (!(GetDatabaseObject(dwgFiles[i], dbTarget)))
                 {
                     mes.Add(string.Format(ExpressToolsLocalSetting.L("Unable to open {0}: eBadDwgHeader"), dwgFiles[i]));
@@ -928,9 +929,8 @@ namespace ExpressTools.Propulate
 
         public static string FolderFromFullPath(string src)
         {
-            // Leading backslashes are trimmed too, so a UNC path loses its "\\" prefix. For
-            // example, "C:\a\b.dwg" gives "C:\a" here and "b.dwg" from FileFromFullPath.
-            src = src.TrimStart('\\');
+            // Leading backslashes are kept, so a UNC path keeps its "\\" prefix. For example,
+            // "C:\a\b.dwg" gives "C:\a" here and "b.dwg" from FileFromFullPath.
             src = src.TrimEnd('\\');
             int idx = src.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 

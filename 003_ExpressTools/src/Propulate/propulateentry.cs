@@ -386,7 +386,7 @@ namespace ExpressTools.Propulate
             //最后一次操作的选择信息写到注册表
             PropulateHelper.WriteLastUpdateStatusToReg(flag, strFile);
             //判断这个字符串的文件名后缀是否为.dwg
-            if (Path.GetExtension(strFile) != ".dwg")
+            if (!string.Equals(Path.GetExtension(strFile), ".dwg", StringComparison.OrdinalIgnoreCase))
             {
                 if (!File.Exists(strFile))
                 {
