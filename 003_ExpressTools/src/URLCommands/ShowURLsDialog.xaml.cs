@@ -45,7 +45,9 @@ namespace ExpressTools.URLCommands
         private void Btn_ShowURL_Click(object sender, RoutedEventArgs e)
         {
             // Uses the single selected row; the Show button is enabled only for exactly one
-            // selection.
+            // selection, while its shortcut may come with none, which shows nothing.
+            if (this.URLList.SelectedItem == null)
+                return;
             URLLstItem item = (URLLstItem)((ListViewItem)this.URLList.SelectedItem).Content;
 
             // The dialog hides while the entity is shown, then reopens modally.
@@ -71,8 +73,9 @@ namespace ExpressTools.URLCommands
             }
 
             Window dialog;
-            // The clicked button's name picks the dialog; any other name opens nothing.
-            if (buttonName == this.btn_Edit.Name)
+            // The clicked button's name picks the dialog; any other name opens nothing, nor does
+            // Edit with no row selected, as its dialog shows the first row's URL.
+            if (buttonName == this.btn_Edit.Name && selectedItems.Count > 0)
                 dialog = new EditURLsDialog(selectedItems);
             else if (buttonName == this.btn_Replace.Name)
                 dialog = new RepURLsDialog(selectedItems);

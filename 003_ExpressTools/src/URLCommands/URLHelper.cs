@@ -513,13 +513,15 @@ namespace ExpressTools.URLCommands
         /// <summary>
         /// Runs the given function on each listed entity and stores the returned URL in the item.
         /// Each entity's layer is unlocked only during its own edit. A missing layer table stops
-        /// without committing, and any exception discards every edit.
+        /// without committing, and any exception discards every edit; the items take their new
+        /// URLs only once the edits are committed.
         /// </summary>
         public static void PublicFunction(List<URLLstItem> itemList, Func<Entity, string, string> ChOrRepFunc)
         {
             try
             {
                 Database dbase = Cad.Database;
+                string?[] newURLNames = new string?[itemList.Count];
                 using (Transaction trans = Cad.StartTransaction)
                 {
                     for (var i = 0; i < itemList.Count; i++)
@@ -533,13 +535,15 @@ namespace ExpressTools.URLCommands
                         curLyr.IsLocked = false;
                         ent.UpgradeOpen();
                         string? newURLName = ChOrRepFunc(ent, itemList[i].URLName);
-                        itemList[i].URLName = newURLName;
+                        newURLNames[i] = newURLName;
                         if (lockedFlag) { curLyr.IsLocked = true; }
                         ent.DowngradeOpen();
                         curLyr.DowngradeOpen();
                     }
                     trans.Commit();
                 }
+                for (var i = 0; i < itemList.Count; i++)
+                    itemList[i].URLName = newURLNames[i];
             }
             catch (Exception) { }
         }
