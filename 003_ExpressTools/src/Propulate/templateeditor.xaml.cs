@@ -198,7 +198,7 @@ namespace ExpressTools.Propulate
                 ClearAllText(pnlCustom);
                 // With an empty path, RefreshCurrentTemplate skips loading, so the blank template
                 // becomes both baseline and edit copy.
-                currentTemplatePath = "";
+                CurrentTemplatePath = "";
 
                 OriginalTemplateInfor = new TemplateInfor();
                 RefreshCurrentTemplate();
@@ -211,8 +211,9 @@ namespace ExpressTools.Propulate
         {
             void OpenTemplateMethod()
             {
-                CurrentTemplatePath = PropulateHelper.SelectTemplate(CurrentTemplatePath);
-                if (CurrentTemplatePath == "") { return; }
+                string szPath = PropulateHelper.SelectTemplate(CurrentTemplatePath);
+                if (szPath == "") { return; }
+                CurrentTemplatePath = szPath;
                 RefreshCurrentTemplate();
             }
             HasTemplateModified(OpenTemplateMethod);
@@ -223,19 +224,22 @@ namespace ExpressTools.Propulate
             if (string.IsNullOrEmpty(currentTemplatePath))
             {
                 currentTemplatePath = PropulateHelper.SaveAsNewTemplate(CurrentTemplateInfor, "");
+                if (currentTemplatePath == "") { return; }
             }
             else
             {
-                PropulateHelper.SaveTemplateInfor(currentTemplatePath, CurrentTemplateInfor);
+                if (PropulateHelper.SaveTemplateInfor(currentTemplatePath, CurrentTemplateInfor) != true) { return; }
             }
             // Reloading from disk resets the baseline to the saved content, so later edits are
-            // compared against it.
+            // compared against it. A cancelled or failed save returns before it and keeps the edits.
             RefreshCurrentTemplate();
         }
 
         private void MenuItem_SaveAs_Click(object sender, RoutedEventArgs e)
         {
-            currentTemplatePath = PropulateHelper.SaveAsNewTemplate(CurrentTemplateInfor, CurrentTemplatePath);
+            string szPath = PropulateHelper.SaveAsNewTemplate(CurrentTemplateInfor, CurrentTemplatePath);
+            if (szPath == "") { return; }
+            currentTemplatePath = szPath;
             RefreshCurrentTemplate();
         }
 
