@@ -122,6 +122,8 @@ public class ArcGISWebTests
         FeatureLayerEntity features = JsonConvert.DeserializeObject<FeatureLayerEntity>(result.Body);
 
         Assert.Equal((2, 3857, 999980d), (service.LayerList.Count, service.SpatialReference.LatestWkid, service.FeatureFullExtent.XMin));
+        // Layer scales are fractional, as services give them.
+        Assert.Equal(144447.638572, service.LayerList[1].MinScale);
         Assert.Equal(("esriGeometryPolygon", "uniqueValue", "ZONE"), (parcels.GeometryType, parcels.DrawingInfo.Renderer.Type, parcels.DrawingInfo.Renderer.Field1));
         Assert.Equal([255, 127, 127, 255], parcels.DrawingInfo.Renderer.UniqueValueInfosList.Single(info => info.Value == "Commercial").Symbol.Color);
         Assert.Equal(("simple", 170), (roads.DrawingInfo.Renderer.Type, roads.DrawingInfo.Renderer.SimpleSymbol.Color[1]));

@@ -53,6 +53,7 @@ sealed class Layer
     public string OidField;
     public JsonArray Fields;
     public JsonObject Renderer;
+    public double MinScale;
     public List<Feature> Features = new();
     public bool IsPolygon => GeometryType == "esriGeometryPolygon";
     public IEnumerable<string> FieldNames => Fields.Select(f => (string)f["name"]);
@@ -117,6 +118,7 @@ static class Server
                 DisplayField = (string)node["displayField"],
                 Fields = node["fields"].AsArray(),
                 Renderer = node["renderer"].AsObject(),
+                MinScale = (double?)node["minScale"] ?? 0,
             };
             foreach (JsonObject field in layer.Fields.Select(field => field.AsObject()))
             {
@@ -228,7 +230,7 @@ static class Server
                 ["parentLayerId"] = -1,
                 ["defaultVisibility"] = true,
                 ["subLayerIds"] = null,
-                ["minScale"] = 0,
+                ["minScale"] = layer.MinScale,
                 ["maxScale"] = 0,
                 ["type"] = "Feature Layer",
                 ["geometryType"] = layer.GeometryType,
@@ -272,7 +274,7 @@ static class Server
             ["name"] = layer.Name,
             ["type"] = "Feature Layer",
             ["geometryType"] = layer.GeometryType,
-            ["minScale"] = 0,
+            ["minScale"] = layer.MinScale,
             ["maxScale"] = 0,
             ["extent"] = EnvJson(Env.Of(layer.Features.SelectMany(f => f.Parts).SelectMany(part => part)), 3857),
             ["drawingInfo"] = new JsonObject { ["renderer"] = renderer, ["transparency"] = 0, ["labelingInfo"] = null },

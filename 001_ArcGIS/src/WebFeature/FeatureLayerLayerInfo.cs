@@ -26,8 +26,8 @@ namespace ArcGIS.WebFeature
             public int ParentLayerId { get; set; }              //父图层ID
             public bool DefaultVisibility { get; set; }         //图层可见性
             public string SubLayerIds { get; set; }             //子图层ID
-            public int MinScale { get; set; }                   //最小比例尺
-            public int MaxScale { get; set; }                   //最大比例尺
+            public double MinScale { get; set; }                //最小比例尺
+            public double MaxScale { get; set; }                //最大比例尺
             public string Type { get; set; }                    //图层类型："Feature Layer" or "Group Layer Type"
             public string GeometryType { get; set; }            //几何类型，用于创建LayerType
         }

@@ -38,12 +38,12 @@ namespace ArcGIS.WorldMapImage
             [JsonProperty("SubLayerIds")]
             public string[] SubLayerIds { get; set; }
             /// <summary>
-            /// Scale limits are integers, so fractional scale values in the JSON will not fit.
+            /// Scale limits are real numbers, as services give them fractional.
             /// </summary>
             [JsonProperty("MinScale")]
-            public int MinScale { get; set; }
+            public double MinScale { get; set; }
             [JsonProperty("MaxScale")]
-            public int MaxScale { get; set; }
+            public double MaxScale { get; set; }
             [JsonProperty("Type")]
             public string Type { get; set; }
             [JsonProperty("GeometryType")]
