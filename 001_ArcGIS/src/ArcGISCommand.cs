@@ -1997,10 +1997,10 @@ namespace ArcGIS
             if (dbExternal == null)
             {
                 // A document with no coordinate system adopts the service's latest WKID from the
-                // shipped projected list.
+                // shipped list, projected or geographic.
                 if (ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem == null)
                     ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem =
-                        ProjectedCoordinate.Find(crdn => { return crdn.WKID == FderalayerInfo.SpatialReference.LatestWkid; });
+                        CoordinateList.Find(crdn => { return crdn.WKID == FderalayerInfo.SpatialReference.LatestWkid; });
             }
 
             BoundingBox bounding;
@@ -2124,7 +2124,7 @@ namespace ArcGIS
                 {
                     if (dbExternal == null)
                         CadConsole.WriteLine(L("No features found within the project area. Try expanding your project area.") + "\n");
-                    return;
+                    continue;
                 }
 
                 bool isMultiLayer = false;
@@ -2312,9 +2312,9 @@ namespace ArcGIS
                             {
                                 group.CreateExtensionDictionary();
                                 (TopTrans.GetObject(group.ExtensionDictionary, OpenMode.ForWrite) as DBDictionary).SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.ToString(), attributesDic);
-                                // For groups the id is stored as a string, while single entities
-                                // store it as an int. Readers of OriginalIDs must handle both.
-                                wflInfo.OriginalIDs.Add(new object[] { group.ObjectId, (entity.Attributes as JObject)[wflInfo.OID]?.Value<string>() });
+                                // For groups the id is stored as an int, as for single entities,
+                                // so that it saves under the integer group code.
+                                wflInfo.OriginalIDs.Add(new object[] { group.ObjectId, (entity.Attributes as JObject)[wflInfo.OID]?.Value<int>() });
                             }
                             else
                             {
