@@ -1896,509 +1896,515 @@ namespace ArcGIS
 
         public static void AddWebFeatureLayer(string szFeatureUri, Transaction TopTrans, ref Dictionary<string, WebFeatureLayerInfo> webFeatureLayers, bool bRequestToken = false, Database dbExternal = null, XmlCoordinateSystem xmlCrdn = null)
         {
-            // Undo recording is turned off for the whole import. Several early returns below leave
-            // it off until a later call turns it back on.
+            // Undo recording is turned off for the whole import and turned back on however it
+            // ends.
             Cad.Database.DisableUndoRecording(true);
-            if (string.IsNullOrWhiteSpace(szFeatureUri))
+            try
             {
-                CadConsole.WriteLine(L("Invalid Input.") + "\n");
-                return;
-            }
-            if (!szFeatureUri.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
-                !szFeatureUri.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            {
-                // If the URI does not start with a scheme, assume HTTPS by default
-                szFeatureUri = "https://" + szFeatureUri;
-            }
-            if (!Uri.TryCreate(szFeatureUri, UriKind.Absolute, out Uri result) || (result.Scheme != Uri.UriSchemeHttp && result.Scheme != Uri.UriSchemeHttps))
-            {
-                CadConsole.WriteLine(L("Invalid Input.") + "\n");
-                return;
-            }
-            NetHelper.HttpRequestParameters httpParas;
-            NetHelper.HttpResponseResult httpResult;
-            httpParas = new NetHelper.HttpRequestParameters();
-            httpParas.RequestMethod = NetHelper.HttpRequestMethod.GET;
-            //获取FeatureLayers
-            if (bRequestToken)
-                httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestWebFeatureWithToken]
-                    .Invoke(new string[] { szFeatureUri, localSetting.AuthorizeInfo.AccessToken });
-            else
-                httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestWebFeature]
-                    .Invoke(new string[] { szFeatureUri });
-
-            NetHelper.WebRequestInvoke(httpParas, out httpResult);
-            if (httpResult.StatusCode != HttpStatusCode.OK)
-            {
-                if (dbExternal == null)
-                    CadConsole.WriteLine(L("Request web feature failed, please retry later.") + "\n");
-
-                return;
-            }
-            NetHelper.AuthorizeError AuthorizeError = JsonConvert.DeserializeObject<NetHelper.AuthorizeError>(httpResult.Body);
-            if (AuthorizeError.ErrorDetails != null)
-            {
-                // The service reports token problems in the JSON body. The HTTP status is still OK
-                // at this point.
-                switch (AuthorizeError.ErrorDetails.Code)
+                if (string.IsNullOrWhiteSpace(szFeatureUri))
                 {
-                    // When the token has expired, it is refreshed if the refresh window, counted
-                    // from RequestTime, is still open. Otherwise the user logs in again. Either
-                    // way the whole import is retried once with the token.
-                    case 498:
-                        DateTime beginDateTime = Convert.ToDateTime(localSetting.AuthorizeInfo.RequestTime);
-                        if (beginDateTime.AddSeconds(localSetting.AuthorizeInfo.RefreshTokenExpiresIn) > DateTime.Now)
-                        {
-                            if (!RefreshToken())
-                                return;
-                        }
-                        else
-                        {
-                            Login login = new Login
-                            {
-                                ShowInTaskbar = false
-                            };
-                            new WindowInteropHelper(login).Owner = Gssoft.Gscad.ApplicationServices.Core.Application.MainWindow.Handle;
-                            if (login.ShowDialog().GetValueOrDefault() == false)
-                                return;
-                        }
-                        AddWebFeatureLayer(szFeatureUri, TopTrans, ref webFeatureLayers, true, dbExternal, xmlCrdn);
-                        return;
-                    // When a token is required, the user logs in only if no token pair is stored.
-                    // The import then retries with the stored or new token.
-                    case 499:
-                        if (localSetting.AuthorizeInfo == null ||
-                            string.IsNullOrEmpty(localSetting.AuthorizeInfo.AccessToken) ||
-                            string.IsNullOrEmpty(localSetting.AuthorizeInfo.RefreshToken))
-                        {
-                            Login login = new Login()
-                            {
-                                ShowInTaskbar = false,
-                            };
-                            new WindowInteropHelper(login).Owner = Gssoft.Gscad.ApplicationServices.Core.Application.MainWindow.Handle;
-                            if (login.ShowDialog().GetValueOrDefault() == false)
-                                return;
-                        }
-                        AddWebFeatureLayer(szFeatureUri, TopTrans, ref webFeatureLayers, true, dbExternal, xmlCrdn);
-                        return;
-                    case 400:
-                        CadConsole.WriteLine(L("Invalid URL.") + "\n");
-                        return;
-                    default:
-                        break;
+                    CadConsole.WriteLine(L("Invalid Input.") + "\n");
+                    return;
                 }
-            }
-            FeatureLayerLayerInfo FderalayerInfo = JsonConvert.DeserializeObject<FeatureLayerLayerInfo>(httpResult.Body);
-
-            if (FderalayerInfo == null || FderalayerInfo.LayerList == null || FderalayerInfo.LayerList.Count == 0)
-                return;
-
-            //检查XmlCoordinateSystem
-            if (dbExternal == null)
-            {
-                // A document with no coordinate system adopts the service's latest WKID from the
-                // shipped list, projected or geographic.
-                if (ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem == null)
-                    ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem =
-                        CoordinateList.Find(crdn => { return crdn.WKID == FderalayerInfo.SpatialReference.LatestWkid; });
-            }
-
-            BoundingBox bounding;
-            if (dbExternal == null)
-            {
-                // The service's own extent is used only when the drawing is in the service's
-                // spatial reference. Otherwise the existing project area or the coordinate system
-                // extent is used.
-                if (ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem.WKID == FderalayerInfo.SpatialReference.LatestWkid)
-                    bounding = new BoundingBox
-                    {
-                        XMin = FderalayerInfo.FeatureFullExtent.XMin,
-                        YMin = FderalayerInfo.FeatureFullExtent.YMin,
-                        XMax = FderalayerInfo.FeatureFullExtent.XMax,
-                        YMax = FderalayerInfo.FeatureFullExtent.YMax
-                    };
-                else
-                    bounding = ArcGISInfoDic[CadDocument.FullPath].ProjectArea == null ?
-                        ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem.XYExtent :
-                        ArcGISInfoDic[CadDocument.FullPath].ProjectArea.Bounding;
-
-                InitProjectAreaAndView(bounding);
-            }
-
-            foreach (FeatureLayerLayerInfo.Layer layer in FderalayerInfo.LayerList)
-            {
-                string szMainLayerName = string.Format("ESRI_{0}", layer.Name);
-                // Layers already imported into this document are skipped by name.
-                if (dbExternal == null && ArcGISInfoDic[CadDocument.FullPath].WebFeatureLayers.Keys.Contains(layer.Name))
-                    continue;
-
-                //获取图层绘制信息
-                httpParas = new NetHelper.HttpRequestParameters(null, NetHelper.HttpRequestMethod.GET);
+                if (!szFeatureUri.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
+                    !szFeatureUri.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                {
+                    // If the URI does not start with a scheme, assume HTTPS by default
+                    szFeatureUri = "https://" + szFeatureUri;
+                }
+                if (!Uri.TryCreate(szFeatureUri, UriKind.Absolute, out Uri result) || (result.Scheme != Uri.UriSchemeHttp && result.Scheme != Uri.UriSchemeHttps))
+                {
+                    CadConsole.WriteLine(L("Invalid Input.") + "\n");
+                    return;
+                }
+                NetHelper.HttpRequestParameters httpParas;
+                NetHelper.HttpResponseResult httpResult;
+                httpParas = new NetHelper.HttpRequestParameters();
+                httpParas.RequestMethod = NetHelper.HttpRequestMethod.GET;
+                //获取FeatureLayers
                 if (bRequestToken)
-                    httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kQueryLayerByIdWithToken]
-                        .Invoke(new string[] { szFeatureUri, layer.Id.ToString(), localSetting.AuthorizeInfo.AccessToken });
+                    httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestWebFeatureWithToken]
+                        .Invoke(new string[] { szFeatureUri, localSetting.AuthorizeInfo.AccessToken });
                 else
-                    httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kQueryLayerById]
-                        .Invoke(new string[] { szFeatureUri, layer.Id.ToString() });
+                    httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kRequestWebFeature]
+                        .Invoke(new string[] { szFeatureUri });
 
                 NetHelper.WebRequestInvoke(httpParas, out httpResult);
                 if (httpResult.StatusCode != HttpStatusCode.OK)
                 {
                     if (dbExternal == null)
                         CadConsole.WriteLine(L("Request web feature failed, please retry later.") + "\n");
-                    // A failure on one layer aborts all remaining layers. Layers imported earlier
-                    // in this call are kept.
+
                     return;
                 }
-
-                FeatureLayerDrawingInfo featureLayerDrawingInfo = JsonConvert.DeserializeObject<FeatureLayerDrawingInfo>(httpResult.Body);
-                if (featureLayerDrawingInfo.Extent == null || featureLayerDrawingInfo.DrawingInfo == null || featureLayerDrawingInfo.GeometryType == null)
+                NetHelper.AuthorizeError AuthorizeError = JsonConvert.DeserializeObject<NetHelper.AuthorizeError>(httpResult.Body);
+                if (AuthorizeError.ErrorDetails != null)
                 {
-                    if (dbExternal == null)
-                        CadConsole.WriteLine(L("Request web feature failed, please retry later.") + "\n");
-                    return;
-                }
-
-                //查询要素
-                string szQueryBody = "";
-                string szQueryUrl = string.Format("{0}/{1}/query", szFeatureUri, layer.Id);
-                QueryFeatureLayerEntity queryEntity = new QueryFeatureLayerEntity();
-                queryEntity.F = "json";
-                // Queries for the current drawing are limited to the project area, or else to the
-                // layer extent. Exports to another drawing send an empty geometry.
-                if (dbExternal == null)
-                {
-                    if (ArcGISInfoDic[CadDocument.FullPath].ProjectArea != null)
+                    // The service reports token problems in the JSON body. The HTTP status is still OK
+                    // at this point.
+                    switch (AuthorizeError.ErrorDetails.Code)
                     {
-                        BoundingBox projectBounding = ArcGISInfoDic[CadDocument.FullPath].ProjectArea.Bounding;
-                        queryEntity.Geometry = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", projectBounding.XMin, projectBounding.YMin, projectBounding.XMax, projectBounding.YMax);
-                    }
-                    else
-                    {
-                        queryEntity.Geometry = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", featureLayerDrawingInfo.Extent.XMin, featureLayerDrawingInfo.Extent.YMin, featureLayerDrawingInfo.Extent.XMax, featureLayerDrawingInfo.Extent.YMax);
-                    }
-                }
-                else
-                {
-                    queryEntity.Geometry = "";
-                }
-                queryEntity.GeometryType = QueryFeatureLayerEntity.eGeometryType.esriGeometryEnvelope.ToString();
-                XmlCoordinateSystem queryCrdn = dbExternal == null ? ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem : xmlCrdn;
-                queryEntity.InSR = CoordinateHelper.GetJsonCoordiante(queryCrdn, true);
-                queryEntity.OutFields = "*";
-                queryEntity.OutSR = CoordinateHelper.GetJsonCoordiante(queryCrdn, true);
-                queryEntity.ReturnGeometry = true;
-                queryEntity.ReturnTrueCurves = true;
-                queryEntity.ReturnZ = true;
-                // The where clause 1=1 requests every feature inside the geometry.
-                queryEntity.Where = HttpUtility.UrlEncode("1=1");
-                if (bRequestToken)
-                    queryEntity.Token = localSetting.AuthorizeInfo.AccessToken;
-
-                PropertyInfo[] queryProperties = queryEntity.GetType().GetProperties();
-                // The form body is built from every non-null property of the query entity. Each
-                // property name is lower-cased to give the parameter name.
-                for (int iProperty = 0; iProperty < queryProperties.Length; iProperty++)
-                {
-                    if (queryProperties[iProperty].GetValue(queryEntity, null) != null)
-                        szQueryBody += string.Format(CultureInfo.InvariantCulture, "&{0}={1}", queryProperties[iProperty].Name.ToLower(), queryProperties[iProperty].GetValue(queryEntity, null));
-                }
-
-                httpParas = new NetHelper.HttpRequestParameters(null, NetHelper.HttpRequestMethod.POST);
-                httpParas.Uri = new Uri(szQueryUrl);
-                httpParas.Body = szQueryBody;
-                httpParas.Accept = "json";
-                httpParas.ContentType = "application/x-www-form-urlencoded";
-                NetHelper.WebRequestInvoke(httpParas, out httpResult);
-                if (httpResult.StatusCode != HttpStatusCode.OK)
-                    return;
-
-                FeatureLayerEntity layerEntity = JsonConvert.DeserializeObject<FeatureLayerEntity>(httpResult.Body);
-                if (layerEntity == null || layerEntity.Features == null)
-                {
-                    if (dbExternal == null)
-                        CadConsole.WriteLine(L("Request web feature failed, please retry later.") + "\n");
-                    return;
-                }
-                if (layerEntity.Features.Count == 0)
-                {
-                    if (dbExternal == null)
-                        CadConsole.WriteLine(L("No features found within the project area. Try expanding your project area.") + "\n");
-                    continue;
-                }
-
-                bool isMultiLayer = false;
-                WebFeatureLayerInfo wflInfo = new WebFeatureLayerInfo();
-
-                DBDictionary namedDbDic;
-                if (dbExternal == null)
-                    namedDbDic = TopTrans.GetObject(Cad.Database.NamedObjectsDictionaryId, OpenMode.ForWrite) as DBDictionary;
-                else
-                    namedDbDic = TopTrans.GetObject(dbExternal.NamedObjectsDictionaryId, OpenMode.ForWrite) as DBDictionary;
-
-                LayerTable layerTbl;
-                if (dbExternal == null)
-                    layerTbl = TopTrans.GetObject(Cad.Database.LayerTableId, OpenMode.ForWrite) as LayerTable;
-                else
-                    layerTbl = TopTrans.GetObject(dbExternal.LayerTableId, OpenMode.ForWrite) as LayerTable;
-
-                //创建主图层
-                LayerTableRecord mainLayerTblRec;
-                // Imported layers are always locked, whether they are new or existing. Editing
-                // goes through the plug-in, and lock changes are reported back to the palette by
-                // the layer-modified handler.
-                if (!layerTbl.Has(szMainLayerName))
-                {
-                    mainLayerTblRec = new LayerTableRecord();
-                    mainLayerTblRec.Name = szMainLayerName;
-                    // Only a simple renderer supplies one layer colour. Other renderer types get
-                    // white on the main layer.
-                    if (featureLayerDrawingInfo.DrawingInfo.Renderer.Type.ToLower() == FeatureLayerDrawingInfo.Renderer.RenderLayerType.simple.ToString().ToLower())
-                        mainLayerTblRec.Color = Gssoft.Gscad.Colors.Color.FromRgb(
-                            Convert.ToByte(featureLayerDrawingInfo.DrawingInfo.Renderer.SimpleSymbol.Color[0]),
-                            Convert.ToByte(featureLayerDrawingInfo.DrawingInfo.Renderer.SimpleSymbol.Color[1]),
-                            Convert.ToByte(featureLayerDrawingInfo.DrawingInfo.Renderer.SimpleSymbol.Color[2]));
-                    else
-                        mainLayerTblRec.Color = Gssoft.Gscad.Colors.Color.FromRgb(Convert.ToByte(255), Convert.ToByte(255), Convert.ToByte(255));
-                    mainLayerTblRec.LineWeight = LineWeight.ByLineWeightDefault;
-                    mainLayerTblRec.IsLocked = true;
-                    layerTbl.Add(mainLayerTblRec);
-                    TopTrans.AddNewlyCreatedDBObject(mainLayerTblRec, true);
-                }
-                else
-                {
-                    mainLayerTblRec = TopTrans.GetObject(layerTbl[szMainLayerName], OpenMode.ForWrite) as LayerTableRecord;
-                    mainLayerTblRec.IsLocked = true;
-                }
-
-                wflInfo.BlockName = szMainLayerName;
-                wflInfo.CadLayerName = mainLayerTblRec.ObjectId;
-                // ConnectionURL always ends in "/0". CoordinateTransform strips exactly these two
-                // characters to recover the service URL before querying the service again.
-                wflInfo.ConnectionURL = string.Format("{0}/0", szFeatureUri);
-                layerEntity.Fields.ForEach(fieldItem =>
-                {
-                    wflInfo.ESRI_ATTRIBUTES.Add(fieldItem.Name, "");
-                    if (string.IsNullOrEmpty(wflInfo.OID) && fieldItem.Type.EqualNoCase("esriFieldTypeOID"))
-                        wflInfo.OID = fieldItem.Name;
-                });
-                wflInfo.ServiceFullName = layer.Name;
-                wflInfo.QueryOnly = true;
-                string szSubtypeField = featureLayerDrawingInfo.DrawingInfo.Renderer.Field1;
-                wflInfo.SubtypeField = string.IsNullOrEmpty(szSubtypeField) ? "" : szSubtypeField;
-                wflInfo.SourceDrawingInfo = JsonConvert.SerializeObject(featureLayerDrawingInfo.DrawingInfo);
-                wflInfo.SourceTypes = JsonConvert.SerializeObject(featureLayerDrawingInfo.Types);
-                wflInfo.FeatureType = ((QueryFeatureLayerEntity.eGeometryType)Enum.Parse(typeof(QueryFeatureLayerEntity.eGeometryType), featureLayerDrawingInfo.GeometryType)).GetDescription();
-                wflInfo.HasM = featureLayerDrawingInfo.HasM;
-                wflInfo.HasZ = featureLayerDrawingInfo.HasZ;
-                wflInfo.HasCurves = false;
-                wflInfo.DEFINITIONEXPRESSION = "";
-                wflInfo.Capabilities = 0;
-                wflInfo.PortalItemId = "";
-                wflInfo.PortalURL = "";
-                wflInfo.ServiceCapabilities = 0;
-                wflInfo.ModifiedIDs = null;
-
-                //创建子类型图层
-                if (featureLayerDrawingInfo.DrawingInfo.Renderer.Type.ToLower() == FeatureLayerDrawingInfo.Renderer.RenderLayerType.uniqueValue.ToString().ToLower())
-                {
-                    isMultiLayer = true;
-                    featureLayerDrawingInfo.DrawingInfo.Renderer.UniqueValueInfosList.ForEach(cadSubLayer =>
-                    {
-                        LayerTableRecord subLayerTblRec;
-                        string szSubLayerName = string.Format("{0}_{1}", mainLayerTblRec.Name, cadSubLayer.Value);
-                        if (!layerTbl.Has(szSubLayerName))
-                        {
-                            subLayerTblRec = new LayerTableRecord();
-                            subLayerTblRec.Name = szSubLayerName;
-                            subLayerTblRec.Color = Gssoft.Gscad.Colors.Color.FromRgb(
-                                Convert.ToByte(cadSubLayer.Symbol.Color[0]),
-                                Convert.ToByte(cadSubLayer.Symbol.Color[1]),
-                                Convert.ToByte(cadSubLayer.Symbol.Color[2]));
-                            subLayerTblRec.LineWeight = LineWeight.ByLineWeightDefault;
-                            subLayerTblRec.IsLocked = true;
-                            layerTbl.Add(subLayerTblRec);
-                            TopTrans.AddNewlyCreatedDBObject(subLayerTblRec, true);
-                        }
-                        else
-                        {
-                            subLayerTblRec = TopTrans.GetObject(layerTbl[szSubLayerName], OpenMode.ForWrite) as LayerTableRecord;
-                            subLayerTblRec.IsLocked = true;
-                        }
-
-                        wflInfo.ESRI_Subtypes.Add(cadSubLayer.Value, new WebFeatureLayerInfo.SubLayerInfo
-                        {
-                            BlockName = szSubLayerName,
-                            CadLayerName = subLayerTblRec.ObjectId,
-                            ESRI_ATTRIBUTES = wflInfo.ESRI_ATTRIBUTES,
-                            FeatureQuery = szSubLayerName,
-                            SubtypeLayer = szSubLayerName,
-                            SubtypeValue = cadSubLayer.Value
-                        });
-                    });
-                }
-
-                BlockTable blkTbl;
-                if (dbExternal == null)
-                    blkTbl = TopTrans.GetObject(Cad.Database.BlockTableId, OpenMode.ForWrite) as BlockTable;
-                else
-                    blkTbl = TopTrans.GetObject(dbExternal.BlockTableId, OpenMode.ForWrite) as BlockTable;
-                BlockTableRecord blkTblRec = TopTrans.GetObject(blkTbl[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
-
-                //生成要素实体
-                layerEntity.Features.ForEach(entity =>
-                {
-                    string szEntityLayerName = "";
-                    bool bIsGroup = false;
-                    bool bIsFirstInGroup = true;
-                    Group group = new Group();
-                    ObjectIdCollection groupEntityIds = new ObjectIdCollection();
-                    JObject entityAttributes = entity.Attributes as JObject;
-
-                    if (isMultiLayer)
-                    {
-                        string szSubtypeValue = (string)(entity.Attributes as JObject)[featureLayerDrawingInfo.DrawingInfo.Renderer.Field1];
-                        // Features with an empty or single-space subtype value fall back to the
-                        // main layer.
-                        if (string.IsNullOrEmpty(szSubtypeValue) || szSubtypeValue == " ")
-                            szEntityLayerName = szMainLayerName;
-                        else
-                            szEntityLayerName = string.Format("{0}_{1}", mainLayerTblRec.Name, szSubtypeValue);
-                    }
-                    else
-                    {
-                        szEntityLayerName = szMainLayerName;
-                    }
-
-                    if (entity.Geometry == null)
-                        return;
-
-                    // A multi-part geometry becomes one polyline per part, all tied together by a
-                    // Group. Attributes and the original id go on the group, and only once.
-                    if (entity.Geometry.FinalResults.Count > 1)
-                    {
-                        bIsGroup = true;
-                        // The group is added only when ACAD_GROUP exists. Otherwise it is never
-                        // stored in a dictionary.
-                        if (namedDbDic.Contains("ACAD_GROUP"))
-                        {
-                            DBDictionary groupDic = TopTrans.GetObject((ObjectId)namedDbDic["ACAD_GROUP"], OpenMode.ForWrite) as DBDictionary;
-                            groupDic.UpgradeOpen();
-                            groupDic.SetAt(Guid.NewGuid().ToString(), group);
-                        }
-                    }
-
-                    for (int iPart = 0; iPart < entity.Geometry.FinalResults.Count; iPart++)
-                    {
-                        Polyline polyline = new Polyline();
-                        DBDictionary attributesDic = new DBDictionary();
-                        attributesDic.TreatElementsAsHard = true;
-                        for (int iVertex = 0; iVertex < entity.Geometry.FinalResults[iPart].Count; iVertex++)
-                        {
-                            polyline.AddVertexAt(iVertex, new Point2d(entity.Geometry.FinalResults[iPart][iVertex][0], entity.Geometry.FinalResults[iPart][iVertex][1]), 0d, 0d, 0d);
-                        }
-                        // A part whose layer name is missing from the layer table keeps the
-                        // database's current layer.
-                        if (layerTbl.Has(szEntityLayerName))
-                            polyline.LayerId = layerTbl[szEntityLayerName];
-                        polyline.ColorIndex = 256;
-                        polyline.LineWeight = LineWeight.ByLayer;
-                        blkTblRec.AppendEntity(polyline);
-
-                        if (bIsGroup)
-                        {
-                            groupEntityIds.Add(polyline.ObjectId);
-                            if (group.ExtensionDictionary == ObjectId.Null)
+                        // When the token has expired, it is refreshed if the refresh window, counted
+                        // from RequestTime, is still open. Otherwise the user logs in again. Either
+                        // way the whole import is retried once with the token.
+                        case 498:
+                            DateTime beginDateTime = Convert.ToDateTime(localSetting.AuthorizeInfo.RequestTime);
+                            if (beginDateTime.AddSeconds(localSetting.AuthorizeInfo.RefreshTokenExpiresIn) > DateTime.Now)
                             {
-                                group.CreateExtensionDictionary();
-                                (TopTrans.GetObject(group.ExtensionDictionary, OpenMode.ForWrite) as DBDictionary).SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.ToString(), attributesDic);
-                                // For groups the id is stored as an int, as for single entities,
-                                // so that it saves under the integer group code.
-                                wflInfo.OriginalIDs.Add(new object[] { group.ObjectId, (entity.Attributes as JObject)[wflInfo.OID]?.Value<int>() });
+                                if (!RefreshToken())
+                                    return;
                             }
                             else
                             {
-                                bIsFirstInGroup = false;
+                                Login login = new Login
+                                {
+                                    ShowInTaskbar = false
+                                };
+                                new WindowInteropHelper(login).Owner = Gssoft.Gscad.ApplicationServices.Core.Application.MainWindow.Handle;
+                                if (login.ShowDialog().GetValueOrDefault() == false)
+                                    return;
                             }
+                            AddWebFeatureLayer(szFeatureUri, TopTrans, ref webFeatureLayers, true, dbExternal, xmlCrdn);
+                            return;
+                        // When a token is required, the user logs in only if no token pair is stored.
+                        // The import then retries with the stored or new token.
+                        case 499:
+                            if (localSetting.AuthorizeInfo == null ||
+                                string.IsNullOrEmpty(localSetting.AuthorizeInfo.AccessToken) ||
+                                string.IsNullOrEmpty(localSetting.AuthorizeInfo.RefreshToken))
+                            {
+                                Login login = new Login()
+                                {
+                                    ShowInTaskbar = false,
+                                };
+                                new WindowInteropHelper(login).Owner = Gssoft.Gscad.ApplicationServices.Core.Application.MainWindow.Handle;
+                                if (login.ShowDialog().GetValueOrDefault() == false)
+                                    return;
+                            }
+                            AddWebFeatureLayer(szFeatureUri, TopTrans, ref webFeatureLayers, true, dbExternal, xmlCrdn);
+                            return;
+                        case 400:
+                            CadConsole.WriteLine(L("Invalid URL.") + "\n");
+                            return;
+                        default:
+                            break;
+                    }
+                }
+                FeatureLayerLayerInfo FderalayerInfo = JsonConvert.DeserializeObject<FeatureLayerLayerInfo>(httpResult.Body);
+
+                if (FderalayerInfo == null || FderalayerInfo.LayerList == null || FderalayerInfo.LayerList.Count == 0)
+                    return;
+
+                //检查XmlCoordinateSystem
+                if (dbExternal == null)
+                {
+                    // A document with no coordinate system adopts the service's latest WKID from the
+                    // shipped list, projected or geographic.
+                    if (ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem == null)
+                        ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem =
+                            CoordinateList.Find(crdn => { return crdn.WKID == FderalayerInfo.SpatialReference.LatestWkid; });
+                }
+
+                BoundingBox bounding;
+                if (dbExternal == null)
+                {
+                    // The service's own extent is used only when the drawing is in the service's
+                    // spatial reference. Otherwise the existing project area or the coordinate system
+                    // extent is used.
+                    if (ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem.WKID == FderalayerInfo.SpatialReference.LatestWkid)
+                        bounding = new BoundingBox
+                        {
+                            XMin = FderalayerInfo.FeatureFullExtent.XMin,
+                            YMin = FderalayerInfo.FeatureFullExtent.YMin,
+                            XMax = FderalayerInfo.FeatureFullExtent.XMax,
+                            YMax = FderalayerInfo.FeatureFullExtent.YMax
+                        };
+                    else
+                        bounding = ArcGISInfoDic[CadDocument.FullPath].ProjectArea == null ?
+                            ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem.XYExtent :
+                            ArcGISInfoDic[CadDocument.FullPath].ProjectArea.Bounding;
+
+                    InitProjectAreaAndView(bounding);
+                }
+
+                foreach (FeatureLayerLayerInfo.Layer layer in FderalayerInfo.LayerList)
+                {
+                    string szMainLayerName = string.Format("ESRI_{0}", layer.Name);
+                    // Layers already imported into this document are skipped by name.
+                    if (dbExternal == null && ArcGISInfoDic[CadDocument.FullPath].WebFeatureLayers.Keys.Contains(layer.Name))
+                        continue;
+
+                    //获取图层绘制信息
+                    httpParas = new NetHelper.HttpRequestParameters(null, NetHelper.HttpRequestMethod.GET);
+                    if (bRequestToken)
+                        httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kQueryLayerByIdWithToken]
+                            .Invoke(new string[] { szFeatureUri, layer.Id.ToString(), localSetting.AuthorizeInfo.AccessToken });
+                    else
+                        httpParas.Uri = NetHelper.RequestDict[NetHelper.RequestType.kQueryLayerById]
+                            .Invoke(new string[] { szFeatureUri, layer.Id.ToString() });
+
+                    NetHelper.WebRequestInvoke(httpParas, out httpResult);
+                    if (httpResult.StatusCode != HttpStatusCode.OK)
+                    {
+                        if (dbExternal == null)
+                            CadConsole.WriteLine(L("Request web feature failed, please retry later.") + "\n");
+                        // A failure on one layer aborts all remaining layers. Layers imported earlier
+                        // in this call are kept.
+                        return;
+                    }
+
+                    FeatureLayerDrawingInfo featureLayerDrawingInfo = JsonConvert.DeserializeObject<FeatureLayerDrawingInfo>(httpResult.Body);
+                    if (featureLayerDrawingInfo.Extent == null || featureLayerDrawingInfo.DrawingInfo == null || featureLayerDrawingInfo.GeometryType == null)
+                    {
+                        if (dbExternal == null)
+                            CadConsole.WriteLine(L("Request web feature failed, please retry later.") + "\n");
+                        return;
+                    }
+
+                    //查询要素
+                    string szQueryBody = "";
+                    string szQueryUrl = string.Format("{0}/{1}/query", szFeatureUri, layer.Id);
+                    QueryFeatureLayerEntity queryEntity = new QueryFeatureLayerEntity();
+                    queryEntity.F = "json";
+                    // Queries for the current drawing are limited to the project area, or else to the
+                    // layer extent. Exports to another drawing send an empty geometry.
+                    if (dbExternal == null)
+                    {
+                        if (ArcGISInfoDic[CadDocument.FullPath].ProjectArea != null)
+                        {
+                            BoundingBox projectBounding = ArcGISInfoDic[CadDocument.FullPath].ProjectArea.Bounding;
+                            queryEntity.Geometry = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", projectBounding.XMin, projectBounding.YMin, projectBounding.XMax, projectBounding.YMax);
                         }
                         else
                         {
-                            if (polyline.ExtensionDictionary == ObjectId.Null)
-                                polyline.CreateExtensionDictionary();
-                            (TopTrans.GetObject(polyline.ExtensionDictionary, OpenMode.ForWrite) as DBDictionary).SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.ToString(), attributesDic);
-                            wflInfo.OriginalIDs.Add(new object[] { polyline.ObjectId, (entity.Attributes as JObject)[wflInfo.OID]?.Value<int>() });
+                            queryEntity.Geometry = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", featureLayerDrawingInfo.Extent.XMin, featureLayerDrawingInfo.Extent.YMin, featureLayerDrawingInfo.Extent.XMax, featureLayerDrawingInfo.Extent.YMax);
                         }
+                    }
+                    else
+                    {
+                        queryEntity.Geometry = "";
+                    }
+                    queryEntity.GeometryType = QueryFeatureLayerEntity.eGeometryType.esriGeometryEnvelope.ToString();
+                    XmlCoordinateSystem queryCrdn = dbExternal == null ? ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem : xmlCrdn;
+                    queryEntity.InSR = CoordinateHelper.GetJsonCoordiante(queryCrdn, true);
+                    queryEntity.OutFields = "*";
+                    queryEntity.OutSR = CoordinateHelper.GetJsonCoordiante(queryCrdn, true);
+                    queryEntity.ReturnGeometry = true;
+                    queryEntity.ReturnTrueCurves = true;
+                    queryEntity.ReturnZ = true;
+                    // The where clause 1=1 requests every feature inside the geometry.
+                    queryEntity.Where = HttpUtility.UrlEncode("1=1");
+                    if (bRequestToken)
+                        queryEntity.Token = localSetting.AuthorizeInfo.AccessToken;
 
-                        // Attributes are written only for the first part of a group. Later parts
-                        // get an empty dictionary that is never added to the transaction.
-                        if (entityAttributes != null && entityAttributes.Count > 0 && bIsFirstInGroup)
-                        {
-                            foreach (KeyValuePair<string, JToken> item in entityAttributes)
-                            {
-                                Xrecord xRec = new Xrecord();
-                                FeatureLayerEntity.FieldsClass fieldInfo = layerEntity.Fields.Find(fieldItem => { return fieldItem.Name == item.Key; });
-                                FeatureLayerEntity.FieldsClass.EsriFieldType fieldType;
-                                try
-                                {
-                                    fieldType = (FeatureLayerEntity.FieldsClass.EsriFieldType)Enum.Parse(typeof(FeatureLayerEntity.FieldsClass.EsriFieldType), fieldInfo.Type);
-                                }
-                                catch (Exception)
-                                {
-                                    fieldType = FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeString;
-                                }
-
-                                // Only OID, integer, string and double fields get a value. Other
-                                // field types and unparsable type names that fall back to string
-                                // are stored as described, so unmapped types are written as empty
-                                // Xrecords.
-                                switch (fieldType)
-                                {
-                                    case FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeOID:
-                                    case FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeInteger:
-                                        xRec.Data = new ResultBuffer { { new TypedValue(90, item.Value?.Value<int>()) } };
-                                        break;
-                                    case FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeString:
-                                        xRec.Data = new ResultBuffer { { new TypedValue(1, item.Value?.Value<string>()) } };
-                                        break;
-                                    case FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeDouble:
-                                        xRec.Data = new ResultBuffer { { new TypedValue(40, item.Value?.Value<double>()) } };
-                                        break;
-                                }
-                                attributesDic.TreatElementsAsHard = true;
-                                attributesDic.SetAt(item.Key, xRec);
-                                TopTrans.AddNewlyCreatedDBObject(xRec, true);
-                            }
-                            TopTrans.AddNewlyCreatedDBObject(attributesDic, true);
-                        }
-                        TopTrans.AddNewlyCreatedDBObject(polyline, true);
+                    PropertyInfo[] queryProperties = queryEntity.GetType().GetProperties();
+                    // The form body is built from every non-null property of the query entity. Each
+                    // property name is lower-cased to give the parameter name.
+                    for (int iProperty = 0; iProperty < queryProperties.Length; iProperty++)
+                    {
+                        if (queryProperties[iProperty].GetValue(queryEntity, null) != null)
+                            szQueryBody += string.Format(CultureInfo.InvariantCulture, "&{0}={1}", queryProperties[iProperty].Name.ToLower(), queryProperties[iProperty].GetValue(queryEntity, null));
                     }
 
-                    // Groups keep their parts. For single-part features the unused Group and id
-                    // collection are disposed.
-                    if (bIsGroup)
+                    httpParas = new NetHelper.HttpRequestParameters(null, NetHelper.HttpRequestMethod.POST);
+                    httpParas.Uri = new Uri(szQueryUrl);
+                    httpParas.Body = szQueryBody;
+                    httpParas.Accept = "json";
+                    httpParas.ContentType = "application/x-www-form-urlencoded";
+                    NetHelper.WebRequestInvoke(httpParas, out httpResult);
+                    if (httpResult.StatusCode != HttpStatusCode.OK)
+                        return;
+
+                    FeatureLayerEntity layerEntity = JsonConvert.DeserializeObject<FeatureLayerEntity>(httpResult.Body);
+                    if (layerEntity == null || layerEntity.Features == null)
                     {
-                        group.Append(groupEntityIds);
-                        TopTrans.AddNewlyCreatedDBObject(group, true);
+                        if (dbExternal == null)
+                            CadConsole.WriteLine(L("Request web feature failed, please retry later.") + "\n");
                         return;
                     }
-                    group.Dispose();
-                    groupEntityIds.Dispose();
-                });
+                    if (layerEntity.Features.Count == 0)
+                    {
+                        if (dbExternal == null)
+                            CadConsole.WriteLine(L("No features found within the project area. Try expanding your project area.") + "\n");
+                        continue;
+                    }
 
-                // An export into another database fills the caller's dictionary instead of this
-                // document's state and palette.
-                if (dbExternal == null)
-                {
-                    ArcGISInfoDic[CadDocument.FullPath].WebFeatureLayers.Add(layer.Name, wflInfo);
-                    ContentPalette?.UpdateWebFeatureLayers(new List<WebFeatureLayerInfo> { wflInfo });
-                    CadConsole.WriteLine(string.Format(L("Add {0} web feature successed!") + "\n", layer.Name));
-                }
-                else
-                {
-                    webFeatureLayers.Add(layer.Name, wflInfo);
+                    bool isMultiLayer = false;
+                    WebFeatureLayerInfo wflInfo = new WebFeatureLayerInfo();
+
+                    DBDictionary namedDbDic;
+                    if (dbExternal == null)
+                        namedDbDic = TopTrans.GetObject(Cad.Database.NamedObjectsDictionaryId, OpenMode.ForWrite) as DBDictionary;
+                    else
+                        namedDbDic = TopTrans.GetObject(dbExternal.NamedObjectsDictionaryId, OpenMode.ForWrite) as DBDictionary;
+
+                    LayerTable layerTbl;
+                    if (dbExternal == null)
+                        layerTbl = TopTrans.GetObject(Cad.Database.LayerTableId, OpenMode.ForWrite) as LayerTable;
+                    else
+                        layerTbl = TopTrans.GetObject(dbExternal.LayerTableId, OpenMode.ForWrite) as LayerTable;
+
+                    //创建主图层
+                    LayerTableRecord mainLayerTblRec;
+                    // Imported layers are always locked, whether they are new or existing. Editing
+                    // goes through the plug-in, and lock changes are reported back to the palette by
+                    // the layer-modified handler.
+                    if (!layerTbl.Has(szMainLayerName))
+                    {
+                        mainLayerTblRec = new LayerTableRecord();
+                        mainLayerTblRec.Name = szMainLayerName;
+                        // Only a simple renderer supplies one layer colour. Other renderer types get
+                        // white on the main layer.
+                        if (featureLayerDrawingInfo.DrawingInfo.Renderer.Type.ToLower() == FeatureLayerDrawingInfo.Renderer.RenderLayerType.simple.ToString().ToLower())
+                            mainLayerTblRec.Color = Gssoft.Gscad.Colors.Color.FromRgb(
+                                Convert.ToByte(featureLayerDrawingInfo.DrawingInfo.Renderer.SimpleSymbol.Color[0]),
+                                Convert.ToByte(featureLayerDrawingInfo.DrawingInfo.Renderer.SimpleSymbol.Color[1]),
+                                Convert.ToByte(featureLayerDrawingInfo.DrawingInfo.Renderer.SimpleSymbol.Color[2]));
+                        else
+                            mainLayerTblRec.Color = Gssoft.Gscad.Colors.Color.FromRgb(Convert.ToByte(255), Convert.ToByte(255), Convert.ToByte(255));
+                        mainLayerTblRec.LineWeight = LineWeight.ByLineWeightDefault;
+                        mainLayerTblRec.IsLocked = true;
+                        layerTbl.Add(mainLayerTblRec);
+                        TopTrans.AddNewlyCreatedDBObject(mainLayerTblRec, true);
+                    }
+                    else
+                    {
+                        mainLayerTblRec = TopTrans.GetObject(layerTbl[szMainLayerName], OpenMode.ForWrite) as LayerTableRecord;
+                        mainLayerTblRec.IsLocked = true;
+                    }
+
+                    wflInfo.BlockName = szMainLayerName;
+                    wflInfo.CadLayerName = mainLayerTblRec.ObjectId;
+                    // ConnectionURL always ends in "/0". CoordinateTransform strips exactly these two
+                    // characters to recover the service URL before querying the service again.
+                    wflInfo.ConnectionURL = string.Format("{0}/0", szFeatureUri);
+                    layerEntity.Fields.ForEach(fieldItem =>
+                    {
+                        wflInfo.ESRI_ATTRIBUTES.Add(fieldItem.Name, "");
+                        if (string.IsNullOrEmpty(wflInfo.OID) && fieldItem.Type.EqualNoCase("esriFieldTypeOID"))
+                            wflInfo.OID = fieldItem.Name;
+                    });
+                    wflInfo.ServiceFullName = layer.Name;
+                    wflInfo.QueryOnly = true;
+                    string szSubtypeField = featureLayerDrawingInfo.DrawingInfo.Renderer.Field1;
+                    wflInfo.SubtypeField = string.IsNullOrEmpty(szSubtypeField) ? "" : szSubtypeField;
+                    wflInfo.SourceDrawingInfo = JsonConvert.SerializeObject(featureLayerDrawingInfo.DrawingInfo);
+                    wflInfo.SourceTypes = JsonConvert.SerializeObject(featureLayerDrawingInfo.Types);
+                    wflInfo.FeatureType = ((QueryFeatureLayerEntity.eGeometryType)Enum.Parse(typeof(QueryFeatureLayerEntity.eGeometryType), featureLayerDrawingInfo.GeometryType)).GetDescription();
+                    wflInfo.HasM = featureLayerDrawingInfo.HasM;
+                    wflInfo.HasZ = featureLayerDrawingInfo.HasZ;
+                    wflInfo.HasCurves = false;
+                    wflInfo.DEFINITIONEXPRESSION = "";
+                    wflInfo.Capabilities = 0;
+                    wflInfo.PortalItemId = "";
+                    wflInfo.PortalURL = "";
+                    wflInfo.ServiceCapabilities = 0;
+                    wflInfo.ModifiedIDs = null;
+
+                    //创建子类型图层
+                    if (featureLayerDrawingInfo.DrawingInfo.Renderer.Type.ToLower() == FeatureLayerDrawingInfo.Renderer.RenderLayerType.uniqueValue.ToString().ToLower())
+                    {
+                        isMultiLayer = true;
+                        featureLayerDrawingInfo.DrawingInfo.Renderer.UniqueValueInfosList.ForEach(cadSubLayer =>
+                        {
+                            LayerTableRecord subLayerTblRec;
+                            string szSubLayerName = string.Format("{0}_{1}", mainLayerTblRec.Name, cadSubLayer.Value);
+                            if (!layerTbl.Has(szSubLayerName))
+                            {
+                                subLayerTblRec = new LayerTableRecord();
+                                subLayerTblRec.Name = szSubLayerName;
+                                subLayerTblRec.Color = Gssoft.Gscad.Colors.Color.FromRgb(
+                                    Convert.ToByte(cadSubLayer.Symbol.Color[0]),
+                                    Convert.ToByte(cadSubLayer.Symbol.Color[1]),
+                                    Convert.ToByte(cadSubLayer.Symbol.Color[2]));
+                                subLayerTblRec.LineWeight = LineWeight.ByLineWeightDefault;
+                                subLayerTblRec.IsLocked = true;
+                                layerTbl.Add(subLayerTblRec);
+                                TopTrans.AddNewlyCreatedDBObject(subLayerTblRec, true);
+                            }
+                            else
+                            {
+                                subLayerTblRec = TopTrans.GetObject(layerTbl[szSubLayerName], OpenMode.ForWrite) as LayerTableRecord;
+                                subLayerTblRec.IsLocked = true;
+                            }
+
+                            wflInfo.ESRI_Subtypes.Add(cadSubLayer.Value, new WebFeatureLayerInfo.SubLayerInfo
+                            {
+                                BlockName = szSubLayerName,
+                                CadLayerName = subLayerTblRec.ObjectId,
+                                ESRI_ATTRIBUTES = wflInfo.ESRI_ATTRIBUTES,
+                                FeatureQuery = szSubLayerName,
+                                SubtypeLayer = szSubLayerName,
+                                SubtypeValue = cadSubLayer.Value
+                            });
+                        });
+                    }
+
+                    BlockTable blkTbl;
+                    if (dbExternal == null)
+                        blkTbl = TopTrans.GetObject(Cad.Database.BlockTableId, OpenMode.ForWrite) as BlockTable;
+                    else
+                        blkTbl = TopTrans.GetObject(dbExternal.BlockTableId, OpenMode.ForWrite) as BlockTable;
+                    BlockTableRecord blkTblRec = TopTrans.GetObject(blkTbl[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
+
+                    //生成要素实体
+                    layerEntity.Features.ForEach(entity =>
+                    {
+                        string szEntityLayerName = "";
+                        bool bIsGroup = false;
+                        bool bIsFirstInGroup = true;
+                        Group group = new Group();
+                        ObjectIdCollection groupEntityIds = new ObjectIdCollection();
+                        JObject entityAttributes = entity.Attributes as JObject;
+
+                        if (isMultiLayer)
+                        {
+                            string szSubtypeValue = (string)(entity.Attributes as JObject)[featureLayerDrawingInfo.DrawingInfo.Renderer.Field1];
+                            // Features with an empty or single-space subtype value fall back to the
+                            // main layer.
+                            if (string.IsNullOrEmpty(szSubtypeValue) || szSubtypeValue == " ")
+                                szEntityLayerName = szMainLayerName;
+                            else
+                                szEntityLayerName = string.Format("{0}_{1}", mainLayerTblRec.Name, szSubtypeValue);
+                        }
+                        else
+                        {
+                            szEntityLayerName = szMainLayerName;
+                        }
+
+                        if (entity.Geometry == null)
+                            return;
+
+                        // A multi-part geometry becomes one polyline per part, all tied together by a
+                        // Group. Attributes and the original id go on the group, and only once.
+                        if (entity.Geometry.FinalResults.Count > 1)
+                        {
+                            bIsGroup = true;
+                            // The group is added only when ACAD_GROUP exists. Otherwise it is never
+                            // stored in a dictionary.
+                            if (namedDbDic.Contains("ACAD_GROUP"))
+                            {
+                                DBDictionary groupDic = TopTrans.GetObject((ObjectId)namedDbDic["ACAD_GROUP"], OpenMode.ForWrite) as DBDictionary;
+                                groupDic.UpgradeOpen();
+                                groupDic.SetAt(Guid.NewGuid().ToString(), group);
+                            }
+                        }
+
+                        for (int iPart = 0; iPart < entity.Geometry.FinalResults.Count; iPart++)
+                        {
+                            Polyline polyline = new Polyline();
+                            DBDictionary attributesDic = new DBDictionary();
+                            attributesDic.TreatElementsAsHard = true;
+                            for (int iVertex = 0; iVertex < entity.Geometry.FinalResults[iPart].Count; iVertex++)
+                            {
+                                polyline.AddVertexAt(iVertex, new Point2d(entity.Geometry.FinalResults[iPart][iVertex][0], entity.Geometry.FinalResults[iPart][iVertex][1]), 0d, 0d, 0d);
+                            }
+                            // A part whose layer name is missing from the layer table keeps the
+                            // database's current layer.
+                            if (layerTbl.Has(szEntityLayerName))
+                                polyline.LayerId = layerTbl[szEntityLayerName];
+                            polyline.ColorIndex = 256;
+                            polyline.LineWeight = LineWeight.ByLayer;
+                            blkTblRec.AppendEntity(polyline);
+
+                            if (bIsGroup)
+                            {
+                                groupEntityIds.Add(polyline.ObjectId);
+                                if (group.ExtensionDictionary == ObjectId.Null)
+                                {
+                                    group.CreateExtensionDictionary();
+                                    (TopTrans.GetObject(group.ExtensionDictionary, OpenMode.ForWrite) as DBDictionary).SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.ToString(), attributesDic);
+                                    // For groups the id is stored as an int, as for single entities,
+                                    // so that it saves under the integer group code.
+                                    wflInfo.OriginalIDs.Add(new object[] { group.ObjectId, (entity.Attributes as JObject)[wflInfo.OID]?.Value<int>() });
+                                }
+                                else
+                                {
+                                    bIsFirstInGroup = false;
+                                }
+                            }
+                            else
+                            {
+                                if (polyline.ExtensionDictionary == ObjectId.Null)
+                                    polyline.CreateExtensionDictionary();
+                                (TopTrans.GetObject(polyline.ExtensionDictionary, OpenMode.ForWrite) as DBDictionary).SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.ToString(), attributesDic);
+                                wflInfo.OriginalIDs.Add(new object[] { polyline.ObjectId, (entity.Attributes as JObject)[wflInfo.OID]?.Value<int>() });
+                            }
+
+                            // Attributes are written only for the first part of a group. Later parts
+                            // get an empty dictionary that is never added to the transaction.
+                            if (entityAttributes != null && entityAttributes.Count > 0 && bIsFirstInGroup)
+                            {
+                                foreach (KeyValuePair<string, JToken> item in entityAttributes)
+                                {
+                                    Xrecord xRec = new Xrecord();
+                                    FeatureLayerEntity.FieldsClass fieldInfo = layerEntity.Fields.Find(fieldItem => { return fieldItem.Name == item.Key; });
+                                    FeatureLayerEntity.FieldsClass.EsriFieldType fieldType;
+                                    try
+                                    {
+                                        fieldType = (FeatureLayerEntity.FieldsClass.EsriFieldType)Enum.Parse(typeof(FeatureLayerEntity.FieldsClass.EsriFieldType), fieldInfo.Type);
+                                    }
+                                    catch (Exception)
+                                    {
+                                        fieldType = FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeString;
+                                    }
+
+                                    // Only OID, integer, string and double fields get a value. Other
+                                    // field types and unparsable type names that fall back to string
+                                    // are stored as described, so unmapped types are written as empty
+                                    // Xrecords.
+                                    switch (fieldType)
+                                    {
+                                        case FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeOID:
+                                        case FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeInteger:
+                                            xRec.Data = new ResultBuffer { { new TypedValue(90, item.Value?.Value<int>()) } };
+                                            break;
+                                        case FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeString:
+                                            xRec.Data = new ResultBuffer { { new TypedValue(1, item.Value?.Value<string>()) } };
+                                            break;
+                                        case FeatureLayerEntity.FieldsClass.EsriFieldType.esriFieldTypeDouble:
+                                            xRec.Data = new ResultBuffer { { new TypedValue(40, item.Value?.Value<double>()) } };
+                                            break;
+                                    }
+                                    attributesDic.TreatElementsAsHard = true;
+                                    attributesDic.SetAt(item.Key, xRec);
+                                    TopTrans.AddNewlyCreatedDBObject(xRec, true);
+                                }
+                                TopTrans.AddNewlyCreatedDBObject(attributesDic, true);
+                            }
+                            TopTrans.AddNewlyCreatedDBObject(polyline, true);
+                        }
+
+                        // Groups keep their parts. For single-part features the unused Group and id
+                        // collection are disposed.
+                        if (bIsGroup)
+                        {
+                            group.Append(groupEntityIds);
+                            TopTrans.AddNewlyCreatedDBObject(group, true);
+                            return;
+                        }
+                        group.Dispose();
+                        groupEntityIds.Dispose();
+                    });
+
+                    // An export into another database fills the caller's dictionary instead of this
+                    // document's state and palette.
+                    if (dbExternal == null)
+                    {
+                        ArcGISInfoDic[CadDocument.FullPath].WebFeatureLayers.Add(layer.Name, wflInfo);
+                        ContentPalette?.UpdateWebFeatureLayers(new List<WebFeatureLayerInfo> { wflInfo });
+                        CadConsole.WriteLine(string.Format(L("Add {0} web feature successed!") + "\n", layer.Name));
+                    }
+                    else
+                    {
+                        webFeatureLayers.Add(layer.Name, wflInfo);
+                    }
                 }
             }
-            Cad.Database.DisableUndoRecording(false);
+            finally
+            {
+                Cad.Database.DisableUndoRecording(false);
+            }
         }
 
         public static void WebFeatureLayerLockStatusControl(bool bRootMenu, bool bIsLock, string szKeyName = "")
