@@ -19,17 +19,18 @@ namespace ArcGIS.TransientHelper
         {
             bmp.RotateFlip(System.Drawing.RotateFlipType.RotateNoneFlipY);
 
-            var imgData = bmp.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, bmp.PixelFormat);
+            var imgData = bmp.LockBits(new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-            // Reading alpha at offset 3 assumes 4 bytes per pixel, as with a 32-bit PNG download.
-            int bytesPerPixel = System.Drawing.Image.GetPixelFormatSize(bmp.PixelFormat) / 8;
+            // The bits are locked as 32-bit ARGB whatever the bitmap's own format (a JPG or 24-bit
+            // PNG download has no alpha), so alpha is at offset 3 of 4 bytes per pixel.
+            int bytesPerPixel = System.Drawing.Image.GetPixelFormatSize(imgData.PixelFormat) / 8;
 
             ProcessImageTransparency(imgData, bytesPerPixel, bTransparency);
 
             int width = bmp.Width;
             uint height = (uint)bmp.Height;
-            // The copy assumes rows are tightly packed, with stride equal to width times bytes per
-            // pixel; for example 800 x 600 x 4 gives 1,920,000 bytes.
+            // At 4 bytes per pixel the rows are tightly packed, with stride equal to width times
+            // bytes per pixel; for example 800 x 600 x 4 gives 1,920,000 bytes.
             long nPixels = width * height * bytesPerPixel;
             // This unmanaged buffer is handed to ImageBGRA32 and is not freed here.
             IntPtr data = Marshal.AllocHGlobal((int)nPixels);
