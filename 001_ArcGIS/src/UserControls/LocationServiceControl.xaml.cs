@@ -86,7 +86,7 @@ namespace ArcGIS.UserControls
         // 清除定位标记
         private void Btn_clearMarker_Click(object sender, RoutedEventArgs e)
         {
-            if (ArcGISCommand.ArcGISInfoDic[CadDocument.FullPath].LocationMarkersList == null)
+            if (!ArcGISCommand.ArcGISInfoDic.Keys.Contains(CadDocument.FullPath) || ArcGISCommand.ArcGISInfoDic[CadDocument.FullPath].LocationMarkersList == null)
             {
                 return;
             }
@@ -103,7 +103,7 @@ namespace ArcGIS.UserControls
         // 搜索结果双击
         private void Label_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (lst_results.SelectedItem == null)
+            if (lst_results.SelectedItem == null || !ArcGISCommand.ArcGISInfoDic.Keys.Contains(CadDocument.FullPath))
             {
                 return;
             }
