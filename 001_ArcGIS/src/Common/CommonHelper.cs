@@ -52,6 +52,9 @@ namespace ArcGIS.Common
 
         [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "DeleteDC")]
         public static extern int DeleteDC(IntPtr hdc);
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
+        public static extern bool DeleteObject(IntPtr hObject);
         /// <summary>
         /// BitBlt raster operation that copies source pixels unchanged.
         /// </summary>
@@ -100,20 +103,27 @@ namespace ArcGIS.Common
 
 
         /// <summary>
-        /// Returns null if the conversion throws.
+        /// Returns null if the conversion throws. The GDI bitmap made for the copy is deleted.
         /// </summary>
         public static System.Windows.Media.ImageSource BitmapToImageSource(System.Drawing.Bitmap bitmap)
         {
+            IntPtr hBitmap = IntPtr.Zero;
             try
             {
+                hBitmap = bitmap.GetHbitmap();
                 return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                    bitmap.GetHbitmap(),
+                    hBitmap,
                     IntPtr.Zero,
                     System.Windows.Int32Rect.Empty,
                     System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (hBitmap != IntPtr.Zero)
+                    DeleteObject(hBitmap);
             }
 
             return null;
