@@ -296,7 +296,7 @@ namespace ArcGIS.Common
         }
 
         /// <summary>
-        /// 发起web请求，返回响应，如果请求出现错误则返回null 
+        /// 发起web请求，返回响应；服务器以错误状态应答时返回该应答，无应答时返回null
         /// </summary>
         /// <param name="param">请求体</param>
         /// <returns></returns>
@@ -340,9 +340,11 @@ namespace ArcGIS.Common
                 #endregion
                 return httpWebRequest.GetResponse() as HttpWebResponse;
             }
-            catch (WebException)
+            catch (WebException ex)
             {
-                return null;
+                // An error status (4xx, 5xx) comes with the server's response: its status and body
+                // go to the caller, who disposes it. With no answer there is no response.
+                return ex.Response as HttpWebResponse;
             }
         }
 
@@ -381,6 +383,10 @@ namespace ArcGIS.Common
                 }
                 #endregion
                 return await httpWebRequest.GetResponseAsync() as HttpWebResponse;
+            }
+            catch (WebException ex)
+            {
+                return ex.Response as HttpWebResponse;
             }
             catch
             {
@@ -422,7 +428,7 @@ namespace ArcGIS.Common
 
         /// <summary>
         /// 执行一次http请求，并返回该请求中的信息（异步执行）
-        /// 请求失败时返回null
+        /// 请求无应答时返回null
         /// </summary>
         /// <param name="param">请求信息包装体</param>
         /// <returns></returns>
@@ -470,8 +476,7 @@ namespace ArcGIS.Common
                                                        SecurityProtocolType.Tls11 |
                                                        SecurityProtocolType.Tls12;
 
-                // The WebClient is not disposed.
-                WebClient wc = new WebClient();
+                using WebClient wc = new WebClient();
                 return wc.DownloadData(szUrl);
             }
             catch (Exception)
@@ -492,7 +497,7 @@ namespace ArcGIS.Common
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
                                                        SecurityProtocolType.Tls11 |
                                                        SecurityProtocolType.Tls12;
-                WebClient webClient = new WebClient();
+                using WebClient webClient = new WebClient();
                 webClient.DownloadFile(new Uri(szUrl), szFileName);
                 return true;
             }
@@ -553,7 +558,7 @@ namespace ArcGIS.Common
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
                                                SecurityProtocolType.Tls11 |
                                                SecurityProtocolType.Tls12;
-                WebClient webClient = new WebClient();
+                using WebClient webClient = new WebClient();
                 webClient.DownloadFile((objParams as string[])[0], (objParams as string[])[1]);
             }
             catch (Exception)
