@@ -2756,7 +2756,9 @@ namespace ArcGIS
 
         public static void ZoomToFeatureLayer(List<object[]> objLst, string subLayerName = null)
         {
+            // The first entity's extents replace the default extents, which hold the origin.
             Extents3d geoExtent = new Extents3d();
+            bool bHasExtents = false;
 
             using (Transaction trans = Cad.StartTransaction)
             {
@@ -2767,7 +2769,13 @@ namespace ArcGIS
                     if (tempEnity != null)
                     {
                         if (string.IsNullOrEmpty(subLayerName) || tempEnity.Layer.Equals(subLayerName))
-                            geoExtent.AddExtents(tempEnity.GeometricExtents);
+                        {
+                            if (bHasExtents)
+                                geoExtent.AddExtents(tempEnity.GeometricExtents);
+                            else
+                                geoExtent = tempEnity.GeometricExtents;
+                            bHasExtents = true;
+                        }
                     }
                     else
                     {
@@ -2781,7 +2789,13 @@ namespace ArcGIS
                                     continue;
 
                                 if (string.IsNullOrEmpty(subLayerName) || groupEnity.Layer.Equals(subLayerName))
-                                    geoExtent.AddExtents(groupEnity.GeometricExtents);
+                                {
+                                    if (bHasExtents)
+                                        geoExtent.AddExtents(groupEnity.GeometricExtents);
+                                    else
+                                        geoExtent = groupEnity.GeometricExtents;
+                                    bHasExtents = true;
+                                }
                             }
                         }
                     }

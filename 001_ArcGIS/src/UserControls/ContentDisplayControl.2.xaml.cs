@@ -451,8 +451,10 @@ namespace ArcGIS.UserControls
     /// <param name="e"></param>
     public void ZoomToAllMapExtents_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
     {
-      // Only layers with a FullExtent add to the zoom box, and z is fixed at 0.
+      // Only layers with a FullExtent add to the zoom box, and z is fixed at 0. The first one
+      // replaces the default extents, which hold the origin.
       Extents3d extents3d = new Extents3d();
+      bool bHasExtents = false;
 
       foreach (Node node in mapNodeList)
       {
@@ -461,7 +463,11 @@ namespace ArcGIS.UserControls
         {
           BoundingBox box = mapDetail.FullExtent;
           Extents3d tempExtents3d = new Extents3d(new Point3d(box.XMin, box.YMin, 0), new Point3d(box.XMax, box.YMax, 0));
-          extents3d.AddExtents(tempExtents3d);
+          if (bHasExtents)
+            extents3d.AddExtents(tempExtents3d);
+          else
+            extents3d = tempExtents3d;
+          bHasExtents = true;
         }
       }
       CadHelper.ZoomToView(new BoundingBox(extents3d.MinPoint.X, extents3d.MinPoint.Y, extents3d.MaxPoint.X, extents3d.MaxPoint.Y));
