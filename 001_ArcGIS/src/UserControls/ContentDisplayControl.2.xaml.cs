@@ -142,9 +142,9 @@ namespace ArcGIS.UserControls
           if (string.IsNullOrEmpty(sourcePath)) return;
           try
           {
-            // File.Copy without an overwrite flag throws when the target already exists, so that
-            // case ends in the failure message.
-            File.Copy(sourcePath, saveFileDialog.FileName);
+            // The dialog has already asked before an existing file is replaced, so it is
+            // overwritten.
+            File.Copy(sourcePath, saveFileDialog.FileName, true);
             CadConsole.WriteLine("导出 " + mapDetail.Name + " 地图成功！\n");
           }
           catch (Exception)
@@ -411,7 +411,8 @@ namespace ArcGIS.UserControls
         var mouseY = System.Windows.Input.Mouse.GetPosition(sender as System.Windows.Controls.UserControl).Y;
         // PointToScreen gives device pixels, while Top and Left take device-independent units, so
         // the point is divided by DPI/96. At 144 DPI, p is 1.5 and a screen X of 900 becomes 600.
-        double p = System.Drawing.Graphics.FromHwnd(IntPtr.Zero).DpiX / 96;
+        using System.Drawing.Graphics screenGraphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+        double p = screenGraphics.DpiX / 96;
 
         tct.Top = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).Y / p;
         tct.Left = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).X / p;
