@@ -1297,11 +1297,14 @@ namespace ArcGIS
             CommonHelper.SelectObject(hdcDest, hBitmap);
             CommonHelper.BitBlt(hdcDest, desktopRect.left, desktopRect.top, desktopRect.Width, desktopRect.Height, hdcSrc, 0, 0, CommonHelper.SRCCOPY);
             System.Drawing.Bitmap screenBitmap = System.Drawing.Image.FromHbitmap(hBitmap);
-            CommonHelper.DeleteDC(hdcSrc);
+            CommonHelper.ReleaseDC(hDesktop, hdcSrc);
             CommonHelper.DeleteDC(hdcDest);
+            CommonHelper.DeleteObject(hBitmap);
 
             CommonHelper.CutPicture(screenBitmap, boundingBox, out cutBitmap);
+            screenBitmap.Dispose();
             cutBitmap.Save(szImagePath, ImageFormat.Jpeg);
+            cutBitmap.Dispose();
 
             if (!CadHelper.InsertRasterImage(szImagePath, boundingBox.Pt3dLB, Convert.ToInt32(boundingBox.Width), Convert.ToInt32(boundingBox.Height)))
             {

@@ -55,6 +55,9 @@ namespace ArcGIS.Common
 
         [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
         public static extern bool DeleteObject(IntPtr hObject);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "ReleaseDC")]
+        public static extern int ReleaseDC(IntPtr hWnd, IntPtr hdc);
         /// <summary>
         /// BitBlt raster operation that copies source pixels unchanged.
         /// </summary>
@@ -87,7 +90,7 @@ namespace ArcGIS.Common
                 return null;
             }
 
-            XmlTextReader reader = new XmlTextReader(resourcePath);
+            using XmlTextReader reader = new XmlTextReader(resourcePath);
             reader.XmlResolver = null;
             System.Xml.XmlReaderSettings settings = new System.Xml.XmlReaderSettings();
 
