@@ -59,9 +59,9 @@ namespace ArcGIS.Common
         {
             try
             {
-                // FileMode.Create truncates an existing file. The stream is not closed if
+                // FileMode.Create truncates an existing file. The stream is closed also if
                 // serialization throws.
-                System.IO.FileStream hFileStream = new System.IO.FileStream(xmlSavePath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
+                using System.IO.FileStream hFileStream = new System.IO.FileStream(xmlSavePath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite);
                 XmlSerializer xmlUtil = new XmlSerializer(obj.GetType());
                 XmlWriterSettings xmlSettings = new XmlWriterSettings();
                 xmlSettings.Indent = true;                          // 格式化文档
