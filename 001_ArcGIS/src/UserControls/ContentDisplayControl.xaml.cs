@@ -54,7 +54,9 @@ namespace ArcGIS.UserControls
 			fElement.PreviewMouseWheel += delegate (object sender, MouseWheelEventArgs e)
 			{
 				// A fresh event args object is needed because the tunnelling preview args cannot
-				// be re-raised as the bubbling MouseWheel event.
+				// be re-raised as the bubbling MouseWheel event. The original is marked handled, so
+				// that the scroll viewer gets the wheel once and the tree views not at all.
+				e.Handled = true;
 				MouseWheelEventArgs mouseWheelEventArgs = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta);
 				mouseWheelEventArgs.RoutedEvent = UIElement.MouseWheelEvent;
 				mouseWheelEventArgs.Source = sender;
