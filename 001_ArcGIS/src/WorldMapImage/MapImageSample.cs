@@ -97,8 +97,8 @@ namespace ArcGIS.WorldMapImage
             try
             {
                 // A new GUID file name is used on every call, so downloads never overwrite an
-                // image that is being displayed.
-                CurrentImagePath = System.IO.Path.Combine(ArcGISCommand.ImageDirectoryTempPath, Guid.NewGuid().ToString() + ".png");
+                // image that is being displayed. It becomes CurrentImagePath once it is drawn.
+                string szImagePath = System.IO.Path.Combine(ArcGISCommand.ImageDirectoryTempPath, Guid.NewGuid().ToString() + ".png");
 
                 #region 参数设置 
 
@@ -170,7 +170,7 @@ namespace ArcGIS.WorldMapImage
                     IsUpdateImage = false;
                     return;
                 }
-                if (!await NetHelper.DownloadFileAsync(szUri, CurrentImagePath))
+                if (!await NetHelper.DownloadFileAsync(szUri, szImagePath))
                     return;
                 //不符合下载条件时不更新CAD图片
                 if (!IsUpdateImage || Owner != szDocFullPath)
@@ -187,6 +187,7 @@ namespace ArcGIS.WorldMapImage
                     m_TransientImage = new TransientImageArea();
                     bIsFirstUpDate = true;
                 }
+                CurrentImagePath = szImagePath;
                 m_TransientImage.UpdateImage(MapGUID, CurrentImagePath, ViewportNumber, ImageHelper.CadTransparencyToImageTransparency(MapTransparency), bBox, bIsFirstUpDate); ;
                 CADFramework.Cad.Editor.UpdateScreen();
                 // Recorded only after a successful draw, so a failed request will be retried on
