@@ -142,9 +142,9 @@ namespace ArcGIS.UserControls
           if (string.IsNullOrEmpty(sourcePath)) return;
           try
           {
-            // File.Copy without an overwrite flag throws when the target already exists, so that
-            // case ends in the failure message.
-            File.Copy(sourcePath, saveFileDialog.FileName);
+            // The dialog has already asked before an existing file is replaced, so it is
+            // overwritten.
+            File.Copy(sourcePath, saveFileDialog.FileName, true);
             CadConsole.WriteLine("导出 " + mapDetail.Name + " 地图成功！\n");
           }
           catch (Exception)
@@ -411,7 +411,8 @@ namespace ArcGIS.UserControls
         var mouseY = System.Windows.Input.Mouse.GetPosition(sender as System.Windows.Controls.UserControl).Y;
         // PointToScreen gives device pixels, while Top and Left take device-independent units, so
         // the point is divided by DPI/96. At 144 DPI, p is 1.5 and a screen X of 900 becomes 600.
-        double p = System.Drawing.Graphics.FromHwnd(IntPtr.Zero).DpiX / 96;
+        using System.Drawing.Graphics screenGraphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+        double p = screenGraphics.DpiX / 96;
 
         tct.Top = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).Y / p;
         tct.Left = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).X / p;
@@ -451,8 +452,10 @@ namespace ArcGIS.UserControls
     /// <param name="e"></param>
     public void ZoomToAllMapExtents_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
     {
-      // Only layers with a FullExtent add to the zoom box, and z is fixed at 0.
+      // Only layers with a FullExtent add to the zoom box, and z is fixed at 0. The first one
+      // replaces the default extents, which hold the origin.
       Extents3d extents3d = new Extents3d();
+      bool bHasExtents = false;
 
       foreach (Node node in mapNodeList)
       {
@@ -461,7 +464,11 @@ namespace ArcGIS.UserControls
         {
           BoundingBox box = mapDetail.FullExtent;
           Extents3d tempExtents3d = new Extents3d(new Point3d(box.XMin, box.YMin, 0), new Point3d(box.XMax, box.YMax, 0));
-          extents3d.AddExtents(tempExtents3d);
+          if (bHasExtents)
+            extents3d.AddExtents(tempExtents3d);
+          else
+            extents3d = tempExtents3d;
+          bHasExtents = true;
         }
       }
       CadHelper.ZoomToView(new BoundingBox(extents3d.MinPoint.X, extents3d.MinPoint.Y, extents3d.MaxPoint.X, extents3d.MaxPoint.Y));
