@@ -19,7 +19,10 @@ namespace Gssoft.Gscad.DatabaseServices
         LineWeight100 = 100,
     }
 
-    /// <summary>A box; a default one is empty, so adding a box to it gives just that box.</summary>
+    /// <summary>
+    /// A box. As on the host, a default one is the origin's point, so adding a box to it keeps the
+    /// origin; only the stand-in's own Of starts empty.
+    /// </summary>
     public struct Extents3d
     {
         readonly bool m_bSet;
@@ -42,7 +45,7 @@ namespace Gssoft.Gscad.DatabaseServices
             {
                 return;
             }
-            this = !m_bSet ? other : new Extents3d(
+            this = new Extents3d(
                 new Point3d(Math.Min(MinPoint.X, other.MinPoint.X), Math.Min(MinPoint.Y, other.MinPoint.Y), Math.Min(MinPoint.Z, other.MinPoint.Z)),
                 new Point3d(Math.Max(MaxPoint.X, other.MaxPoint.X), Math.Max(MaxPoint.Y, other.MaxPoint.Y), Math.Max(MaxPoint.Z, other.MaxPoint.Z)));
         }
@@ -54,7 +57,10 @@ namespace Gssoft.Gscad.DatabaseServices
             Extents3d ext = new Extents3d();
             foreach (Point3d pt in pts)
             {
-                ext.AddPoint(pt);
+                if (ext.IsEmpty)
+                    ext = new Extents3d(pt, pt);
+                else
+                    ext.AddPoint(pt);
             }
             return ext;
         }
