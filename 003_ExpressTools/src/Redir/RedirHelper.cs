@@ -796,7 +796,7 @@ namespace ExpressTools.Redir
 
         private static string ReplacePath(string fileName, string path1, string path2)
         {
-            path1 = Regex.Escape(StdStr(path1)).Replace(@"\.\*", ".*");
+            path1 = StdPattern(path1);
             path2 = StdStr(path2);
 
             string filePath = StdStr(Path.GetDirectoryName(fileName));
@@ -847,9 +847,12 @@ namespace ExpressTools.Redir
         private static bool IsPathMatched(string filePath, string regStr)
         {
             filePath = StdStr(filePath);
-            Regex reg = new Regex(Regex.Escape(StdStr(regStr)).Replace(@"\.\*", ".*"));
+            Regex reg = new Regex(StdPattern(regStr));
             return reg.Match(filePath).Success;
         }
+        /// <summary>A typed folder as a pattern: matched as typed, with only '*' as a wild card.</summary>
+        private static string StdPattern(string inputStr) => Regex.Escape(StdStr(inputStr)).Replace(@"\.\*", ".*");
+
         private static string StdStr(string inputStr)
         {
             try
