@@ -103,7 +103,7 @@ public class FrameworkTests
         Drawing.Open(Empty);
         using (Transaction outer = Cad.StartTransaction)
         {
-            CadXData.InsertorUpdateXData(outer, new Dictionary<string, TypedValue[]> { ["K"] = [new TypedValue(1, "v")] }, true);
+            CadXData.InsertOrUpdateXData(outer, new Dictionary<string, TypedValue[]> { ["K"] = [new TypedValue(1, "v")] }, true);
         }
         Assert.Empty(CadXData.QueryXData(null, "K"));
     }

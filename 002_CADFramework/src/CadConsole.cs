@@ -31,13 +31,13 @@ namespace CADFramework
         /// <summary>
         /// 命令行输出信息并换行
         /// </summary>
-        /// <param name="fromat"></param>
+        /// <param name="format"></param>
         /// <param name="para"></param>
-        public static void WriteLine(string fromat, params object[] para)
+        public static void WriteLine(string format, params object[] para)
         {
-            // The newline is joined to the format string before formatting. Braces in fromat must
+            // The newline is joined to the format string before formatting. Braces in format must
             // therefore be valid format items.
-            Cad.ActiveDocument.Editor.WriteMessage(string.Format(Environment.NewLine + fromat, para));
+            Cad.ActiveDocument.Editor.WriteMessage(string.Format(Environment.NewLine + format, para));
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace CADFramework
         /// </summary>
         public static Point3d GetPoint(string message, Point3d? ptBase = null)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<Point3d, PromptPointOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<Point3d, PromptPointOptions>(message))
             {
                 if (ptBase != null)
                 {
@@ -34,7 +34,7 @@ namespace CADFramework
 
         public static Point3d GetCorner(string message, Point3d ptFirstCorner)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<Point3d, PromptCornerOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<Point3d, PromptCornerOptions>(message))
             {
                 AdvancedOptions.option.BasePoint = ptFirstCorner;
                 using (var overwrite = new Cad.SysVarOverwrite("TEMPOVERRIDES", 0))
@@ -46,7 +46,7 @@ namespace CADFramework
 
         public static ObjectId GetEntity(string message)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<ObjectId, PromptEntityOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<ObjectId, PromptEntityOptions>(message))
             {
                 return advancedOptionsDisposable.InvokeEditorGetFunction(Cad.Editor.GetEntity);
             }
@@ -54,7 +54,7 @@ namespace CADFramework
 
         public static ObjectId GetNestedEntity(string message)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<ObjectId, PromptNestedEntityOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<ObjectId, PromptNestedEntityOptions>(message))
             {
                 return advancedOptionsDisposable.InvokeEditorGetFunction(Cad.Editor.GetNestedEntity);
             }
@@ -62,7 +62,7 @@ namespace CADFramework
 
         public static string GetString(string message)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<string, PromptStringOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<string, PromptStringOptions>(message))
             {
                 return advancedOptionsDisposable.InvokeEditorGetFunction(Cad.Editor.GetString);
             }
@@ -70,7 +70,7 @@ namespace CADFramework
 
         public static string GetKeyword(string message)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<string, PromptKeywordOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<string, PromptKeywordOptions>(message))
             {
                 return advancedOptionsDisposable.InvokeEditorGetFunction(Cad.Editor.GetKeywords);
             }
@@ -78,7 +78,7 @@ namespace CADFramework
 
         public static int GetInt(string message)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<int, PromptIntegerOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<int, PromptIntegerOptions>(message))
             {
                 return advancedOptionsDisposable.InvokeEditorGetFunction(Cad.Editor.GetInteger);
             }
@@ -86,7 +86,7 @@ namespace CADFramework
 
         public static double GetDouble(string message)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<double, PromptDoubleOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<double, PromptDoubleOptions>(message))
             {
                 return advancedOptionsDisposable.InvokeEditorGetFunction(Cad.Editor.GetDouble);
             }
@@ -94,7 +94,7 @@ namespace CADFramework
 
         public static double GetAngle(string message)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<double, PromptAngleOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<double, PromptAngleOptions>(message))
             {
                 return advancedOptionsDisposable.InvokeEditorGetFunction(Cad.Editor.GetAngle);
             }
@@ -102,13 +102,13 @@ namespace CADFramework
 
         public static double GetDistance(string message)
         {
-            using (var advancedOptionsDisposable = new AdvandedOptionsDisposable<double, PromptDistanceOptions>(message))
+            using (var advancedOptionsDisposable = new AdvancedOptionsDisposable<double, PromptDistanceOptions>(message))
             {
                 return advancedOptionsDisposable.InvokeEditorGetFunction(Cad.Editor.GetDistance);
             }
         }
 
-        /*******************Advaned api*******************/
+        /*******************Advanced api*******************/
 
         public static void AddKeyword(string szKeyword, string szLocalName, string szDisplayName)
         {
@@ -212,11 +212,11 @@ namespace CADFramework
                 g_lstKeyword.Add(new KeywordItem(szKeyword, szLocalName, szDisplayName));
             }
             private static object g_objDefaultValue = null;
-            private static bool g_bUseDefalut = false;
+            private static bool g_bUseDefault = false;
             public static void SetDefaultValue(object val)
             {
                 g_objDefaultValue = val;
-                g_bUseDefalut = true;
+                g_bUseDefault = true;
             }
 
             private static bool g_bAllowNone = false;
@@ -229,7 +229,7 @@ namespace CADFramework
             {
                 g_lstKeyword.Clear();
                 g_objDefaultValue = null;
-                g_bUseDefalut = false;
+                g_bUseDefault = false;
                 g_bAllowNone = false;
                 option = null;
             }
@@ -241,7 +241,7 @@ namespace CADFramework
 
             public static bool IsDefaultValid<T>()
             {
-                return g_objDefaultValue is T && g_bUseDefalut;
+                return g_objDefaultValue is T && g_bUseDefault;
             }
 
             /// <summary>
@@ -268,7 +268,7 @@ namespace CADFramework
             public static dynamic option = null;
         }
 
-        private class AdvandedOptionsDisposable<TData, TOption> : BaseDisposableWrapper
+        private class AdvancedOptionsDisposable<TData, TOption> : BaseDisposableWrapper
         {
             protected override void OnDestruct()
             {
@@ -280,7 +280,7 @@ namespace CADFramework
             /// keywords, the default, the allow-none flag and the option. Those settings therefore
             /// apply to the next prompt only.
             /// </summary>
-            public AdvandedOptionsDisposable(string message)
+            public AdvancedOptionsDisposable(string message)
             {
                 // One leading newline is trimmed and then one is prepended, so a message that
                 // already starts with a newline does not leave a blank line on the command line.
@@ -300,11 +300,11 @@ namespace CADFramework
                         // corner.
                         if (typeof(TOption) == typeof(PromptCornerOptions))
                         {
-                            AdvancedOptions.option = (TOption)Activator.CreateInstance(typeof(TOption), message, Point3d.Origin);
+                            AdvancedOptions.option = Activator.CreateInstance(typeof(TOption), message, Point3d.Origin);
                         }
                         else
                         {
-                            AdvancedOptions.option = (TOption)Activator.CreateInstance(typeof(TOption), message);
+                            AdvancedOptions.option = Activator.CreateInstance(typeof(TOption), message);
                         }
                     }
                     else

@@ -47,7 +47,7 @@ namespace CADFramework
         /// <param name="dicContent">要写入的数据集合  Key:xdata的key Value：Key对应的xdata的值</param>
         /// <param name="canOverride">true:xdata存在时替换原有值 false:xdata存在时保持原有值不变</param>
         /// <returns></returns>
-        public static int InsertorUpdateXData(Transaction trans, Dictionary<string, TypedValue[]> dicContent, bool canOverride, Database dbObj = null)
+        public static int InsertOrUpdateXData(Transaction trans, Dictionary<string, TypedValue[]> dicContent, bool canOverride, Database dbObj = null)
         {
             // Counts records written; keys that exist while canOverride is false are skipped and
             // not counted.
