@@ -88,16 +88,16 @@ namespace CADFramework
                             //没有实体时不计算基点,但仍需向块表添加新的块表记录后再返回
                             return internal_AddBlockTableRecord(_trans, blockName, ents, db);
                         }
-                        // minx/miny/minz start at the lowest double and only grow, so after the
-                        // loop they hold the largest MaxPoint coordinates. maxx/maxy/maxz start at
+                        // maxx/maxy/maxz start at the lowest double and only grow, so after the
+                        // loop they hold the largest MaxPoint coordinates. minx/miny/minz start at
                         // the highest double and only shrink, so they hold the smallest MinPoint
                         // coordinates.
-                        double minx = double.MinValue;
-                        double miny = double.MinValue;
-                        double minz = double.MinValue;
-                        double maxx = double.MaxValue;
-                        double maxy = double.MaxValue;
-                        double maxz = double.MaxValue;
+                        double maxx = double.MinValue;
+                        double maxy = double.MinValue;
+                        double maxz = double.MinValue;
+                        double minx = double.MaxValue;
+                        double miny = double.MaxValue;
+                        double minz = double.MaxValue;
                         for (int i = 0; i < ents.Count; i++)
                         {
                             double maxPotx;
@@ -127,22 +127,22 @@ namespace CADFramework
                          
 
                             // Example: extents (0,0,0)-(2,4,0) and (1,1,0)-(5,3,0). Afterwards
-                            // minx=5, miny=4, maxx=0, maxy=0.
-                            minx = maxPotx > minx ? maxPotx : minx;
-                            miny = maxPoty > miny ? maxPoty : miny;
-                            minz = maxPotz > minz ? maxPotz : minz;
-                            maxx = minPotx < maxx ? minPotx : maxx;
-                            maxy = minPoty < maxy ? minPoty : maxy;
-                            maxz = minPotz < maxz ? minPotz : maxz;
+                            // maxx=5, maxy=4, minx=0, miny=0.
+                            maxx = maxPotx > maxx ? maxPotx : maxx;
+                            maxy = maxPoty > maxy ? maxPoty : maxy;
+                            maxz = maxPotz > maxz ? maxPotz : maxz;
+                            minx = minPotx < minx ? minPotx : minx;
+                            miny = minPoty < miny ? minPoty : miny;
+                            minz = minPotz < minz ? minPotz : minz;
                         }
 
                         switch (basePotMode)
                         {
-                            // maxx/maxy/maxz hold the smallest coordinates, so with the example
+                            // minx/miny/minz hold the smallest coordinates, so with the example
                             // above the base point is (0,0,0).
                             case DefBasePotMode.LeftBottom:
                                 //以左下角为块的基点
-                                blockBasePot = new Point3d(maxx, maxy, maxz);
+                                blockBasePot = new Point3d(minx, miny, minz);
                                 break;
                             // Midpoint of the two corners. With the example above it is (2.5,2,0).
                             case DefBasePotMode.Center:
@@ -246,7 +246,7 @@ namespace CADFramework
         /// <returns></returns>
         static ObjectId internal_AddBlockTableRecord(Transaction trans, string blockName, List<Entity> ents, Database db = null)
         {
-            BlockTable blockTable = db.BlockTableId.GetObject<BlockTable>(trans, OpenMode.ForWrite) as BlockTable;
+            BlockTable blockTable = db.BlockTableId.GetObject<BlockTable>(trans, OpenMode.ForWrite);
             if (blockTable == null)
             {
                 Cad.ShowErrorAlertDialog("从数据库获取表异常");
