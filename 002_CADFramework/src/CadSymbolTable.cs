@@ -21,7 +21,7 @@ namespace CADFramework
             // The result is unboxed from DoTran, so the lambda must return a bool on every path.
             bool retFlag = (bool)Cad.DoTran(_trans =>
             {
-                SymbolTable symbolTable = tableID.GetObject<SymbolTable>(_trans, OpenMode.ForRead) as SymbolTable;
+                SymbolTable symbolTable = tableID.GetObject<SymbolTable>(_trans, OpenMode.ForRead);
                 if (symbolTable == null)
                 {
                     // An id that does not open as a SymbolTable counts as "not present" rather
@@ -48,7 +48,7 @@ namespace CADFramework
             // newTableRecord.Name.
             ObjectId retId = (ObjectId)Cad.DoTran(_trans =>
             {
-                SymbolTable symbolTable = tableID.GetObject<SymbolTable>(_trans , OpenMode.ForWrite) as SymbolTable;
+                SymbolTable symbolTable = tableID.GetObject<SymbolTable>(_trans , OpenMode.ForWrite);
                 if (symbolTable == null)
                 {
                     return ObjectId.Null;
@@ -88,7 +88,7 @@ namespace CADFramework
             // Returns ObjectId.Null when the table cannot be opened or the name is missing.
             ObjectId objId = (ObjectId)Cad.DoTran(_trans =>
             {
-                SymbolTable symbolTable = tableID.GetObject<SymbolTable>(_trans, OpenMode.ForRead) as SymbolTable;
+                SymbolTable symbolTable = tableID.GetObject<SymbolTable>(_trans, OpenMode.ForRead);
                 if (symbolTable == null)   //对象不存在
                 {
                     return ObjectId.Null;
@@ -117,7 +117,7 @@ namespace CADFramework
             bool ret = (bool)Cad.DoTran((_trans) =>
             {
 
-                SymbolTable symbolTable = tableID.GetObject<SymbolTable>(_trans, OpenMode.ForWrite) as SymbolTable;
+                SymbolTable symbolTable = tableID.GetObject<SymbolTable>(_trans, OpenMode.ForWrite);
                 if (symbolTable == null)
                 {
                     return false;
@@ -127,7 +127,7 @@ namespace CADFramework
                     symbolTable.Dispose();
                     return false;
                 }
-                SymbolTableRecord tableRecord = (symbolTable[recordName]).GetObject<SymbolTableRecord>(_trans, OpenMode.ForWrite) as SymbolTableRecord;
+                SymbolTableRecord tableRecord = symbolTable[recordName].GetObject<SymbolTableRecord>(_trans, OpenMode.ForWrite);
                 // A block that still has references, from GetBlockReferenceIds(false, true), is
                 // kept. Other record types are erased without any reference check.
                 if (tableRecord is BlockTableRecord && (tableRecord as BlockTableRecord).GetBlockReferenceIds(false, true).Count > 0)
@@ -163,7 +163,7 @@ namespace CADFramework
             string name = (string)Cad.DoTran((_trans) =>
             {
                 string _name = string.Empty;
-                SymbolTableRecord record = recordID.GetObject<SymbolTableRecord>(_trans, OpenMode.ForRead) as SymbolTableRecord;
+                SymbolTableRecord record = recordID.GetObject<SymbolTableRecord>(_trans, OpenMode.ForRead);
                 if (record == null)
                 {
                     return null;

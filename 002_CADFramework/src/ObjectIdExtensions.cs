@@ -34,8 +34,8 @@ public static class ObjectIdExtensions
         {
             if (tran.GetObject(id, OpenMode.ForRead) is not Entity ent)
             {
-                // A non-entity gives 256, which is also the ByLayer colour index.
-                return 256;
+                // A non-entity gives ByLayer.
+                return CADFramework.ColorIndex.ByLayer;
             }
 
             return ent.ColorIndex;
