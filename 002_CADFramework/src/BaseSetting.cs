@@ -69,9 +69,8 @@ namespace CADFramework
                     }
                     return dic;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string.Format("=============== Exception : {0} ===============", ex.Message);
                     return null;
                 }
             }

@@ -20,9 +20,8 @@ namespace CADFramework
                     return serializer.Deserialize(sr);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string.Format("=============== Exception : {0} ===============", ex.Message);
                 return null;
             }
         }
@@ -45,9 +44,8 @@ namespace CADFramework
                 fs.Close();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string.Format("=============== Exception : {0} ===============", ex.Message);
                 return false;
             }
         }
