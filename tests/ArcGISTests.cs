@@ -14,9 +14,9 @@ public class ArcGISTests
         Assert.StartsWith("PROJCS[\"WGS_1984_Web_Mercator_Auxiliary_Sphere\"", webMercator.Information);
         Assert.Equal(180, wgs84.XYExtent.XMax);
         Assert.Equal(lstAll.Count, lstProjected.Count + lstGeographic.Count + lstVertical.Count);
-        Assert.Equal("{\"wkid\":3857}", CoordinateHelper.GetJsonCoordiante(webMercator, true));
-        Assert.Equal("4326", CoordinateHelper.GetJsonCoordiante(wgs84, false));
-        Assert.True(string.IsNullOrEmpty(CoordinateHelper.GetJsonCoordiante(null, true)));
+        Assert.Equal("{\"wkid\":3857}", CoordinateHelper.GetJsonCoordinate(webMercator, true));
+        Assert.Equal("4326", CoordinateHelper.GetJsonCoordinate(wgs84, false));
+        Assert.True(string.IsNullOrEmpty(CoordinateHelper.GetJsonCoordinate(null, true)));
     }
 
     [Fact]

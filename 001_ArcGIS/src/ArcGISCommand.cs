@@ -85,7 +85,7 @@ namespace ArcGIS
             get { return m_ProjectedCoordinateList; }
             private set { m_ProjectedCoordinateList = value; }
         }
-        public static List<XmlCoordinateSystem> GeograpicCoordinate
+        public static List<XmlCoordinateSystem> GeographicCoordinate
         {
             get { return m_GeographicCoordinateList; }
             private set { m_GeographicCoordinateList = value; }
@@ -164,8 +164,8 @@ namespace ArcGIS
             CoordinateList = null;
             ProjectedCoordinate?.Clear();
             ProjectedCoordinate = null;
-            GeograpicCoordinate?.Clear();
-            GeograpicCoordinate = null;
+            GeographicCoordinate?.Clear();
+            GeographicCoordinate = null;
             m_Timer.IsEnabled = false;
             m_Timer.Stop();
             m_Timer = null;
@@ -581,9 +581,9 @@ namespace ArcGIS
 
         }
 
-        public static void IsRegistDBObjectModifiedEvent(bool bIsRegist)
+        public static void IsRegisterDBObjectModifiedEvent(bool bIsRegister)
         {
-            if (bIsRegist)
+            if (bIsRegister)
                 m_docReactor.OnDBObjectModified += M_docReactor_OnDBObjectModified;
             else
                 m_docReactor.OnDBObjectModified -= M_docReactor_OnDBObjectModified;
@@ -997,7 +997,7 @@ namespace ArcGIS
 
         public static int Entry_SelectCoordinateSystem()
         {
-            if (ProjectedCoordinate.Count == 0 || GeograpicCoordinate.Count == 0)
+            if (ProjectedCoordinate.Count == 0 || GeographicCoordinate.Count == 0)
             {
                 CadConsole.WriteLine(L("Initialize coordinate system failed!") + "\n");
                 return 0;
@@ -1335,7 +1335,7 @@ namespace ArcGIS
                 // Fixed test extent sent to all three services, so results are comparable.
                 BoundingBox testBounding = new BoundingBox(-9.87471249966964e+06, -1.91811471990569e+06, 1.3955810822317e+07, 8.8503729314615e+06);
                 imageProperty.BBox = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", testBounding.XMin, testBounding.YMin, testBounding.XMax, testBounding.YMax);
-                imageProperty.BBoxSR = CoordinateHelper.GetJsonCoordiante(ProjectedCoordinate.Find(coord => { return coord.WKID == 3857; }), false);
+                imageProperty.BBoxSR = CoordinateHelper.GetJsonCoordinate(ProjectedCoordinate.Find(coord => { return coord.WKID == 3857; }), false);
                 imageProperty.Size = "2556,1155";
                 imageProperty.ImageSR = imageProperty.BBoxSR;
                 imageProperty.Format = ImageProperty.ImageType.PNG32.ToString();
@@ -1531,12 +1531,12 @@ namespace ArcGIS
                                     {
                                         if (subPropty.Name == ArcGISDicKey.ESRI_ATTRIBUTES.ToString())
                                         {
-                                            DBDictionary dbAttibutesDic = new DBDictionary();
-                                            dbAttibutesDic.TreatElementsAsHard = true;
-                                            dbSubLayerDic.SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.GetDescription(), dbAttibutesDic);
-                                            TopTrans.AddNewlyCreatedDBObject(dbAttibutesDic, true);
+                                            DBDictionary dbAttributesDic = new DBDictionary();
+                                            dbAttributesDic.TreatElementsAsHard = true;
+                                            dbSubLayerDic.SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.GetDescription(), dbAttributesDic);
+                                            TopTrans.AddNewlyCreatedDBObject(dbAttributesDic, true);
 
-                                            ProcessSubDicData(TopTrans, subLayer_Info.ESRI_ATTRIBUTES, ref dbAttibutesDic);
+                                            ProcessSubDicData(TopTrans, subLayer_Info.ESRI_ATTRIBUTES, ref dbAttributesDic);
                                         }
                                         else
                                         {
@@ -1564,11 +1564,11 @@ namespace ArcGIS
                             }
                             else if (propty.Name == "ESRI_ATTRIBUTES")
                             {
-                                DBDictionary dbAttibutesDic = new DBDictionary();
-                                dbAttibutesDic.TreatElementsAsHard = true;
-                                webFeatureDic.SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.GetDescription(), dbAttibutesDic);
-                                TopTrans.AddNewlyCreatedDBObject(dbAttibutesDic, true);
-                                ProcessSubDicData(TopTrans, wflInfo.ESRI_ATTRIBUTES, ref dbAttibutesDic);
+                                DBDictionary dbAttributesDic = new DBDictionary();
+                                dbAttributesDic.TreatElementsAsHard = true;
+                                webFeatureDic.SetAt(ArcGISDicKey.ESRI_ATTRIBUTES.GetDescription(), dbAttributesDic);
+                                TopTrans.AddNewlyCreatedDBObject(dbAttributesDic, true);
+                                ProcessSubDicData(TopTrans, wflInfo.ESRI_ATTRIBUTES, ref dbAttributesDic);
                             }
                             else if (propty.Name == "ModifiedIDs")
                             {
@@ -1826,9 +1826,9 @@ namespace ArcGIS
 
             // If the document's coordinate system yields no JSON, WKID 3857 is used as the spatial
             // reference.
-            string szcoordianet = CoordinateHelper.GetJsonCoordiante(ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem, true);
-            if (string.IsNullOrEmpty(szcoordianet))
-                szcoordianet = CoordinateHelper.GetJsonCoordiante(ProjectedCoordinate.Find(coord => { return coord.WKID == 3857; }), true);
+            string szCoordinate = CoordinateHelper.GetJsonCoordinate(ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem, true);
+            if (string.IsNullOrEmpty(szCoordinate))
+                szCoordinate = CoordinateHelper.GetJsonCoordinate(ProjectedCoordinate.Find(coord => { return coord.WKID == 3857; }), true);
 
             Uri url = NetHelper.RequestDict[NetHelper.RequestType.kRequestMapIdentify].Invoke(new string[]
             {
@@ -1840,7 +1840,7 @@ namespace ArcGIS
                $"{imageProportion[0]},{imageProportion[1]},{graphics.DpiX}",
                "false",
                "all",
-               szcoordianet,
+               szCoordinate,
                "json"
             });
 
@@ -1993,9 +1993,9 @@ namespace ArcGIS
                             break;
                     }
                 }
-                FeatureLayerLayerInfo FderalayerInfo = JsonConvert.DeserializeObject<FeatureLayerLayerInfo>(httpResult.Body);
+                FeatureLayerLayerInfo featureLayerInfo = JsonConvert.DeserializeObject<FeatureLayerLayerInfo>(httpResult.Body);
 
-                if (FderalayerInfo == null || FderalayerInfo.LayerList == null || FderalayerInfo.LayerList.Count == 0)
+                if (featureLayerInfo == null || featureLayerInfo.LayerList == null || featureLayerInfo.LayerList.Count == 0)
                     return;
 
                 //检查XmlCoordinateSystem
@@ -2005,7 +2005,7 @@ namespace ArcGIS
                     // shipped list, projected or geographic.
                     if (ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem == null)
                         ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem =
-                            CoordinateList.Find(crdn => { return crdn.WKID == FderalayerInfo.SpatialReference.LatestWkid; });
+                            CoordinateList.Find(crdn => { return crdn.WKID == featureLayerInfo.SpatialReference.LatestWkid; });
                 }
 
                 BoundingBox bounding;
@@ -2014,13 +2014,13 @@ namespace ArcGIS
                     // The service's own extent is used only when the drawing is in the service's
                     // spatial reference. Otherwise the existing project area or the coordinate system
                     // extent is used.
-                    if (ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem.WKID == FderalayerInfo.SpatialReference.LatestWkid)
+                    if (ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem.WKID == featureLayerInfo.SpatialReference.LatestWkid)
                         bounding = new BoundingBox
                         {
-                            XMin = FderalayerInfo.FeatureFullExtent.XMin,
-                            YMin = FderalayerInfo.FeatureFullExtent.YMin,
-                            XMax = FderalayerInfo.FeatureFullExtent.XMax,
-                            YMax = FderalayerInfo.FeatureFullExtent.YMax
+                            XMin = featureLayerInfo.FeatureFullExtent.XMin,
+                            YMin = featureLayerInfo.FeatureFullExtent.YMin,
+                            XMax = featureLayerInfo.FeatureFullExtent.XMax,
+                            YMax = featureLayerInfo.FeatureFullExtent.YMax
                         };
                     else
                         bounding = ArcGISInfoDic[CadDocument.FullPath].ProjectArea == null ?
@@ -2030,7 +2030,7 @@ namespace ArcGIS
                     InitProjectAreaAndView(bounding);
                 }
 
-                foreach (FeatureLayerLayerInfo.Layer layer in FderalayerInfo.LayerList)
+                foreach (FeatureLayerLayerInfo.Layer layer in featureLayerInfo.LayerList)
                 {
                     string szMainLayerName = string.Format("ESRI_{0}", layer.Name);
                     // Layers already imported into this document are skipped by name.
@@ -2089,9 +2089,9 @@ namespace ArcGIS
                     }
                     queryEntity.GeometryType = QueryFeatureLayerEntity.eGeometryType.esriGeometryEnvelope.ToString();
                     XmlCoordinateSystem queryCrdn = dbExternal == null ? ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem : xmlCrdn;
-                    queryEntity.InSR = CoordinateHelper.GetJsonCoordiante(queryCrdn, true);
+                    queryEntity.InSR = CoordinateHelper.GetJsonCoordinate(queryCrdn, true);
                     queryEntity.OutFields = "*";
-                    queryEntity.OutSR = CoordinateHelper.GetJsonCoordiante(queryCrdn, true);
+                    queryEntity.OutSR = CoordinateHelper.GetJsonCoordinate(queryCrdn, true);
                     queryEntity.ReturnGeometry = true;
                     queryEntity.ReturnTrueCurves = true;
                     queryEntity.ReturnZ = true;
@@ -2449,7 +2449,7 @@ namespace ArcGIS
             //刷新视图
             Cad.Editor.UpdateScreen();
             // The layer-modified handler is registered again after the lock change.
-            IsRegistDBObjectModifiedEvent(true);
+            IsRegisterDBObjectModifiedEvent(true);
         }
         public static bool GetLayerLockStatus(string szLayerName)
         {
@@ -2678,14 +2678,14 @@ namespace ArcGIS
 
                     using (Transaction trans = Cad.StartTransaction)
                     {
-                        foreach (ObjectId entetId in selectionRes.Value.GetObjectIds())
+                        foreach (ObjectId entityId in selectionRes.Value.GetObjectIds())
                         {
-                            Entity classEntity = trans.GetObject(entetId, OpenMode.ForRead) as Entity;
+                            Entity classEntity = trans.GetObject(entityId, OpenMode.ForRead) as Entity;
                             if (classEntity == null)
                                 continue;
 
                             if (layerNameList.Contains(classEntity.Layer))
-                                lstEntityIds.Add(entetId);
+                                lstEntityIds.Add(entityId);
                         }
                         trans.Commit();
                     }
@@ -2730,9 +2730,9 @@ namespace ArcGIS
 
             using (Transaction acTrans = Cad.StartTransaction)
             {
-                foreach (ObjectId entetId in selSet.GetObjectIds())
+                foreach (ObjectId entityId in selSet.GetObjectIds())
                 {
-                    Entity classEntity = acTrans.GetObject(entetId, OpenMode.ForRead) as Entity;
+                    Entity classEntity = acTrans.GetObject(entityId, OpenMode.ForRead) as Entity;
                     if (classEntity == null)
                         continue;
 
@@ -2768,15 +2768,15 @@ namespace ArcGIS
                 objLst.ForEach(objId =>
                 {
                     DBObject dpObjClass = trans.GetObject((ObjectId)objId[0], OpenMode.ForRead);
-                    Entity tempEnity = dpObjClass as Entity;
-                    if (tempEnity != null)
+                    Entity tempEntity = dpObjClass as Entity;
+                    if (tempEntity != null)
                     {
-                        if (string.IsNullOrEmpty(subLayerName) || tempEnity.Layer.Equals(subLayerName))
+                        if (string.IsNullOrEmpty(subLayerName) || tempEntity.Layer.Equals(subLayerName))
                         {
                             if (bHasExtents)
-                                geoExtent.AddExtents(tempEnity.GeometricExtents);
+                                geoExtent.AddExtents(tempEntity.GeometricExtents);
                             else
-                                geoExtent = tempEnity.GeometricExtents;
+                                geoExtent = tempEntity.GeometricExtents;
                             bHasExtents = true;
                         }
                     }
@@ -2787,16 +2787,16 @@ namespace ArcGIS
                             Group groupItem = dpObjClass as Group;
                             foreach (ObjectId groupEntId in groupItem.GetAllEntityIds())
                             {
-                                Entity groupEnity = trans.GetObject(groupEntId, OpenMode.ForRead) as Entity;
-                                if (groupEnity == null)
+                                Entity groupEntity = trans.GetObject(groupEntId, OpenMode.ForRead) as Entity;
+                                if (groupEntity == null)
                                     continue;
 
-                                if (string.IsNullOrEmpty(subLayerName) || groupEnity.Layer.Equals(subLayerName))
+                                if (string.IsNullOrEmpty(subLayerName) || groupEntity.Layer.Equals(subLayerName))
                                 {
                                     if (bHasExtents)
-                                        geoExtent.AddExtents(groupEnity.GeometricExtents);
+                                        geoExtent.AddExtents(groupEntity.GeometricExtents);
                                     else
-                                        geoExtent = groupEnity.GeometricExtents;
+                                        geoExtent = groupEntity.GeometricExtents;
                                     bHasExtents = true;
                                 }
                             }

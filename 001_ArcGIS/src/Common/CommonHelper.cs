@@ -38,7 +38,7 @@ namespace ArcGIS.Common
         public static extern IntPtr GetWindowDC(IntPtr hwnd);
 
         [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "CreateCompatibleBitmap")]
-        public static extern IntPtr CreateCompatibleBitmap(IntPtr hdc, int nWidht, int nHeight);
+        public static extern IntPtr CreateCompatibleBitmap(IntPtr hdc, int nWidth, int nHeight);
 
         [System.Runtime.InteropServices.DllImport("gdi32.dll", EntryPoint = "CreateCompatibleDC")]
         public static extern IntPtr CreateCompatibleDC(IntPtr hwnd);

@@ -200,11 +200,11 @@ namespace ArcGIS.Common
         /// 生成OAuth2所需要的CodeChallenge参数
         /// </summary>
         /// <param name="szVerifier">out返回的验证码</param>
-        /// <param name="szCodeChanllenge">out返回的验证码的SHA256+Base64编码结果</param>
-        public static void GenerateCodeChallenge(out string szVerifier, out string szCodeChanllenge)
+        /// <param name="szCodeChallenge">out返回的验证码的SHA256+Base64编码结果</param>
+        public static void GenerateCodeChallenge(out string szVerifier, out string szCodeChallenge)
         {
             szVerifier = "";
-            szCodeChanllenge = "";
+            szCodeChallenge = "";
             // Two GUIDs without dashes give a 64-character hex verifier, which lies within the
             // 43–128 characters PKCE allows.
             string szGuid1 = Guid.NewGuid().ToString().Replace("-", "");
@@ -218,7 +218,7 @@ namespace ArcGIS.Common
                 .TrimEnd('=').Replace("/", "_").Replace("+", "-");
             // After base64url the value holds only URL-safe characters, so this encoding changes
             // nothing; it is kept to stay safe for the query string.
-            szCodeChanllenge = HttpUtility.UrlEncode(szCodeChallengeTemp);
+            szCodeChallenge = HttpUtility.UrlEncode(szCodeChallengeTemp);
         }
 
         /// <summary>

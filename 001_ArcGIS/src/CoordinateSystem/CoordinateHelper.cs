@@ -27,7 +27,7 @@ namespace ArcGIS.CoordinateSystem
         /// The spatial reference for the REST parameters (bboxSR, imageSR, SR, inSR, outSR): the
         /// JSON object {"wkid":3857} with bJson, else the bare WKID; "" for no coordinate system.
         /// </summary>
-        public static string GetJsonCoordiante(XmlCoordinateSystem crdnSystem, bool bJson)
+        public static string GetJsonCoordinate(XmlCoordinateSystem crdnSystem, bool bJson)
         {
             if (crdnSystem == null)
                 return "";

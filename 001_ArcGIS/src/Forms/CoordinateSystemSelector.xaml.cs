@@ -16,7 +16,7 @@ namespace ArcGIS.Forms
         {
             InitializeComponent();
             lst_projected.ItemsSource = ArcGISCommand.ProjectedCoordinate;
-            lst_geographic.ItemsSource = ArcGISCommand.GeograpicCoordinate;
+            lst_geographic.ItemsSource = ArcGISCommand.GeographicCoordinate;
         }
 
         private void Lst_crdn_SelectionChanged(object sender, SelectionChangedEventArgs e)

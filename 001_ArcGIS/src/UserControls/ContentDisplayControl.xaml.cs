@@ -215,7 +215,7 @@ namespace ArcGIS.UserControls
 		{
 			// Change notifications are switched off while lock flags are rewritten on every layer
 			// and sublayer; the call below then applies the lock state to all layers.
-			ArcGISCommand.IsRegistDBObjectModifiedEvent(false);
+			ArcGISCommand.IsRegisterDBObjectModifiedEvent(false);
 			MenuItem menuItem = sender as MenuItem;
 			foreach (Node webFeatureNode in this.viewModel.WebFeatureNodeList)
 			{

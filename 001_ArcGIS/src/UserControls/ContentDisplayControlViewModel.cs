@@ -713,7 +713,7 @@ namespace ArcGIS.UserControls
 
       // 修改对象杠杆单击事件状态
       // 是服务图层
-      ArcGISCommand.IsRegistDBObjectModifiedEvent(false);
+      ArcGISCommand.IsRegisterDBObjectModifiedEvent(false);
 
       if (string.IsNullOrEmpty(node.FatherNodeName))
       {
@@ -808,7 +808,7 @@ namespace ArcGIS.UserControls
       if (node == null) return;
 
       // 修改对象杠杆单击事件状态
-      ArcGISCommand.IsRegistDBObjectModifiedEvent(false);
+      ArcGISCommand.IsRegisterDBObjectModifiedEvent(false);
 
       ArcGISCommand.WebFeatureLayerLockStatusControl(false, node.IsLocked, node.NodeName);
 

@@ -119,11 +119,11 @@ namespace ArcGIS.WorldMapImage
                 //BBoxSR
                 if (ArcGISCommand.ArcGISInfoDic.Keys.Contains(CadDocument.FullPath))
                 {
-                    property.BBoxSR = CoordinateHelper.GetJsonCoordiante(ArcGISCommand.ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem, true);
+                    property.BBoxSR = CoordinateHelper.GetJsonCoordinate(ArcGISCommand.ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem, true);
                 }
                 if (string.IsNullOrEmpty(property.BBoxSR))
                 {
-                    property.BBoxSR = CoordinateHelper.GetJsonCoordiante(ArcGISCommand.ProjectedCoordinate.Find(coord => coord.WKID == 3857), false);
+                    property.BBoxSR = CoordinateHelper.GetJsonCoordinate(ArcGISCommand.ProjectedCoordinate.Find(coord => coord.WKID == 3857), false);
                 }
 
                 //Size
