@@ -1292,10 +1292,10 @@ namespace ArcGIS
             IntPtr hdcSrc = CommonHelper.GetWindowDC(hDesktop);
             // Snapshot captures the whole desktop client area, not just the CAD window. The picked
             // rectangle is then cut out of that bitmap by CutPicture.
-            IntPtr hBitmap = CommonHelper.CreateCompatibleBitmap(hdcSrc, desktopRect.Width, desktopRect.Height);
+            IntPtr hBitmap = CommonHelper.CreateCompatibleBitmap(hdcSrc, desktopRect.right, desktopRect.bottom);
             IntPtr hdcDest = CommonHelper.CreateCompatibleDC(hdcSrc);
             CommonHelper.SelectObject(hdcDest, hBitmap);
-            CommonHelper.BitBlt(hdcDest, desktopRect.left, desktopRect.top, desktopRect.Width, desktopRect.Height, hdcSrc, 0, 0, CommonHelper.SRCCOPY);
+            CommonHelper.BitBlt(hdcDest, desktopRect.left, desktopRect.top, desktopRect.right, desktopRect.bottom, hdcSrc, 0, 0, CommonHelper.SRCCOPY);
             System.Drawing.Bitmap screenBitmap = System.Drawing.Image.FromHbitmap(hBitmap);
             CommonHelper.ReleaseDC(hDesktop, hdcSrc);
             CommonHelper.DeleteDC(hdcDest);
@@ -1940,12 +1940,12 @@ namespace ArcGIS
 
                     return;
                 }
-                NetHelper.AuthorizeError AuthorizeError = JsonConvert.DeserializeObject<NetHelper.AuthorizeError>(httpResult.Body);
-                if (AuthorizeError.ErrorDetails != null)
+                NetHelper.AuthorizeError authorizeError = JsonConvert.DeserializeObject<NetHelper.AuthorizeError>(httpResult.Body);
+                if (authorizeError.ErrorDetails != null)
                 {
                     // The service reports token problems in the JSON body. The HTTP status is still OK
                     // at this point.
-                    switch (AuthorizeError.ErrorDetails.Code)
+                    switch (authorizeError.ErrorDetails.Code)
                     {
                         // When the token has expired, it is refreshed if the refresh window, counted
                         // from RequestTime, is still open. Otherwise the user logs in again. Either
@@ -2765,9 +2765,9 @@ namespace ArcGIS
 
             using (Transaction trans = Cad.StartTransaction)
             {
-                objLst.ForEach(objId =>
+                objLst.ForEach(objIdPair =>
                 {
-                    DBObject dpObjClass = trans.GetObject((ObjectId)objId[0], OpenMode.ForRead);
+                    DBObject dpObjClass = trans.GetObject((ObjectId)objIdPair[0], OpenMode.ForRead);
                     Entity tempEntity = dpObjClass as Entity;
                     if (tempEntity != null)
                     {

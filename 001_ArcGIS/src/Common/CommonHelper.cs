@@ -21,8 +21,8 @@ namespace ArcGIS.Common
         {
             public int left;
             public int top;
-            public int Width;
-            public int Height;
+            public int right;
+            public int bottom;
         }
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
@@ -94,14 +94,14 @@ namespace ArcGIS.Common
             reader.XmlResolver = null;
             System.Xml.XmlReaderSettings settings = new System.Xml.XmlReaderSettings();
 
-            ResourceDictionary obj = System.Windows.Markup.XamlReader.Load(System.Xml.XmlReader.Create(reader,
+            ResourceDictionary resourceDic = System.Windows.Markup.XamlReader.Load(System.Xml.XmlReader.Create(reader,
                 settings)) as ResourceDictionary;
-            if (obj == null)
+            if (resourceDic == null)
             {
                 return null;
             }
 
-            return obj.Count > 0 ? obj : null;
+            return resourceDic.Count > 0 ? resourceDic : null;
         }
 
 

@@ -81,8 +81,8 @@ namespace ArcGIS.Forms
             var arSubtype = AttrDt.Select(szSubtype + " = '" + this.cmb_subType.SelectedItem.ToString().Replace("'", "''") + "'");
             // CopyToDataTable throws on an empty row set, so when nothing matches an empty clone
             // keeps the same columns in the grid.
-            var _dt = arSubtype.Length > 0 ? arSubtype.CopyToDataTable() : AttrDt.Clone();
-            dataGrd_Attributes.ItemsSource = _dt.DefaultView;
+            var subtypeDt = arSubtype.Length > 0 ? arSubtype.CopyToDataTable() : AttrDt.Clone();
+            dataGrd_Attributes.ItemsSource = subtypeDt.DefaultView;
         }
 
         private void Btn_zoomToEntity_Click(object sender, RoutedEventArgs e)

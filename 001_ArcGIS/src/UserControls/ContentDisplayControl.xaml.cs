@@ -345,7 +345,7 @@ namespace ArcGIS.UserControls
 			WebFeatureSelector webFeatureSelector = new WebFeatureSelector(webFeatureLayerInfo, null);
 			// Builds the sublayer key from the service full name and the sublayer node name, e.g.
 			// service "S" and sublayer "L" give "ESRI_S_L".
-			string theValue = string.Format("ESRI_{0}_{1}", webFeatureLayerInfo.ServiceFullName, node.NodeName);
+			string subLayerName = string.Format("ESRI_{0}_{1}", webFeatureLayerInfo.ServiceFullName, node.NodeName);
 			int index = parentMenuItem.Items.IndexOf(menuItem);
 			if (index != 0)
 			{
@@ -353,11 +353,11 @@ namespace ArcGIS.UserControls
 				{
 					return;
 				}
-				webFeatureSelector.SelectObjectsFromWebFeature(theValue);
+				webFeatureSelector.SelectObjectsFromWebFeature(subLayerName);
 			}
 			else
 			{
-				webFeatureSelector.SelectAllFromWebFeature(theValue);
+				webFeatureSelector.SelectAllFromWebFeature(subLayerName);
 				return;
 			}
 		}

@@ -410,12 +410,12 @@ namespace ArcGIS.UserControls
         var mouseX = System.Windows.Input.Mouse.GetPosition(sender as System.Windows.Controls.UserControl).X;
         var mouseY = System.Windows.Input.Mouse.GetPosition(sender as System.Windows.Controls.UserControl).Y;
         // PointToScreen gives device pixels, while Top and Left take device-independent units, so
-        // the point is divided by DPI/96. At 144 DPI, p is 1.5 and a screen X of 900 becomes 600.
+        // the point is divided by DPI/96. At 144 DPI, dpiScale is 1.5 and a screen X of 900 becomes 600.
         using System.Drawing.Graphics screenGraphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
-        double p = screenGraphics.DpiX / 96;
+        double dpiScale = screenGraphics.DpiX / 96;
 
-        tct.Top = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).Y / p;
-        tct.Left = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).X / p;
+        tct.Top = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).Y / dpiScale;
+        tct.Left = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).X / dpiScale;
 
         tct.Show();
 

@@ -55,10 +55,10 @@ namespace ArcGIS.UserControls
             cs = $"{{\"latestWkid\":{cs}}}";
             cs = System.Web.HttpUtility.UrlEncode(cs);
             var strRequestUrl = string.Format(CultureInfo.InvariantCulture, "{0}SingleLine={1}&maxLocations=50&outFields=Addr_type%2CMatch_addr%2CStAddr%2CCity&outSR={2}&f=json", m_LocationRequestUrl, System.Web.HttpUtility.UrlEncode(txt_searchContent.Text), cs);
-            var arqst = new HttpRequestParameters(null, HttpRequestMethod.GET);
+            var httpParas = new HttpRequestParameters(null, HttpRequestMethod.GET);
             try
             {
-                arqst.Uri = new System.Uri(strRequestUrl);
+                httpParas.Uri = new System.Uri(strRequestUrl);
             }
             catch (System.Exception)
             {
@@ -68,7 +68,7 @@ namespace ArcGIS.UserControls
             }
 
             HttpResponseResult result;
-            WebRequestInvoke(arqst, out result);
+            WebRequestInvoke(httpParas, out result);
             // Any non-OK status clears both the list and the counter, so the count never shows
             // stale results.
             if (result.StatusCode != HttpStatusCode.OK)
