@@ -2287,7 +2287,7 @@ namespace ArcGIS
                             // stored in a dictionary.
                             if (namedDbDic.Contains("ACAD_GROUP"))
                             {
-                                DBDictionary groupDic = TopTrans.GetObject((ObjectId)namedDbDic["ACAD_GROUP"], OpenMode.ForWrite) as DBDictionary;
+                                DBDictionary groupDic = TopTrans.GetObject(namedDbDic["ACAD_GROUP"], OpenMode.ForWrite) as DBDictionary;
                                 groupDic.UpgradeOpen();
                                 groupDic.SetAt(Guid.NewGuid().ToString(), group);
                             }
@@ -2306,7 +2306,7 @@ namespace ArcGIS
                             // database's current layer.
                             if (layerTbl.Has(szEntityLayerName))
                                 polyline.LayerId = layerTbl[szEntityLayerName];
-                            polyline.ColorIndex = 256;
+                            polyline.ColorIndex = ColorIndex.ByLayer;
                             polyline.LineWeight = LineWeight.ByLayer;
                             blkTblRec.AppendEntity(polyline);
 
@@ -2753,8 +2753,7 @@ namespace ArcGIS
             // The area is drawn first and then stored, replacing any earlier area. Documents
             // without an entry are ignored.
             RxUtils.GsDrawProjectArea(bounding.Pt3dLB, bounding.Pt3dRT);
-            TransientProjectArea skpRect = new TransientProjectArea(bounding);
-            ArcGISInfoDic[CadDocument.FullPath].ProjectArea = skpRect;
+            ArcGISInfoDic[CadDocument.FullPath].ProjectArea = new TransientProjectArea(bounding);
         }
 
         public static void ZoomToFeatureLayer(List<object[]> objLst, string subLayerName = null)

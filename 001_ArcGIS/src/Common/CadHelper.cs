@@ -40,7 +40,7 @@ namespace ArcGIS.Common
 
             double dHalfWidth = view.Width / 2;
             double dHalfHeight = view.Height / 2;
-            var bbox = new BoundingBox()
+            bBox = new BoundingBox()
             {
                 XMin = view.CenterPoint.X - dHalfWidth,
                 YMin = view.CenterPoint.Y - dHalfHeight,
@@ -48,7 +48,6 @@ namespace ArcGIS.Common
                 YMax = view.CenterPoint.Y + dHalfHeight
             };
 
-            bBox = bbox;
             return true;
         }
 
@@ -74,7 +73,7 @@ namespace ArcGIS.Common
 
                 double dHalfWidth = vpRecord.Width / 2;
                 double dHalfHeight = vpRecord.Height / 2;
-                var bbox = new BoundingBox()
+                bBox = new BoundingBox()
                 {
                     XMin = vpRecord.CenterPoint.X - dHalfWidth,
                     YMin = vpRecord.CenterPoint.Y - dHalfHeight,
@@ -82,7 +81,6 @@ namespace ArcGIS.Common
                     YMax = vpRecord.CenterPoint.Y + dHalfHeight
                 };
 
-                bBox = bbox;
                 return true;
             }
         }

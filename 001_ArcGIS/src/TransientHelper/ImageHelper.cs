@@ -37,7 +37,7 @@ namespace ArcGIS.TransientHelper
 
             Buffer.MemoryCopy((void*)imgData.Scan0, (void*)data, nPixels, nPixels);
 
-            var img = new ImageBGRA32((uint)width, (uint)height, data);
+            var img = new ImageBGRA32((uint)width, height, data);
             bmp.UnlockBits(imgData);
 
             bmp.RotateFlip(System.Drawing.RotateFlipType.RotateNoneFlipY);

@@ -206,7 +206,7 @@ namespace ArcGIS.UserControls
 			while (index-- > 0)
 			{
 				JsonMapImageDetail jsonMapImageDetail = this.viewModel.MapNodeList[index].WrappedContent as JsonMapImageDetail;
-				this.viewModel.MapNodeList[index].IsSelected = new bool?(menuItem.IsChecked);
+				this.viewModel.MapNodeList[index].IsSelected = menuItem.IsChecked;
 				this.viewModel.SwitchVisibility(jsonMapImageDetail, menuItem.IsChecked);
 			}
 		}
@@ -233,8 +233,7 @@ namespace ArcGIS.UserControls
 			// Each transparency menu item carries its value as a numeric string in Tag, and
 			// int.Parse throws on anything else.
 			int transparency = int.Parse((string)(sender as MenuItem).Tag);
-			System.Collections.ObjectModel.ObservableCollection<Node> mapNodeList = this.viewModel.MapNodeList;
-			foreach (Node node in mapNodeList)
+			foreach (Node node in this.viewModel.MapNodeList)
 			{
 				JsonMapImageDetail mapDetail = node.WrappedContent as JsonMapImageDetail;
 				TransparencyControl.AdjustTransparency(mapDetail, transparency, false);
@@ -380,7 +379,7 @@ namespace ArcGIS.UserControls
 				return false;
 			}
 			webFeatureInfo = (node.WrappedContent as WebFeatureLayerInfo);
-			return webFeatureInfo == null ? false : true;
+			return webFeatureInfo != null;
 		}
 
 		private void TreeViewItem_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
@@ -397,7 +396,7 @@ namespace ArcGIS.UserControls
 
 		private DependencyObject VisualUpwardSearch<T>(DependencyObject source)
 		{
-			while (source != null && ((object)source).GetType() != typeof(T))
+			while (source != null && source.GetType() != typeof(T))
 			{
 				source = VisualTreeHelper.GetParent(source);
 			}

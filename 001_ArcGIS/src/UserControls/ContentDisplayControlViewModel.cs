@@ -624,8 +624,7 @@ namespace ArcGIS.UserControls
 
     public void IdentifyWebFeature_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
     {
-      object parameter = e.Parameter;
-      Node node = parameter as Node;
+      Node node = e.Parameter as Node;
       if (node == null) return;
 
       WebFeatureLayerInfo webFeatureLayer = node.WrappedContent as WebFeatureLayerInfo;
@@ -704,8 +703,7 @@ namespace ArcGIS.UserControls
     /// <param name="e"></param>
     public void ChangeWebFeatureLockStatusCb_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
     {
-      object parameter = e.Parameter;
-      Node node = parameter as Node;
+      Node node = e.Parameter as Node;
       if (node == null) return;
 
       WebFeatureLayerInfo webFeatureLayer = node.WrappedContent as WebFeatureLayerInfo;
@@ -803,8 +801,7 @@ namespace ArcGIS.UserControls
     /// <param name="e"></param>
     public void ChangeWebFeatureLeafLockStatusCb_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
     {
-      object parameter = e.Parameter;
-      Node node = parameter as Node;
+      Node node = e.Parameter as Node;
       if (node == null) return;
 
       // 修改对象杠杆单击事件状态

@@ -188,13 +188,13 @@ namespace ArcGIS.WorldMapImage
                     bIsFirstUpDate = true;
                 }
                 CurrentImagePath = szImagePath;
-                m_TransientImage.UpdateImage(MapGUID, CurrentImagePath, ViewportNumber, ImageHelper.CadTransparencyToImageTransparency(MapTransparency), bBox, bIsFirstUpDate); ;
+                m_TransientImage.UpdateImage(MapGUID, CurrentImagePath, ViewportNumber, ImageHelper.CadTransparencyToImageTransparency(MapTransparency), bBox, bIsFirstUpDate);
                 CADFramework.Cad.Editor.UpdateScreen();
                 // Recorded only after a successful draw, so a failed request will be retried on
                 // the next call.
-                CurrentBounding = bBox; ;
+                CurrentBounding = bBox;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
