@@ -125,7 +125,7 @@ namespace ArcGIS.Common
         /// The document must be locked because model space is modified. A false return leaves the
         /// using block without Commit, so nothing created so far is kept.
         /// </summary>
-        public static bool InsertRasterImage(string strImgPath, Point3d pt3dImgPos, int dWidth, int dHeight)
+        public static bool InsertRasterImage(string strImgPath, Point3d pt3dImgPos, int iWidth, int iHeight)
         {
             using (var doc = Cad.LockDocument)
             {
@@ -151,9 +151,9 @@ namespace ArcGIS.Common
                     // so it is database-resident when reactors link it to its definition.
                     RasterImage.EnableReactors(true);
                     img.AssociateRasterDef(imageDef);
-                    // The axis vectors set the size in drawing units, e.g. dWidth 200 and dHeight
+                    // The axis vectors set the size in drawing units, e.g. iWidth 200 and iHeight
                     // 100 give an image 200 units wide and 100 high with its corner at pt3dImgPos.
-                    img.Orientation = new CoordinateSystem3d(pt3dImgPos, new Vector3d(dWidth, 0, 0), new Vector3d(0, dHeight, 0));
+                    img.Orientation = new CoordinateSystem3d(pt3dImgPos, new Vector3d(iWidth, 0, 0), new Vector3d(0, iHeight, 0));
 
                     trans.Commit();
                 }

@@ -31,11 +31,11 @@ namespace ArcGIS.TransientHelper
             uint height = (uint)bmp.Height;
             // At 4 bytes per pixel the rows are tightly packed, with stride equal to width times
             // bytes per pixel; for example 800 x 600 x 4 gives 1,920,000 bytes.
-            long nPixels = width * height * bytesPerPixel;
+            long nBytes = width * height * bytesPerPixel;
             // This unmanaged buffer is handed to ImageBGRA32 and is not freed here.
-            IntPtr data = Marshal.AllocHGlobal((int)nPixels);
+            IntPtr data = Marshal.AllocHGlobal((int)nBytes);
 
-            Buffer.MemoryCopy((void*)imgData.Scan0, (void*)data, nPixels, nPixels);
+            Buffer.MemoryCopy((void*)imgData.Scan0, (void*)data, nBytes, nBytes);
 
             var img = new ImageBGRA32((uint)width, height, data);
             bmp.UnlockBits(imgData);

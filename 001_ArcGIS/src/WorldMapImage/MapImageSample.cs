@@ -179,16 +179,16 @@ namespace ArcGIS.WorldMapImage
                 if (Abort)
                     return;
 
-                bool bIsFirstUpDate = false;
+                bool bIsFirstUpdate = false;
                 // The transient object is created lazily, and the first update is flagged so that
                 // it is added rather than modified.
                 if (m_TransientImage == null)
                 {
                     m_TransientImage = new TransientImageArea();
-                    bIsFirstUpDate = true;
+                    bIsFirstUpdate = true;
                 }
                 CurrentImagePath = szImagePath;
-                m_TransientImage.UpdateImage(MapGUID, CurrentImagePath, ViewportNumber, ImageHelper.CadTransparencyToImageTransparency(MapTransparency), bBox, bIsFirstUpDate);
+                m_TransientImage.UpdateImage(MapGUID, CurrentImagePath, ViewportNumber, ImageHelper.CadTransparencyToImageTransparency(MapTransparency), bBox, bIsFirstUpdate);
                 CADFramework.Cad.Editor.UpdateScreen();
                 // Recorded only after a successful draw, so a failed request will be retried on
                 // the next call.
