@@ -40,7 +40,7 @@ namespace ArcGIS.Common
 
             double dHalfWidth = view.Width / 2;
             double dHalfHeight = view.Height / 2;
-            var bbox = new BoundingBox()
+            bBox = new BoundingBox()
             {
                 XMin = view.CenterPoint.X - dHalfWidth,
                 YMin = view.CenterPoint.Y - dHalfHeight,
@@ -48,7 +48,6 @@ namespace ArcGIS.Common
                 YMax = view.CenterPoint.Y + dHalfHeight
             };
 
-            bBox = bbox;
             return true;
         }
 
@@ -74,7 +73,7 @@ namespace ArcGIS.Common
 
                 double dHalfWidth = vpRecord.Width / 2;
                 double dHalfHeight = vpRecord.Height / 2;
-                var bbox = new BoundingBox()
+                bBox = new BoundingBox()
                 {
                     XMin = vpRecord.CenterPoint.X - dHalfWidth,
                     YMin = vpRecord.CenterPoint.Y - dHalfHeight,
@@ -82,7 +81,6 @@ namespace ArcGIS.Common
                     YMax = vpRecord.CenterPoint.Y + dHalfHeight
                 };
 
-                bBox = bbox;
                 return true;
             }
         }
@@ -127,7 +125,7 @@ namespace ArcGIS.Common
         /// The document must be locked because model space is modified. A false return leaves the
         /// using block without Commit, so nothing created so far is kept.
         /// </summary>
-        public static bool InsertRasterImage(string strImgPath, Point3d pt3dImgPos, int dWidth, int dHeight)
+        public static bool InsertRasterImage(string strImgPath, Point3d pt3dImgPos, int iWidth, int iHeight)
         {
             using (var doc = Cad.LockDocument)
             {
@@ -153,9 +151,9 @@ namespace ArcGIS.Common
                     // so it is database-resident when reactors link it to its definition.
                     RasterImage.EnableReactors(true);
                     img.AssociateRasterDef(imageDef);
-                    // The axis vectors set the size in drawing units, e.g. dWidth 200 and dHeight
+                    // The axis vectors set the size in drawing units, e.g. iWidth 200 and iHeight
                     // 100 give an image 200 units wide and 100 high with its corner at pt3dImgPos.
-                    img.Orientation = new CoordinateSystem3d(pt3dImgPos, new Vector3d(dWidth, 0, 0), new Vector3d(0, dHeight, 0));
+                    img.Orientation = new CoordinateSystem3d(pt3dImgPos, new Vector3d(iWidth, 0, 0), new Vector3d(0, iHeight, 0));
 
                     trans.Commit();
                 }

@@ -206,7 +206,7 @@ namespace ArcGIS.UserControls
 			while (index-- > 0)
 			{
 				JsonMapImageDetail jsonMapImageDetail = this.viewModel.MapNodeList[index].WrappedContent as JsonMapImageDetail;
-				this.viewModel.MapNodeList[index].IsSelected = new bool?(menuItem.IsChecked);
+				this.viewModel.MapNodeList[index].IsSelected = menuItem.IsChecked;
 				this.viewModel.SwitchVisibility(jsonMapImageDetail, menuItem.IsChecked);
 			}
 		}
@@ -215,7 +215,7 @@ namespace ArcGIS.UserControls
 		{
 			// Change notifications are switched off while lock flags are rewritten on every layer
 			// and sublayer; the call below then applies the lock state to all layers.
-			ArcGISCommand.IsRegistDBObjectModifiedEvent(false);
+			ArcGISCommand.IsRegisterDBObjectModifiedEvent(false);
 			MenuItem menuItem = sender as MenuItem;
 			foreach (Node webFeatureNode in this.viewModel.WebFeatureNodeList)
 			{
@@ -233,8 +233,7 @@ namespace ArcGIS.UserControls
 			// Each transparency menu item carries its value as a numeric string in Tag, and
 			// int.Parse throws on anything else.
 			int transparency = int.Parse((string)(sender as MenuItem).Tag);
-			System.Collections.ObjectModel.ObservableCollection<Node> mapNodeList = this.viewModel.MapNodeList;
-			foreach (Node node in mapNodeList)
+			foreach (Node node in this.viewModel.MapNodeList)
 			{
 				JsonMapImageDetail mapDetail = node.WrappedContent as JsonMapImageDetail;
 				TransparencyControl.AdjustTransparency(mapDetail, transparency, false);
@@ -345,7 +344,7 @@ namespace ArcGIS.UserControls
 			WebFeatureSelector webFeatureSelector = new WebFeatureSelector(webFeatureLayerInfo, null);
 			// Builds the sublayer key from the service full name and the sublayer node name, e.g.
 			// service "S" and sublayer "L" give "ESRI_S_L".
-			string theValue = string.Format("ESRI_{0}_{1}", webFeatureLayerInfo.ServiceFullName, node.NodeName);
+			string subLayerName = string.Format("ESRI_{0}_{1}", webFeatureLayerInfo.ServiceFullName, node.NodeName);
 			int index = parentMenuItem.Items.IndexOf(menuItem);
 			if (index != 0)
 			{
@@ -353,11 +352,11 @@ namespace ArcGIS.UserControls
 				{
 					return;
 				}
-				webFeatureSelector.SelectObjectsFromWebFeature(theValue);
+				webFeatureSelector.SelectObjectsFromWebFeature(subLayerName);
 			}
 			else
 			{
-				webFeatureSelector.SelectAllFromWebFeature(theValue);
+				webFeatureSelector.SelectAllFromWebFeature(subLayerName);
 				return;
 			}
 		}
@@ -380,7 +379,7 @@ namespace ArcGIS.UserControls
 				return false;
 			}
 			webFeatureInfo = (node.WrappedContent as WebFeatureLayerInfo);
-			return webFeatureInfo == null ? false : true;
+			return webFeatureInfo != null;
 		}
 
 		private void TreeViewItem_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
@@ -397,7 +396,7 @@ namespace ArcGIS.UserControls
 
 		private DependencyObject VisualUpwardSearch<T>(DependencyObject source)
 		{
-			while (source != null && ((object)source).GetType() != typeof(T))
+			while (source != null && source.GetType() != typeof(T))
 			{
 				source = VisualTreeHelper.GetParent(source);
 			}

@@ -119,11 +119,11 @@ namespace ArcGIS.WorldMapImage
                 //BBoxSR
                 if (ArcGISCommand.ArcGISInfoDic.Keys.Contains(CadDocument.FullPath))
                 {
-                    property.BBoxSR = CoordinateHelper.GetJsonCoordiante(ArcGISCommand.ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem, true);
+                    property.BBoxSR = CoordinateHelper.GetJsonCoordinate(ArcGISCommand.ArcGISInfoDic[CadDocument.FullPath].CoordinateSystem, true);
                 }
                 if (string.IsNullOrEmpty(property.BBoxSR))
                 {
-                    property.BBoxSR = CoordinateHelper.GetJsonCoordiante(ArcGISCommand.ProjectedCoordinate.Find(coord => coord.WKID == 3857), false);
+                    property.BBoxSR = CoordinateHelper.GetJsonCoordinate(ArcGISCommand.ProjectedCoordinate.Find(coord => coord.WKID == 3857), false);
                 }
 
                 //Size
@@ -179,22 +179,22 @@ namespace ArcGIS.WorldMapImage
                 if (Abort)
                     return;
 
-                bool bIsFirstUpDate = false;
+                bool bIsFirstUpdate = false;
                 // The transient object is created lazily, and the first update is flagged so that
                 // it is added rather than modified.
                 if (m_TransientImage == null)
                 {
                     m_TransientImage = new TransientImageArea();
-                    bIsFirstUpDate = true;
+                    bIsFirstUpdate = true;
                 }
                 CurrentImagePath = szImagePath;
-                m_TransientImage.UpdateImage(MapGUID, CurrentImagePath, ViewportNumber, ImageHelper.CadTransparencyToImageTransparency(MapTransparency), bBox, bIsFirstUpDate); ;
+                m_TransientImage.UpdateImage(MapGUID, CurrentImagePath, ViewportNumber, ImageHelper.CadTransparencyToImageTransparency(MapTransparency), bBox, bIsFirstUpdate);
                 CADFramework.Cad.Editor.UpdateScreen();
                 // Recorded only after a successful draw, so a failed request will be retried on
                 // the next call.
-                CurrentBounding = bBox; ;
+                CurrentBounding = bBox;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }

@@ -410,12 +410,12 @@ namespace ArcGIS.UserControls
         var mouseX = System.Windows.Input.Mouse.GetPosition(sender as System.Windows.Controls.UserControl).X;
         var mouseY = System.Windows.Input.Mouse.GetPosition(sender as System.Windows.Controls.UserControl).Y;
         // PointToScreen gives device pixels, while Top and Left take device-independent units, so
-        // the point is divided by DPI/96. At 144 DPI, p is 1.5 and a screen X of 900 becomes 600.
+        // the point is divided by DPI/96. At 144 DPI, dpiScale is 1.5 and a screen X of 900 becomes 600.
         using System.Drawing.Graphics screenGraphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
-        double p = screenGraphics.DpiX / 96;
+        double dpiScale = screenGraphics.DpiX / 96;
 
-        tct.Top = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).Y / p;
-        tct.Left = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).X / p;
+        tct.Top = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).Y / dpiScale;
+        tct.Left = (sender as System.Windows.Controls.UserControl).PointToScreen(new System.Windows.Point(mouseX, mouseY)).X / dpiScale;
 
         tct.Show();
 
@@ -624,8 +624,7 @@ namespace ArcGIS.UserControls
 
     public void IdentifyWebFeature_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
     {
-      object parameter = e.Parameter;
-      Node node = parameter as Node;
+      Node node = e.Parameter as Node;
       if (node == null) return;
 
       WebFeatureLayerInfo webFeatureLayer = node.WrappedContent as WebFeatureLayerInfo;
@@ -704,8 +703,7 @@ namespace ArcGIS.UserControls
     /// <param name="e"></param>
     public void ChangeWebFeatureLockStatusCb_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
     {
-      object parameter = e.Parameter;
-      Node node = parameter as Node;
+      Node node = e.Parameter as Node;
       if (node == null) return;
 
       WebFeatureLayerInfo webFeatureLayer = node.WrappedContent as WebFeatureLayerInfo;
@@ -713,7 +711,7 @@ namespace ArcGIS.UserControls
 
       // 修改对象杠杆单击事件状态
       // 是服务图层
-      ArcGISCommand.IsRegistDBObjectModifiedEvent(false);
+      ArcGISCommand.IsRegisterDBObjectModifiedEvent(false);
 
       if (string.IsNullOrEmpty(node.FatherNodeName))
       {
@@ -803,12 +801,11 @@ namespace ArcGIS.UserControls
     /// <param name="e"></param>
     public void ChangeWebFeatureLeafLockStatusCb_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
     {
-      object parameter = e.Parameter;
-      Node node = parameter as Node;
+      Node node = e.Parameter as Node;
       if (node == null) return;
 
       // 修改对象杠杆单击事件状态
-      ArcGISCommand.IsRegistDBObjectModifiedEvent(false);
+      ArcGISCommand.IsRegisterDBObjectModifiedEvent(false);
 
       ArcGISCommand.WebFeatureLayerLockStatusControl(false, node.IsLocked, node.NodeName);
 
