@@ -9,7 +9,7 @@ namespace ExpressTools
     public partial class TSpaceInvaders
         {
             /// <summary>
-            /// Cached corner outlines per selected object, filled in step 1 and read by the
+            /// Cached corner outlines per selected object, filled from the selection and read by the
             /// crossing test and by the zoom step; cleared at the start and end of each run.
             /// </summary>
             private static Dictionary<ObjectId, List<Point3dCollection>> EntityExtentsDic = new Dictionary<ObjectId, List<Point3dCollection>>();
@@ -39,7 +39,6 @@ namespace ExpressTools
                 // Switches HIGHLIGHT to 1 and PICKSTYLE to 0 for the run; the saved values are put
                 // back when the method returns, on every path.
                 using SystemVariablesControl systemVariablesControl = new SystemVariablesControl();
-                //step 1
                 using (Transaction trans = CADFramework.Cad.StartTransaction)
                 {
                     foreach (SelectedObject item in selSet)
@@ -54,7 +53,6 @@ namespace ExpressTools
                     }
                     trans.Commit();
                 }
-                //step 2
                 int iMax = 0;
                 // Meter limit is the total outline count, since the meter advances once per
                 // outline rather than once per object.
@@ -92,9 +90,8 @@ namespace ExpressTools
                     pm.Stop();
                 }
 
-                // Puts back the view saved before step 2, since every test moved it.
+                // Puts back the view saved before the crossing tests, since every test moved it.
                 CADFramework.Cad.Editor.SetCurrentView(viewTabRecord);
-                //step 3
                 if (lstCrossTextObjId.Count > 0)
                 {
                     CADFramework.CadEditor.AddKeyword("Yes", RxEntryPoint<ExpressToolsLocalSetting>.L("IDK_Yes_Local"), RxEntryPoint<ExpressToolsLocalSetting>.L("IDK_Yes_Display"));
@@ -163,7 +160,6 @@ namespace ExpressTools
                 // Relocks the layers before changing the selection, on both the review and the
                 // direct path.
                 LayerStatusControl(false);
-                //final step 4
                 CADFramework.Cad.Editor.SetImpliedSelection(lstSelectedObjId.ToArray());
 
                 // The localized message uses "*" as the placeholder for the count.

@@ -98,7 +98,7 @@ namespace ExpressTools.Redir
                 }
             }
 
-            //第二步根据界面的先行设置，转到后续的流程
+            //根据界面的先行设置，转到后续的流程
             CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Find and replace directory names"));
 
             bool isInvalid = false;
