@@ -77,7 +77,7 @@ namespace ExpressTools.Propulate
 
         public static bool SetActiveTemplate(string newTemplatePath = "")
         {
-            string prevTemplatePath = GetDefaultTempaltePath();
+            string prevTemplatePath = GetDefaultTemplatePath();
 
             if (string.IsNullOrEmpty(newTemplatePath))
             {
@@ -106,7 +106,7 @@ namespace ExpressTools.Propulate
             {
                 if (string.IsNullOrEmpty(dwgDir))
                 {
-                    outerDir = FolderFromFullPath(GetDefaultTempaltePath());
+                    outerDir = FolderFromFullPath(GetDefaultTemplatePath());
                 }
                 else
                 {
@@ -354,17 +354,17 @@ namespace ExpressTools.Propulate
             sb.Append(ExpressToolsLocalSetting.L("Revision number") + ": " + dSI.RevisionNumber + "\r\n");
 
 
-            System.Collections.IDictionaryEnumerator enumerater = dSI.CustomProperties;
+            System.Collections.IDictionaryEnumerator enumerator = dSI.CustomProperties;
             int count = 0;
             StringBuilder customInfor = new StringBuilder();
-            while (enumerater.MoveNext())
+            while (enumerator.MoveNext())
             {
                 // Post-increment means the check passes for count 0 through 10, so at most eleven
                 // custom properties are listed and any beyond that are silently omitted.
                 if (count++ > 10)
                     break;
 
-                customInfor.Append("\r\n" + enumerater.Key.ToString() + "     " + enumerater.Value.ToString());
+                customInfor.Append("\r\n" + enumerator.Key.ToString() + "     " + enumerator.Value.ToString());
             }
             if (customInfor.Length == 0)
             {
@@ -727,7 +727,7 @@ namespace ExpressTools.Propulate
         public static TemplateInfor GetDefaultTemplate()
         {
             TemplateInfor templateInfor = new TemplateInfor();
-            if (!GetTemplateInfor(GetDefaultTempaltePath(), templateInfor, false))
+            if (!GetTemplateInfor(GetDefaultTemplatePath(), templateInfor, false))
                 templateInfor = null;
             return templateInfor;
         }
@@ -735,7 +735,7 @@ namespace ExpressTools.Propulate
         /// <summary>
         /// 获取默认预设图纸路径
         /// </summary>
-        public static string GetDefaultTempaltePath()
+        public static string GetDefaultTemplatePath()
         {
             ReadRegInfor(propulateKeys, out string defaultPath, key_TEMPLATE);
 
@@ -967,9 +967,9 @@ namespace ExpressTools.Propulate
 
             int count = 0;
 
-            System.Collections.IDictionaryEnumerator enmu = dSI.CustomProperties;
+            System.Collections.IDictionaryEnumerator enumerator = dSI.CustomProperties;
 
-            while (enmu.MoveNext())
+            while (enumerator.MoveNext())
             {
                 // Stops after eleven entries: the post-increment lets count reach 11 before the
                 // break, so at most eleven custom properties are copied, into Custom1a/b through
@@ -980,8 +980,8 @@ namespace ExpressTools.Propulate
 
                 System.Reflection.PropertyInfo keyPropertyInfor = typeof(TemplateInfor).GetProperty($"Custom{count}a");
                 System.Reflection.PropertyInfo valuePropertyInfor = typeof(TemplateInfor).GetProperty($"Custom{count}b");
-                keyPropertyInfor.SetValue(tplInfor, enmu.Key.ToString());
-                valuePropertyInfor.SetValue(tplInfor, enmu.Value.ToString());
+                keyPropertyInfor.SetValue(tplInfor, enumerator.Key.ToString());
+                valuePropertyInfor.SetValue(tplInfor, enumerator.Value.ToString());
             }
 
             return true;

@@ -35,7 +35,7 @@ namespace ExpressTools.Propulate
                 return;
             }
             CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Default template file is:{0}"),
-                PropulateHelper.GetDefaultTempaltePath());
+                PropulateHelper.GetDefaultTemplatePath());
             do
             {
                 CadEditor.AddKeyword(m_strActiveTemplate, RxEntryPoint<ExpressToolsLocalSetting>.L("IDK_ActiveTemplate_Local"),
@@ -80,7 +80,7 @@ namespace ExpressTools.Propulate
             PropulateHelper.SetActiveTemplate("");
 
             CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Default template file is:{0}"),
-                PropulateHelper.GetDefaultTempaltePath());
+                PropulateHelper.GetDefaultTemplatePath());
         }
 
         void OpenTemplateEditor()
@@ -89,17 +89,17 @@ namespace ExpressTools.Propulate
             {
                 return;
             }
-            string s = PropulateHelper.GetDefaultTempaltePath();
+            string s = PropulateHelper.GetDefaultTemplatePath();
             TemplateEditor dlg = new TemplateEditor();
             dlg.ShowDialog();
             // The editor dialog can change the default template, so the path is read again and
             // reported only when it differs.
-            string s2 = PropulateHelper.GetDefaultTempaltePath();
+            string s2 = PropulateHelper.GetDefaultTemplatePath();
             //提示默认路径发生了改变
             if (s != s2)
             {
                 CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Default template file is:{0}"),
-                    PropulateHelper.GetDefaultTempaltePath());
+                    PropulateHelper.GetDefaultTemplatePath());
             }
         }
 

@@ -54,7 +54,7 @@ namespace ExpressTools.Propulate
             Height = 580;
             Width = 400;
             Resources = CADFramework.RxEntryPoint<ExpressToolsLocalSetting>.lanSetting.TransTable;
-            CurrentTemplatePath = PropulateHelper.GetDefaultTempaltePath();
+            CurrentTemplatePath = PropulateHelper.GetDefaultTemplatePath();
             // This blank baseline is what the editor shows when there is no default template path.
             OriginalTemplateInfor = new TemplateInfor();
             RefreshCurrentTemplate();
@@ -175,12 +175,12 @@ namespace ExpressTools.Propulate
 
         void ClearAllText(UIElement uiElement)
         {
-            void CleatTextBoxText(UIElement temp)
+            void ClearTextBoxText(UIElement temp)
             {
                 if (temp is TextBox textBox) { textBox.Clear(); }
             }
 
-            CheckChildUI(uiElement, CleatTextBoxText);
+            CheckChildUI(uiElement, ClearTextBoxText);
         }
 
         #endregion

@@ -54,10 +54,10 @@ namespace ExpressTools.Redir
                     // case-insensitively after a comma in the option list, so "x" or "XR" selects
                     // Xrefs. The token goes into the pattern escaped, so it is matched as typed.
                     string pattern = @",(" + Regex.Escape(nArrStr[i]) + @"\w*),?";
-                    string matcheStr = Regex.Match(options, pattern, RegexOptions.IgnoreCase).Groups[1].Value;
-                    if (optnStrList.Contains(matcheStr))
+                    string matchStr = Regex.Match(options, pattern, RegexOptions.IgnoreCase).Groups[1].Value;
+                    if (optnStrList.Contains(matchStr))
                     {
-                        optionsArr[optnStrList.IndexOf(matcheStr)] = true;
+                        optionsArr[optnStrList.IndexOf(matchStr)] = true;
                         // Despite its name, this flag becomes true once any token is recognised,
                         // and the loop stops then. Unrecognised tokens among valid ones are
                         // dropped silently.
@@ -429,14 +429,14 @@ namespace ExpressTools.Redir
                         // once. The count before the call shows whether the primary font was
                         // changed.
                         int countOfBefore = changedEntCount[0];
-                        bool isAddCout = true;
-                        string result = record.RedirFont(path1, path2, false, isAddCout, changedEntCount);
+                        bool isAddCount = true;
+                        string result = record.RedirFont(path1, path2, false, isAddCount, changedEntCount);
 
                         if (changedEntCount[0] > countOfBefore)
                         {
-                            isAddCout = false;
+                            isAddCount = false;
                         }
-                        result = result + "\n" + record.RedirFont(path1, path2, true, isAddCout, changedEntCount);
+                        result = result + "\n" + record.RedirFont(path1, path2, true, isAddCount, changedEntCount);
 
                         sb.AppendLine(result);
                     }
@@ -458,14 +458,14 @@ namespace ExpressTools.Redir
         private static string RedirFont(this TextStyleTableRecord fontRecord, string path1, string path2, bool isBig, bool addCount, int[] changedEntCount)
         {
             string oldFileName = "";
-            string newFileNmae = "";
+            string newFileName = "";
             if (!isBig)
             {
                 oldFileName = fontRecord.FileName;
-                newFileNmae = GetNewFileName(oldFileName, path1, path2, "font", true);
-                if (!string.IsNullOrEmpty(newFileNmae))
+                newFileName = GetNewFileName(oldFileName, path1, path2, "font", true);
+                if (!string.IsNullOrEmpty(newFileName))
                 {
-                    fontRecord.FileName = newFileNmae;
+                    fontRecord.FileName = newFileName;
                     changedEntCount[0]++;
                 }
                 else
@@ -476,10 +476,10 @@ namespace ExpressTools.Redir
             else
             {
                 oldFileName = fontRecord.BigFontFileName;
-                newFileNmae = GetNewFileName(oldFileName, path1, path2, "font", true);
-                if (!string.IsNullOrEmpty(newFileNmae))
+                newFileName = GetNewFileName(oldFileName, path1, path2, "font", true);
+                if (!string.IsNullOrEmpty(newFileName))
                 {
-                    fontRecord.BigFontFileName = newFileNmae;
+                    fontRecord.BigFontFileName = newFileName;
                     if (addCount)
                     {
                         changedEntCount[0]++;
@@ -492,7 +492,7 @@ namespace ExpressTools.Redir
 
             }
 
-            return FormatStr("STYLE", fontRecord.Name, oldFileName + "->" + newFileNmae);
+            return FormatStr("STYLE", fontRecord.Name, oldFileName + "->" + newFileName);
 
         }
 

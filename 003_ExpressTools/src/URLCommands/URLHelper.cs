@@ -152,10 +152,10 @@ namespace ExpressTools.URLCommands
         {
             OrgViewInfo = new ViewInfo();
             OrgViewInfo.TabName = Cad.SysVar["ctab"].ToString();
-            OrgViewInfo.CVprot = Convert.ToInt32(Cad.SysVar["cvport"]);
+            OrgViewInfo.CVport = Convert.ToInt32(Cad.SysVar["cvport"]);
             if (OrgViewInfo.TabName != "Model")
             {
-                if (OrgViewInfo.CVprot < 2)
+                if (OrgViewInfo.CVport < 2)
                 {
                     OrgViewInfo.ViewType = ViewType.Paperspace; return;
                 }
@@ -171,7 +171,7 @@ namespace ExpressTools.URLCommands
         public static void RestoreDrawing()
         {
             Application.SetSystemVariable("ctab", OrgViewInfo.TabName);
-            if (OrgViewInfo.ViewType == ViewType.Modelspace) { Application.SetSystemVariable("cvport", OrgViewInfo.CVprot); }
+            if (OrgViewInfo.ViewType == ViewType.Modelspace) { Application.SetSystemVariable("cvport", OrgViewInfo.CVport); }
             else
             {
                 int cvPort = Convert.ToInt32(Application.GetSystemVariable("cvport"));
@@ -180,7 +180,7 @@ namespace ExpressTools.URLCommands
                     // A cvport below 2 means paper space is active, so the editor switches back
                     // into the model viewport first.
                     if (cvPort < 2) { Cad.Editor.SwitchToModelSpace(); }
-                    Application.SetSystemVariable("cvport", OrgViewInfo.CVprot); //We are doing this all over again since SwitchToModelSpace() does something strange to this variable.
+                    Application.SetSystemVariable("cvport", OrgViewInfo.CVport); //We are doing this all over again since SwitchToModelSpace() does something strange to this variable.
                     return;
                 }
                 //ViewType == PaperSpace
@@ -235,7 +235,7 @@ namespace ExpressTools.URLCommands
                 }
                 viewInfo.ViewType = ViewType.Paperspace;
             }
-            viewInfo.CVprot = Convert.ToInt32(Cad.SysVar["cvport"]);
+            viewInfo.CVport = Convert.ToInt32(Cad.SysVar["cvport"]);
             using (Transaction trans = Cad.StartTransaction)
             {
                 Entity? ent = trans.GetObject(item.Id, OpenMode.ForRead) as Entity;
@@ -358,7 +358,7 @@ namespace ExpressTools.URLCommands
         {
             try
             {
-                Application.SetSystemVariable("cvport", viewInfo.CVprot);
+                Application.SetSystemVariable("cvport", viewInfo.CVport);
                 // Passing false makes the saved height an absolute value: param / ViewHeight turns
                 // it into the factor needed to reach it.
                 ResetView(viewInfo, viewInfo.PtCenter, (double)viewInfo.Height, false);
@@ -461,11 +461,11 @@ namespace ExpressTools.URLCommands
         /// diagonal of 10 on a short side of 200 gives 10*3/200 = 0.15. A short side near zero
         /// gives 1.
         /// </summary>
-        private static double GetAppliedScale(double shortSide, double diaLength, double idelScale = 3)
+        private static double GetAppliedScale(double shortSide, double diaLength, double idealScale = 3)
         {
             if (shortSide < 0.000001) { return 1; }
             if (diaLength < shortSide && diaLength > ((shortSide * 1) / 8)) { return 1; }
-            return (diaLength * idelScale) / shortSide;
+            return (diaLength * idealScale) / shortSide;
         }
 
         private static Point3d GetEntCenter(Entity ent)

@@ -9,7 +9,7 @@ namespace ExpressTools.URLCommands
     {
         public string? TabName;
         public ViewType ViewType;
-        public int CVprot;
+        public int CVport;
         public Point2d PtCenter;
         public double? Height;
     }
