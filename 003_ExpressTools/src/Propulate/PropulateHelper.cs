@@ -525,11 +525,11 @@ namespace ExpressTools.Propulate
 
                 foreach (Gssoft.Gscad.DatabaseServices.ObjectId id in (trans.GetObject(bt[Gssoft.Gscad.DatabaseServices.BlockTableRecord.ModelSpace], Gssoft.Gscad.DatabaseServices.OpenMode.ForRead) as Gssoft.Gscad.DatabaseServices.BlockTableRecord))
                 {
-                    Gssoft.Gscad.DatabaseServices.RasterImage blkref = trans.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead) as Gssoft.Gscad.DatabaseServices.RasterImage;
-                    if (blkref == null)
+                    Gssoft.Gscad.DatabaseServices.RasterImage image = trans.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead) as Gssoft.Gscad.DatabaseServices.RasterImage;
+                    if (image == null)
                         continue;
 
-                    images.AppendLine("  " + blkref.Path);
+                    images.AppendLine("  " + image.Path);
                 }
                 trans.Commit();
             }
@@ -619,14 +619,14 @@ namespace ExpressTools.Propulate
                     {
                         string lineValue = sr.ReadLine();
 
-                        System.Reflection.PropertyInfo notesPropertyInfo = typeof(TemplateInfor).GetProperty("Comments");
+                        System.Reflection.PropertyInfo commentsPropertyInfo = typeof(TemplateInfor).GetProperty("Comments");
 
                         if (string.IsNullOrEmpty(lineValue))
                         {
                             // Blank lines are counted only while the last property read was
                             // Comments, since that is the one value that may run over several
                             // lines.
-                            if (alreadyProperties.Count > 0 && alreadyProperties[alreadyProperties.Count - 1] == notesPropertyInfo)
+                            if (alreadyProperties.Count > 0 && alreadyProperties[alreadyProperties.Count - 1] == commentsPropertyInfo)
                             {
                                 emptyRow += 1;
                             }
@@ -641,7 +641,7 @@ namespace ExpressTools.Propulate
                             //添加空行
                             for (int i = 0; i < (emptyRow - 1); i++)
                             {
-                                notesPropertyInfo.SetValue(tplInfor, notesPropertyInfo.GetValue(tplInfor).ToString() + "\r\n");
+                                commentsPropertyInfo.SetValue(tplInfor, commentsPropertyInfo.GetValue(tplInfor).ToString() + "\r\n");
                             }
                         }
                         // Lines starting with ';' or '[' are comments or section headers. This
@@ -691,14 +691,14 @@ namespace ExpressTools.Propulate
                         // A line with no single '=' that follows Comments is taken as a
                         // continuation of the comment text. Blank lines seen in between are
                         // restored first, then emptyRow is reset.
-                        if (alreadyProperties.Count > 0 && alreadyProperties[alreadyProperties.Count - 1] == notesPropertyInfo)
+                        if (alreadyProperties.Count > 0 && alreadyProperties[alreadyProperties.Count - 1] == commentsPropertyInfo)
                         {
                             //添加Comments下一行的空行
                             for (int i = 0; i < emptyRow; i++)
                             {
-                                notesPropertyInfo.SetValue(tplInfor, notesPropertyInfo.GetValue(tplInfor).ToString() + "\r\n");
+                                commentsPropertyInfo.SetValue(tplInfor, commentsPropertyInfo.GetValue(tplInfor).ToString() + "\r\n");
                             }
-                            notesPropertyInfo.SetValue(tplInfor, notesPropertyInfo.GetValue(tplInfor).ToString() + "\r\n" + lineValue);
+                            commentsPropertyInfo.SetValue(tplInfor, commentsPropertyInfo.GetValue(tplInfor).ToString() + "\r\n" + lineValue);
                             emptyRow = 0;
                         }
                     }
@@ -750,15 +750,15 @@ namespace ExpressTools.Propulate
                 return false;
             }
 
-            object defaultTemplate = parentNode.GetValue(regKeyName);
+            object regObject = parentNode.GetValue(regKeyName);
 
-            if (defaultTemplate == null)
+            if (regObject == null)
             {
                 regValue = default;
                 return false;
             }
 
-            regValue = defaultTemplate.ToString();
+            regValue = regObject.ToString();
 
             return true;
         }

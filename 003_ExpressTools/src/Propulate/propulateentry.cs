@@ -89,14 +89,14 @@ namespace ExpressTools.Propulate
             {
                 return;
             }
-            string s = PropulateHelper.GetDefaultTemplatePath();
+            string strOldPath = PropulateHelper.GetDefaultTemplatePath();
             TemplateEditor dlg = new TemplateEditor();
             dlg.ShowDialog();
             // The editor dialog can change the default template, so the path is read again and
             // reported only when it differs.
-            string s2 = PropulateHelper.GetDefaultTemplatePath();
+            string strNewPath = PropulateHelper.GetDefaultTemplatePath();
             //提示默认路径发生了改变
-            if (s != s2)
+            if (strOldPath != strNewPath)
             {
                 CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Default template file is:{0}"),
                     PropulateHelper.GetDefaultTemplatePath());
@@ -375,16 +375,16 @@ namespace ExpressTools.Propulate
                 RxEntryPoint<ExpressToolsLocalSetting>.L("IDK_Yes_Local"), RxEntryPoint<ExpressToolsLocalSetting>.L("IDK_Yes_Display"));
             CadEditor.AddKeyword("false",
                 RxEntryPoint<ExpressToolsLocalSetting>.L("IDK_No_Local"), RxEntryPoint<ExpressToolsLocalSetting>.L("IDK_No_Display"));
-            bool flag = PropulateHelper.GetSubDirFlag();
-            CadEditor.SetDefaultValue(flag.ToString().ToLower());
+            bool bSearchSubDirs = PropulateHelper.GetSubDirFlag();
+            CadEditor.SetDefaultValue(bSearchSubDirs.ToString().ToLower());
             string strUserChoice = CadEditor.GetKeyword(RxEntryPoint<ExpressToolsLocalSetting>.L("Search subdirectories"));
             if (CadEditor.Status != PromptStatus.OK)
             {
                 return null;
             }
-            flag = Convert.ToBoolean(strUserChoice);
+            bSearchSubDirs = Convert.ToBoolean(strUserChoice);
             //最后一次操作的选择信息写到注册表
-            PropulateHelper.WriteLastUpdateStatusToReg(flag, strFile);
+            PropulateHelper.WriteLastUpdateStatusToReg(bSearchSubDirs, strFile);
             //判断这个字符串的文件名后缀是否为.dwg
             if (!string.Equals(Path.GetExtension(strFile), ".dwg", StringComparison.OrdinalIgnoreCase))
             {
@@ -399,7 +399,7 @@ namespace ExpressTools.Propulate
 
             // Returns null rather than an empty list when nothing matches, so callers only need to
             // check for null.
-            var sndFiles = PropulateHelper.GetOutsideFiles(strFile, flag);
+            var sndFiles = PropulateHelper.GetOutsideFiles(strFile, bSearchSubDirs);
             if (sndFiles.Count == 0)
             {
                 return null;
