@@ -22,7 +22,7 @@ namespace ExpressTools.Redir
         public static void _RedirMode()
         {
             bool[] optionsArr = new bool[4];
-            bool optionsNotInValid = false;
+            bool isAnyOptionValid = false;
             string options = ",Styles,Xrefs,Images,Rtext";
             List<string> optnStrList = new List<string>() { "Styles", "Xrefs", "Images", "Rtext" };
             do
@@ -58,18 +58,18 @@ namespace ExpressTools.Redir
                     if (optnStrList.Contains(matchStr))
                     {
                         optionsArr[optnStrList.IndexOf(matchStr)] = true;
-                        // Despite its name, this flag becomes true once any token is recognised,
+                        // This flag becomes true once any token is recognised,
                         // and the loop stops then. Unrecognised tokens among valid ones are
                         // dropped silently.
-                        optionsNotInValid = true;
+                        isAnyOptionValid = true;
                     }
                 }
-                if (!optionsNotInValid)
+                if (!isAnyOptionValid)
                 {
                     CadConsole.Write(RxEntryPoint<ExpressToolsLocalSetting>.L("*Invalid*"));
                 }
 
-            } while (!optionsNotInValid);
+            } while (!isAnyOptionValid);
 
             //如果用户输入的命令有效则 按用户要求设置对话框各选项的状态
             WriteChkValue(optionsArr);
@@ -318,8 +318,8 @@ namespace ExpressTools.Redir
                     RasterImageDef rasterImageDef = transaction.GetObject(enumerator.Value, OpenMode.ForWrite) as RasterImageDef;
                     if (findStr == "*" || IsPathMatched(rasterImageDef.SourceFileName, findStr))
                     {
-                        string text = dBDictionary.NameAt(enumerator.Value);
-                        sb.AppendLine(FormatStr("IMAGES", text, rasterImageDef.SourceFileName));
+                        string name = dBDictionary.NameAt(enumerator.Value);
+                        sb.AppendLine(FormatStr("IMAGES", name, rasterImageDef.SourceFileName));
                     }
                 }
                 transaction.Commit();
@@ -368,22 +368,22 @@ namespace ExpressTools.Redir
                 }
             }
 
-            var count = new StringBuilder();
+            var sbCount = new StringBuilder();
             int countAll = 0;
             for (int i = 0; i < entCount.Length; i++)
             {
                 if (values[i])
                 {
                     countAll += entCount[i];
-                    count.AppendLine(entCount[i] + tagArr[i]);
+                    sbCount.AppendLine(entCount[i] + tagArr[i]);
                 }
             }
 
             if (countAll != 0)
             {
-                count.AppendLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Changes for some externally referenced objects may be temporary."));
+                sbCount.AppendLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Changes for some externally referenced objects may be temporary."));
             }
-            sb.AppendLine(count.ToString());
+            sb.AppendLine(sbCount.ToString());
             
 
             CadConsole.WriteLine(sb.ToString());
@@ -557,13 +557,13 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder();
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
-                BlockTable builtTable = (BlockTable)transaction.GetObject(Cad.Database.BlockTableId, OpenMode.ForWrite);
-                if (builtTable == null)
+                BlockTable blockTable = (BlockTable)transaction.GetObject(Cad.Database.BlockTableId, OpenMode.ForWrite);
+                if (blockTable == null)
                 {
                     return "";
                 }
                 var oldRefr_newfileName_dic = new Dictionary<BlockTableRecord, string>();
-                foreach (ObjectId id in builtTable)
+                foreach (ObjectId id in blockTable)
                 {
                     BlockTableRecord tableRecord = transaction.GetObject(id, OpenMode.ForRead) as BlockTableRecord;
                     if (tableRecord == null || !tableRecord.IsFromExternalReference)
@@ -586,7 +586,7 @@ namespace ExpressTools.Redir
                 for (int i = 0; i < oldRefr_newfileName_dic.Count; i++)
                 {
                     var pplhdr = new BlockTableRecord();
-                    var pplhdr_id = builtTable.Add(pplhdr);
+                    var pplhdr_id = blockTable.Add(pplhdr);
                     transaction.AddNewlyCreatedDBObject(pplhdr, true);
 
                     var blockRefs = new List<BlockReference>();
@@ -917,7 +917,7 @@ namespace ExpressTools.Redir
 
         public static bool OutputMode()
         {
-            string[] nstStr = new string[] { "Styles", "Xrefs", "Images", "Rtext" };
+            string[] typeNames = new string[] { "Styles", "Xrefs", "Images", "Rtext" };
             bool[] values = new bool[4];
             if (!GetCurBoolMode(values))
             {
@@ -929,7 +929,7 @@ namespace ExpressTools.Redir
             {
                 if (values[i])
                 {
-                    sb.Append(nstStr[i] + @",");
+                    sb.Append(typeNames[i] + @",");
                 }
             }
             // The trailing comma after the last selected type is removed.
