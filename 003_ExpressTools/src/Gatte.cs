@@ -183,7 +183,7 @@ namespace ExpressTools
             attRefName = "";
             DBObject obj = null;
             Point3d ps = Point3d.Origin;
-            bool GetAllBlkRefAtt = true;
+            bool bPicked = true;
             PromptResult pmptRes = null;
             // Keeps prompting until a block reference is picked or found by name. A non-block
             // pick, or a typed name with no insert in model space, prompts again.
@@ -220,7 +220,7 @@ namespace ExpressTools
                                     // A block found by typed name has no picked point, so the tag
                                     // must come from the tag prompt below and not from the pick
                                     // point.
-                                    GetAllBlkRefAtt = false;
+                                    bPicked = false;
                                     break;
 
                                 }
@@ -246,7 +246,7 @@ namespace ExpressTools
 
             // For a direct pick, the same point is reused below to find the nested attribute under
             // the cursor.
-            if (GetAllBlkRefAtt)
+            if (bPicked)
             {
                 blkRefName = (obj as BlockReference).Name;
                 var ppr = pmptRes as PromptEntityResult;
@@ -266,7 +266,7 @@ namespace ExpressTools
                 lstTagName.Add(attRefItem.Tag.ToLower());
             }
 
-            if (GetAllBlkRefAtt)
+            if (bPicked)
             {
                 // Repeats the first pick without asking the user again. If that point lands on an
                 // attribute, its tag is used at once.

@@ -447,8 +447,8 @@ namespace ExpressTools.URLCommands
             scale = 1;
             Point3d[] extentPts = GetExtentPts(ent);
             if (extentPts == null) { return false; }
-            Vector3d akad1 = extentPts[0].GetVectorTo(extentPts[2]);
-            double diaLength = akad1.Length;
+            Vector3d diagonal = extentPts[0].GetVectorTo(extentPts[2]);
+            double diaLength = diagonal.Length;
             ViewTableRecord? scrView = Cad.Editor.GetCurrentView();
             double shortSide = scrView.Height < scrView.Width ? scrView.Height : scrView.Width;
             scale = GetAppliedScale(shortSide, diaLength);
@@ -575,7 +575,7 @@ namespace ExpressTools.URLCommands
             // The dialog fills the list with the text to find and its replacement. Any other count
             // means the user cancelled.
             if (inPutNStr.Count != 2) { return; }
-            int i = 0;
+            int replacedCount = 0;
             string curStr = inPutNStr[0];
             string newStr = inPutNStr[1];
             foreach (ObjectId id in ids)
@@ -584,9 +584,9 @@ namespace ExpressTools.URLCommands
                 string oldURL = GetURL(ent);
                 string newURL = ReplaceURL(ent, oldURL, curStr, newStr);
                 // Counts only entities whose URL text actually changed.
-                if (oldURL != newURL) { i++; }
+                if (oldURL != newURL) { replacedCount++; }
             }
-            CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Replaced values in {0} of {1} URLs"), [i, ids.Length]);
+            CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Replaced values in {0} of {1} URLs"), [replacedCount, ids.Length]);
         }
 
         public static string ReplaceURL(Entity ent, string oldURL, string oldStr, string newStr)
