@@ -124,9 +124,9 @@ namespace ExpressTools
                         new TypedValue[]
                         {
                             new TypedValue(((int) DxfCode.Start), "INSERT"),
-                            new TypedValue(-4, "<AND"),
+                            new TypedValue(((int) DxfCode.Operator), "<AND"),
                             new TypedValue(((int) DxfCode.BlockName), szBlkRefName),
-                            new TypedValue(-4, "AND>")
+                            new TypedValue(((int) DxfCode.Operator), "AND>")
                         });
                     var promptSelectionResult = CADFramework.Cad.Editor.GetSelection(new PromptSelectionOptions(), filter);
                     if (promptSelectionResult.Status != PromptStatus.OK)

@@ -631,7 +631,7 @@ namespace ExpressTools.Redir
                 }
                 SelectionFilter filter = new SelectionFilter(new TypedValue[]
                 {
-                    new TypedValue(0, "IMAGE")
+                    new TypedValue((int)DxfCode.Start, "IMAGE")
                 });
 
                 PromptSelectionResult promptSelectionResult = Cad.Editor.SelectAll(filter);

@@ -109,8 +109,8 @@ namespace ExpressTools.URLCommands
         {
             SelectionFilter selFltr = new SelectionFilter(
                 [
-                    new TypedValue(1001, "PE_URL"),
-                    new TypedValue(410, layoutName)
+                    new TypedValue((int)DxfCode.ExtendedDataRegAppName, "PE_URL"),
+                    new TypedValue((int)DxfCode.LayoutName, layoutName)
                 ]);
             var psr = Cad.Editor.SelectAll(selFltr);
             if (psr.Status != PromptStatus.OK) { return; }
@@ -136,7 +136,7 @@ namespace ExpressTools.URLCommands
             if (xData == null) { return ""; }
             for (int i = 0; i < xData.Length; i++)
             {
-                if (xData[i].TypeCode == 1000)
+                if (xData[i].TypeCode == (int)DxfCode.ExtendedDataAsciiString)
                 {
                     return xData[i].Value.ToString();
                 }
@@ -495,7 +495,7 @@ namespace ExpressTools.URLCommands
         /// </summary>
         public static bool PublicFunction(Action<Transaction, ObjectId[]> ChOrRep)
         {
-            SelectionFilter filWithXData = new SelectionFilter([new TypedValue(1001, "PE_URL")]);
+            SelectionFilter filWithXData = new SelectionFilter([new TypedValue((int)DxfCode.ExtendedDataRegAppName, "PE_URL")]);
             PromptSelectionResult selResult = Cad.Editor.GetSelection(filWithXData);
             if (selResult.Status != PromptStatus.OK)
             {
@@ -605,7 +605,7 @@ namespace ExpressTools.URLCommands
         {
             if (string.IsNullOrEmpty(newURL))
             {
-                ent.XData = new ResultBuffer(new TypedValue(1001, "pe_url"));
+                ent.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "pe_url"));
                 return;
             }
             TypedValue[]? xData = ent.GetXDataForApplication("pe_url").AsArray();
