@@ -140,11 +140,10 @@ namespace ExpressTools
                 lstId.ForEach(blkRefId =>
                 {
                     BlockReference blkRef = (BlockReference)trans.GetObject(blkRefId, OpenMode.ForRead);
-                    var objIdCollection = blkRef.AttributeCollection;
                     // Every attribute is opened for write before its tag is checked. An attribute
                     // that cannot be opened or edited is skipped silently, so iChangedCount counts
                     // only successful writes.
-                    foreach (ObjectId attId in objIdCollection)
+                    foreach (ObjectId attId in blkRef.AttributeCollection)
                     {
                         try
                         {

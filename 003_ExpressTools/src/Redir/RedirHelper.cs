@@ -195,7 +195,7 @@ namespace ExpressTools.Redir
             CadEditor.Option = new PromptStringOptions("");
             ((PromptStringOptions)CadEditor.Option).AllowSpaces = true;
             ((PromptStringOptions)CadEditor.Option).DefaultValue = "*";
-            var temp = CadEditor.GetString(RxEntryPoint<ExpressToolsLocalSetting>.L("Enter file references to list "));
+            string finderStr = CadEditor.GetString(RxEntryPoint<ExpressToolsLocalSetting>.L("Enter file references to list "));
             if (CadEditor.Status != Gssoft.Gscad.EditorInput.PromptStatus.OK)
             {
                 return;
@@ -204,7 +204,6 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder("  " + RxEntryPoint<ExpressToolsLocalSetting>.L("Type").PadRight(25) + RxEntryPoint<ExpressToolsLocalSetting>.L("Name").PadRight(30) + RxEntryPoint<ExpressToolsLocalSetting>.L("File") + "\n");
             string firstLine = "--".PadRight(60, '-');
 
-            string finderStr = temp;
             // An empty answer or "*" lists every reference of the selected types. An invalid
             // pattern prints only the header and the rule line.
             if (string.IsNullOrEmpty(finderStr) || string.Equals(finderStr, "*"))
@@ -251,7 +250,7 @@ namespace ExpressTools.Redir
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
                 TextStyleTable textStyleTable = (TextStyleTable)transaction.GetObject(Cad.Database.TextStyleTableId, OpenMode.ForRead);
-                foreach (ObjectId item in (SymbolTable)textStyleTable)
+                foreach (ObjectId item in textStyleTable)
                 {
                     TextStyleTableRecord textStyleTableRecord = transaction.GetObject(item, OpenMode.ForWrite) as TextStyleTableRecord;
                     if (findStr == "*" || IsPathMatched(textStyleTableRecord.FileName, findStr))
@@ -285,7 +284,7 @@ namespace ExpressTools.Redir
                 {
                     return "";
                 }
-                foreach (ObjectId item in (SymbolTable)blockTable)
+                foreach (ObjectId item in blockTable)
                 {
                     BlockTableRecord blockTableRecord = transaction.GetObject(item, OpenMode.ForRead) as BlockTableRecord;
                     if (!(blockTableRecord == null) && blockTableRecord.IsFromExternalReference)

@@ -48,7 +48,7 @@ namespace ExpressTools.Redir
             for (int i = 0; i < chksContainer.Children.Count; i++)
             {
                 // An indeterminate (null) checkbox state is stored as false.
-                arrBoolValues[i] = (chksContainer.Children[i] as CheckBox).IsChecked.GetValueOrDefault() ? true : false;
+                arrBoolValues[i] = (chksContainer.Children[i] as CheckBox).IsChecked.GetValueOrDefault();
             }
 
             RedirHelper.WriteChkValue(arrBoolValues);

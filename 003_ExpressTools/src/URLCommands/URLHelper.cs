@@ -186,8 +186,7 @@ namespace ExpressTools.URLCommands
                 //ViewType == PaperSpace
                 if (cvPort > 1)
                 {
-                    Editor ed = Cad.Editor;
-                    ed.SwitchToPaperSpace();
+                    Cad.Editor.SwitchToPaperSpace();
                 }
             }
         }
@@ -534,8 +533,7 @@ namespace ExpressTools.URLCommands
                         bool lockedFlag = curLyr.IsLocked;
                         curLyr.IsLocked = false;
                         ent.UpgradeOpen();
-                        string? newURLName = ChOrRepFunc(ent, itemList[i].URLName);
-                        newURLNames[i] = newURLName;
+                        newURLNames[i] = ChOrRepFunc(ent, itemList[i].URLName);
                         if (lockedFlag) { curLyr.IsLocked = true; }
                         ent.DowngradeOpen();
                         curLyr.DowngradeOpen();
