@@ -181,7 +181,7 @@ namespace ExpressTools
             blkRefName = "";
             attRefName = "";
             DBObject obj = null;
-            Point3d ps = Point3d.Origin;
+            Point3d ptPicked = Point3d.Origin;
             bool bPicked = true;
             PromptResult pmptRes = null;
             // Keeps prompting until a block reference is picked or found by name. A non-block
@@ -250,7 +250,7 @@ namespace ExpressTools
                 blkRefName = (obj as BlockReference).Name;
                 var ppr = pmptRes as PromptEntityResult;
                 if (ppr == null) return false;
-                ps = ppr.PickedPoint;
+                ptPicked = ppr.PickedPoint;
             }
 
             var blkRef2 = obj as BlockReference;
@@ -270,7 +270,7 @@ namespace ExpressTools
                 // Repeats the first pick without asking the user again. If that point lands on an
                 // attribute, its tag is used at once.
                 CADFramework.CadEditor.Option = new PromptNestedEntityOptions("")
-                { UseNonInteractivePickPoint = true, NonInteractivePickPoint = ps };
+                { UseNonInteractivePickPoint = true, NonInteractivePickPoint = ptPicked };
                 ObjectId entId = CADFramework.CadEditor.GetNestedEntity("");
                 if (CADFramework.CadEditor.Status != PromptStatus.OK)
                     return false;

@@ -18,11 +18,11 @@ namespace ExpressTools.Propulate
             if (propulateKeys == null)
             {
                 string autoCADProfileKey = Gssoft.Gscad.DatabaseServices.HostApplicationServices.Current.UserRegistryProductRootKey + "\\Profiles";
-                using Microsoft.Win32.RegistryKey proFileKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoCADProfileKey);
+                using Microsoft.Win32.RegistryKey profilesKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoCADProfileKey);
                 // The empty value name reads the key's default value, which is used here as the
                 // current profile name. The path is built as <product
                 // root>\Profiles\<profile>\General.
-                string propulateKeyPath = Gssoft.Gscad.DatabaseServices.HostApplicationServices.Current.UserRegistryProductRootKey + "\\Profiles\\" + proFileKey.GetValue("").ToString() + "\\General";
+                string propulateKeyPath = Gssoft.Gscad.DatabaseServices.HostApplicationServices.Current.UserRegistryProductRootKey + "\\Profiles\\" + profilesKey.GetValue("").ToString() + "\\General";
                 propulateKeys = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(propulateKeyPath, true);
                 // Returns false if the General key cannot be opened for writing. Every later
                 // registry read or write then sees a null key and fails without an error.

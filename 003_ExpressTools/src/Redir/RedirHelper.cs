@@ -40,20 +40,20 @@ namespace ExpressTools.Redir
                 }
 
                 str = str.Trim(',');
-                string[] nArrStr = str.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
+                string[] tokens = str.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
                 // Only the first four tokens are looked at, because there are only four object
                 // types.
-                int num = nArrStr.Length < 4 ? nArrStr.Length : 4;
+                int tokenCount = tokens.Length < 4 ? tokens.Length : 4;
 
                 // Flags from an earlier invalid attempt are cleared so they don't carry into this
                 // one.
                 System.Array.Clear(optionsArr, 0, optionsArr.Length);
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < tokenCount; i++)
                 {//验证输入命令的有效性。
                     // Each token the user types is used as a prefix. It is matched
                     // case-insensitively after a comma in the option list, so "x" or "XR" selects
                     // Xrefs. The token goes into the pattern escaped, so it is matched as typed.
-                    string pattern = @",(" + Regex.Escape(nArrStr[i]) + @"\w*),?";
+                    string pattern = @",(" + Regex.Escape(tokens[i]) + @"\w*),?";
                     string matchStr = Regex.Match(options, pattern, RegexOptions.IgnoreCase).Groups[1].Value;
                     if (optnStrList.Contains(matchStr))
                     {
