@@ -256,7 +256,6 @@ namespace ExpressTools.URLCommands
                 // either.
                 if (!curLayerFlag)
                 {
-                    curLayerFlag = false;
                     curLyr.IsFrozen = false;
                 }
                 bool modelFlag = false;
