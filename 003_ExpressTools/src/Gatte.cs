@@ -124,9 +124,9 @@ namespace ExpressTools
                         new TypedValue[]
                         {
                             new TypedValue(((int) DxfCode.Start), "INSERT"),
-                            new TypedValue(-4, "<AND"),
+                            new TypedValue(((int) DxfCode.Operator), "<AND"),
                             new TypedValue(((int) DxfCode.BlockName), szBlkRefName),
-                            new TypedValue(-4, "AND>")
+                            new TypedValue(((int) DxfCode.Operator), "AND>")
                         });
                     var promptSelectionResult = CADFramework.Cad.Editor.GetSelection(new PromptSelectionOptions(), filter);
                     if (promptSelectionResult.Status != PromptStatus.OK)
@@ -140,11 +140,10 @@ namespace ExpressTools
                 lstId.ForEach(blkRefId =>
                 {
                     BlockReference blkRef = (BlockReference)trans.GetObject(blkRefId, OpenMode.ForRead);
-                    var objIdCollection = blkRef.AttributeCollection;
                     // Every attribute is opened for write before its tag is checked. An attribute
                     // that cannot be opened or edited is skipped silently, so iChangedCount counts
                     // only successful writes.
-                    foreach (ObjectId attId in objIdCollection)
+                    foreach (ObjectId attId in blkRef.AttributeCollection)
                     {
                         try
                         {
@@ -182,8 +181,8 @@ namespace ExpressTools
             blkRefName = "";
             attRefName = "";
             DBObject obj = null;
-            Point3d ps = Point3d.Origin;
-            bool GetAllBlkRefAtt = true;
+            Point3d ptPicked = Point3d.Origin;
+            bool bPicked = true;
             PromptResult pmptRes = null;
             // Keeps prompting until a block reference is picked or found by name. A non-block
             // pick, or a typed name with no insert in model space, prompts again.
@@ -220,7 +219,7 @@ namespace ExpressTools
                                     // A block found by typed name has no picked point, so the tag
                                     // must come from the tag prompt below and not from the pick
                                     // point.
-                                    GetAllBlkRefAtt = false;
+                                    bPicked = false;
                                     break;
 
                                 }
@@ -246,12 +245,12 @@ namespace ExpressTools
 
             // For a direct pick, the same point is reused below to find the nested attribute under
             // the cursor.
-            if (GetAllBlkRefAtt)
+            if (bPicked)
             {
                 blkRefName = (obj as BlockReference).Name;
                 var ppr = pmptRes as PromptEntityResult;
                 if (ppr == null) return false;
-                ps = ppr.PickedPoint;
+                ptPicked = ppr.PickedPoint;
             }
 
             var blkRef2 = obj as BlockReference;
@@ -266,12 +265,12 @@ namespace ExpressTools
                 lstTagName.Add(attRefItem.Tag.ToLower());
             }
 
-            if (GetAllBlkRefAtt)
+            if (bPicked)
             {
                 // Repeats the first pick without asking the user again. If that point lands on an
                 // attribute, its tag is used at once.
                 CADFramework.CadEditor.Option = new PromptNestedEntityOptions("")
-                { UseNonInteractivePickPoint = true, NonInteractivePickPoint = ps };
+                { UseNonInteractivePickPoint = true, NonInteractivePickPoint = ptPicked };
                 ObjectId entId = CADFramework.CadEditor.GetNestedEntity("");
                 if (CADFramework.CadEditor.Status != PromptStatus.OK)
                     return false;

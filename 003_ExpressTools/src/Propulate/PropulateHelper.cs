@@ -18,11 +18,11 @@ namespace ExpressTools.Propulate
             if (propulateKeys == null)
             {
                 string autoCADProfileKey = Gssoft.Gscad.DatabaseServices.HostApplicationServices.Current.UserRegistryProductRootKey + "\\Profiles";
-                using Microsoft.Win32.RegistryKey proFileKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoCADProfileKey);
+                using Microsoft.Win32.RegistryKey profilesKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(autoCADProfileKey);
                 // The empty value name reads the key's default value, which is used here as the
                 // current profile name. The path is built as <product
                 // root>\Profiles\<profile>\General.
-                string propulateKeyPath = Gssoft.Gscad.DatabaseServices.HostApplicationServices.Current.UserRegistryProductRootKey + "\\Profiles\\" + proFileKey.GetValue("").ToString() + "\\General";
+                string propulateKeyPath = Gssoft.Gscad.DatabaseServices.HostApplicationServices.Current.UserRegistryProductRootKey + "\\Profiles\\" + profilesKey.GetValue("").ToString() + "\\General";
                 propulateKeys = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(propulateKeyPath, true);
                 // Returns false if the General key cannot be opened for writing. Every later
                 // registry read or write then sees a null key and fails without an error.
@@ -77,7 +77,7 @@ namespace ExpressTools.Propulate
 
         public static bool SetActiveTemplate(string newTemplatePath = "")
         {
-            string prevTemplatePath = GetDefaultTempaltePath();
+            string prevTemplatePath = GetDefaultTemplatePath();
 
             if (string.IsNullOrEmpty(newTemplatePath))
             {
@@ -106,7 +106,7 @@ namespace ExpressTools.Propulate
             {
                 if (string.IsNullOrEmpty(dwgDir))
                 {
-                    outerDir = FolderFromFullPath(GetDefaultTempaltePath());
+                    outerDir = FolderFromFullPath(GetDefaultTemplatePath());
                 }
                 else
                 {
@@ -354,17 +354,17 @@ namespace ExpressTools.Propulate
             sb.Append(ExpressToolsLocalSetting.L("Revision number") + ": " + dSI.RevisionNumber + "\r\n");
 
 
-            System.Collections.IDictionaryEnumerator enumerater = dSI.CustomProperties;
+            System.Collections.IDictionaryEnumerator enumerator = dSI.CustomProperties;
             int count = 0;
             StringBuilder customInfor = new StringBuilder();
-            while (enumerater.MoveNext())
+            while (enumerator.MoveNext())
             {
                 // Post-increment means the check passes for count 0 through 10, so at most eleven
                 // custom properties are listed and any beyond that are silently omitted.
                 if (count++ > 10)
                     break;
 
-                customInfor.Append("\r\n" + enumerater.Key.ToString() + "     " + enumerater.Value.ToString());
+                customInfor.Append("\r\n" + enumerator.Key.ToString() + "     " + enumerator.Value.ToString());
             }
             if (customInfor.Length == 0)
             {
@@ -525,11 +525,11 @@ namespace ExpressTools.Propulate
 
                 foreach (Gssoft.Gscad.DatabaseServices.ObjectId id in (trans.GetObject(bt[Gssoft.Gscad.DatabaseServices.BlockTableRecord.ModelSpace], Gssoft.Gscad.DatabaseServices.OpenMode.ForRead) as Gssoft.Gscad.DatabaseServices.BlockTableRecord))
                 {
-                    Gssoft.Gscad.DatabaseServices.RasterImage blkref = trans.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead) as Gssoft.Gscad.DatabaseServices.RasterImage;
-                    if (blkref == null)
+                    Gssoft.Gscad.DatabaseServices.RasterImage image = trans.GetObject(id, Gssoft.Gscad.DatabaseServices.OpenMode.ForRead) as Gssoft.Gscad.DatabaseServices.RasterImage;
+                    if (image == null)
                         continue;
 
-                    images.AppendLine("  " + blkref.Path);
+                    images.AppendLine("  " + image.Path);
                 }
                 trans.Commit();
             }
@@ -619,14 +619,14 @@ namespace ExpressTools.Propulate
                     {
                         string lineValue = sr.ReadLine();
 
-                        System.Reflection.PropertyInfo notesPropertyInfo = typeof(TemplateInfor).GetProperty("Comments");
+                        System.Reflection.PropertyInfo commentsPropertyInfo = typeof(TemplateInfor).GetProperty("Comments");
 
                         if (string.IsNullOrEmpty(lineValue))
                         {
                             // Blank lines are counted only while the last property read was
                             // Comments, since that is the one value that may run over several
                             // lines.
-                            if (alreadyProperties.Count > 0 && alreadyProperties[alreadyProperties.Count - 1] == notesPropertyInfo)
+                            if (alreadyProperties.Count > 0 && alreadyProperties[alreadyProperties.Count - 1] == commentsPropertyInfo)
                             {
                                 emptyRow += 1;
                             }
@@ -641,7 +641,7 @@ namespace ExpressTools.Propulate
                             //添加空行
                             for (int i = 0; i < (emptyRow - 1); i++)
                             {
-                                notesPropertyInfo.SetValue(tplInfor, notesPropertyInfo.GetValue(tplInfor).ToString() + "\r\n");
+                                commentsPropertyInfo.SetValue(tplInfor, commentsPropertyInfo.GetValue(tplInfor).ToString() + "\r\n");
                             }
                         }
                         // Lines starting with ';' or '[' are comments or section headers. This
@@ -691,14 +691,14 @@ namespace ExpressTools.Propulate
                         // A line with no single '=' that follows Comments is taken as a
                         // continuation of the comment text. Blank lines seen in between are
                         // restored first, then emptyRow is reset.
-                        if (alreadyProperties.Count > 0 && alreadyProperties[alreadyProperties.Count - 1] == notesPropertyInfo)
+                        if (alreadyProperties.Count > 0 && alreadyProperties[alreadyProperties.Count - 1] == commentsPropertyInfo)
                         {
                             //添加Comments下一行的空行
                             for (int i = 0; i < emptyRow; i++)
                             {
-                                notesPropertyInfo.SetValue(tplInfor, notesPropertyInfo.GetValue(tplInfor).ToString() + "\r\n");
+                                commentsPropertyInfo.SetValue(tplInfor, commentsPropertyInfo.GetValue(tplInfor).ToString() + "\r\n");
                             }
-                            notesPropertyInfo.SetValue(tplInfor, notesPropertyInfo.GetValue(tplInfor).ToString() + "\r\n" + lineValue);
+                            commentsPropertyInfo.SetValue(tplInfor, commentsPropertyInfo.GetValue(tplInfor).ToString() + "\r\n" + lineValue);
                             emptyRow = 0;
                         }
                     }
@@ -727,7 +727,7 @@ namespace ExpressTools.Propulate
         public static TemplateInfor GetDefaultTemplate()
         {
             TemplateInfor templateInfor = new TemplateInfor();
-            if (!GetTemplateInfor(GetDefaultTempaltePath(), templateInfor, false))
+            if (!GetTemplateInfor(GetDefaultTemplatePath(), templateInfor, false))
                 templateInfor = null;
             return templateInfor;
         }
@@ -735,7 +735,7 @@ namespace ExpressTools.Propulate
         /// <summary>
         /// 获取默认预设图纸路径
         /// </summary>
-        public static string GetDefaultTempaltePath()
+        public static string GetDefaultTemplatePath()
         {
             ReadRegInfor(propulateKeys, out string defaultPath, key_TEMPLATE);
 
@@ -750,15 +750,15 @@ namespace ExpressTools.Propulate
                 return false;
             }
 
-            object defaultTemplate = parentNode.GetValue(regKeyName);
+            object regObject = parentNode.GetValue(regKeyName);
 
-            if (defaultTemplate == null)
+            if (regObject == null)
             {
                 regValue = default;
                 return false;
             }
 
-            regValue = defaultTemplate.ToString();
+            regValue = regObject.ToString();
 
             return true;
         }
@@ -967,9 +967,9 @@ namespace ExpressTools.Propulate
 
             int count = 0;
 
-            System.Collections.IDictionaryEnumerator enmu = dSI.CustomProperties;
+            System.Collections.IDictionaryEnumerator enumerator = dSI.CustomProperties;
 
-            while (enmu.MoveNext())
+            while (enumerator.MoveNext())
             {
                 // Stops after eleven entries: the post-increment lets count reach 11 before the
                 // break, so at most eleven custom properties are copied, into Custom1a/b through
@@ -980,8 +980,8 @@ namespace ExpressTools.Propulate
 
                 System.Reflection.PropertyInfo keyPropertyInfor = typeof(TemplateInfor).GetProperty($"Custom{count}a");
                 System.Reflection.PropertyInfo valuePropertyInfor = typeof(TemplateInfor).GetProperty($"Custom{count}b");
-                keyPropertyInfor.SetValue(tplInfor, enmu.Key.ToString());
-                valuePropertyInfor.SetValue(tplInfor, enmu.Value.ToString());
+                keyPropertyInfor.SetValue(tplInfor, enumerator.Key.ToString());
+                valuePropertyInfor.SetValue(tplInfor, enumerator.Value.ToString());
             }
 
             return true;

@@ -22,7 +22,7 @@ namespace ExpressTools.Redir
         public static void _RedirMode()
         {
             bool[] optionsArr = new bool[4];
-            bool optionsNotInValid = false;
+            bool isAnyOptionValid = false;
             string options = ",Styles,Xrefs,Images,Rtext";
             List<string> optnStrList = new List<string>() { "Styles", "Xrefs", "Images", "Rtext" };
             do
@@ -40,36 +40,36 @@ namespace ExpressTools.Redir
                 }
 
                 str = str.Trim(',');
-                string[] nArrStr = str.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
+                string[] tokens = str.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
                 // Only the first four tokens are looked at, because there are only four object
                 // types.
-                int num = nArrStr.Length < 4 ? nArrStr.Length : 4;
+                int tokenCount = tokens.Length < 4 ? tokens.Length : 4;
 
                 // Flags from an earlier invalid attempt are cleared so they don't carry into this
                 // one.
                 System.Array.Clear(optionsArr, 0, optionsArr.Length);
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < tokenCount; i++)
                 {//验证输入命令的有效性。
                     // Each token the user types is used as a prefix. It is matched
                     // case-insensitively after a comma in the option list, so "x" or "XR" selects
                     // Xrefs. The token goes into the pattern escaped, so it is matched as typed.
-                    string pattern = @",(" + Regex.Escape(nArrStr[i]) + @"\w*),?";
-                    string matcheStr = Regex.Match(options, pattern, RegexOptions.IgnoreCase).Groups[1].Value;
-                    if (optnStrList.Contains(matcheStr))
+                    string pattern = @",(" + Regex.Escape(tokens[i]) + @"\w*),?";
+                    string matchStr = Regex.Match(options, pattern, RegexOptions.IgnoreCase).Groups[1].Value;
+                    if (optnStrList.Contains(matchStr))
                     {
-                        optionsArr[optnStrList.IndexOf(matcheStr)] = true;
-                        // Despite its name, this flag becomes true once any token is recognised,
+                        optionsArr[optnStrList.IndexOf(matchStr)] = true;
+                        // This flag becomes true once any token is recognised,
                         // and the loop stops then. Unrecognised tokens among valid ones are
                         // dropped silently.
-                        optionsNotInValid = true;
+                        isAnyOptionValid = true;
                     }
                 }
-                if (!optionsNotInValid)
+                if (!isAnyOptionValid)
                 {
                     CadConsole.Write(RxEntryPoint<ExpressToolsLocalSetting>.L("*Invalid*"));
                 }
 
-            } while (!optionsNotInValid);
+            } while (!isAnyOptionValid);
 
             //如果用户输入的命令有效则 按用户要求设置对话框各选项的状态
             WriteChkValue(optionsArr);
@@ -98,7 +98,7 @@ namespace ExpressTools.Redir
                 }
             }
 
-            //第二步根据界面的先行设置，转到后续的流程
+            //根据界面的先行设置，转到后续的流程
             CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Find and replace directory names"));
 
             bool isInvalid = false;
@@ -195,7 +195,7 @@ namespace ExpressTools.Redir
             CadEditor.Option = new PromptStringOptions("");
             ((PromptStringOptions)CadEditor.Option).AllowSpaces = true;
             ((PromptStringOptions)CadEditor.Option).DefaultValue = "*";
-            var temp = CadEditor.GetString(RxEntryPoint<ExpressToolsLocalSetting>.L("Enter file references to list "));
+            string finderStr = CadEditor.GetString(RxEntryPoint<ExpressToolsLocalSetting>.L("Enter file references to list "));
             if (CadEditor.Status != Gssoft.Gscad.EditorInput.PromptStatus.OK)
             {
                 return;
@@ -204,7 +204,6 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder("  " + RxEntryPoint<ExpressToolsLocalSetting>.L("Type").PadRight(25) + RxEntryPoint<ExpressToolsLocalSetting>.L("Name").PadRight(30) + RxEntryPoint<ExpressToolsLocalSetting>.L("File") + "\n");
             string firstLine = "--".PadRight(60, '-');
 
-            string finderStr = temp;
             // An empty answer or "*" lists every reference of the selected types. An invalid
             // pattern prints only the header and the rule line.
             if (string.IsNullOrEmpty(finderStr) || string.Equals(finderStr, "*"))
@@ -251,7 +250,7 @@ namespace ExpressTools.Redir
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
                 TextStyleTable textStyleTable = (TextStyleTable)transaction.GetObject(Cad.Database.TextStyleTableId, OpenMode.ForRead);
-                foreach (ObjectId item in (SymbolTable)textStyleTable)
+                foreach (ObjectId item in textStyleTable)
                 {
                     TextStyleTableRecord textStyleTableRecord = transaction.GetObject(item, OpenMode.ForWrite) as TextStyleTableRecord;
                     if (findStr == "*" || IsPathMatched(textStyleTableRecord.FileName, findStr))
@@ -285,7 +284,7 @@ namespace ExpressTools.Redir
                 {
                     return "";
                 }
-                foreach (ObjectId item in (SymbolTable)blockTable)
+                foreach (ObjectId item in blockTable)
                 {
                     BlockTableRecord blockTableRecord = transaction.GetObject(item, OpenMode.ForRead) as BlockTableRecord;
                     if (!(blockTableRecord == null) && blockTableRecord.IsFromExternalReference)
@@ -318,8 +317,8 @@ namespace ExpressTools.Redir
                     RasterImageDef rasterImageDef = transaction.GetObject(enumerator.Value, OpenMode.ForWrite) as RasterImageDef;
                     if (findStr == "*" || IsPathMatched(rasterImageDef.SourceFileName, findStr))
                     {
-                        string text = dBDictionary.NameAt(enumerator.Value);
-                        sb.AppendLine(FormatStr("IMAGES", text, rasterImageDef.SourceFileName));
+                        string name = dBDictionary.NameAt(enumerator.Value);
+                        sb.AppendLine(FormatStr("IMAGES", name, rasterImageDef.SourceFileName));
                     }
                 }
                 transaction.Commit();
@@ -368,22 +367,22 @@ namespace ExpressTools.Redir
                 }
             }
 
-            var count = new StringBuilder();
+            var sbCount = new StringBuilder();
             int countAll = 0;
             for (int i = 0; i < entCount.Length; i++)
             {
                 if (values[i])
                 {
                     countAll += entCount[i];
-                    count.AppendLine(entCount[i] + tagArr[i]);
+                    sbCount.AppendLine(entCount[i] + tagArr[i]);
                 }
             }
 
             if (countAll != 0)
             {
-                count.AppendLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Changes for some externally referenced objects may be temporary."));
+                sbCount.AppendLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Changes for some externally referenced objects may be temporary."));
             }
-            sb.AppendLine(count.ToString());
+            sb.AppendLine(sbCount.ToString());
             
 
             CadConsole.WriteLine(sb.ToString());
@@ -429,14 +428,14 @@ namespace ExpressTools.Redir
                         // once. The count before the call shows whether the primary font was
                         // changed.
                         int countOfBefore = changedEntCount[0];
-                        bool isAddCout = true;
-                        string result = record.RedirFont(path1, path2, false, isAddCout, changedEntCount);
+                        bool isAddCount = true;
+                        string result = record.RedirFont(path1, path2, false, isAddCount, changedEntCount);
 
                         if (changedEntCount[0] > countOfBefore)
                         {
-                            isAddCout = false;
+                            isAddCount = false;
                         }
-                        result = result + "\n" + record.RedirFont(path1, path2, true, isAddCout, changedEntCount);
+                        result = result + "\n" + record.RedirFont(path1, path2, true, isAddCount, changedEntCount);
 
                         sb.AppendLine(result);
                     }
@@ -458,14 +457,14 @@ namespace ExpressTools.Redir
         private static string RedirFont(this TextStyleTableRecord fontRecord, string path1, string path2, bool isBig, bool addCount, int[] changedEntCount)
         {
             string oldFileName = "";
-            string newFileNmae = "";
+            string newFileName = "";
             if (!isBig)
             {
                 oldFileName = fontRecord.FileName;
-                newFileNmae = GetNewFileName(oldFileName, path1, path2, "font", true);
-                if (!string.IsNullOrEmpty(newFileNmae))
+                newFileName = GetNewFileName(oldFileName, path1, path2, "font", true);
+                if (!string.IsNullOrEmpty(newFileName))
                 {
-                    fontRecord.FileName = newFileNmae;
+                    fontRecord.FileName = newFileName;
                     changedEntCount[0]++;
                 }
                 else
@@ -476,10 +475,10 @@ namespace ExpressTools.Redir
             else
             {
                 oldFileName = fontRecord.BigFontFileName;
-                newFileNmae = GetNewFileName(oldFileName, path1, path2, "font", true);
-                if (!string.IsNullOrEmpty(newFileNmae))
+                newFileName = GetNewFileName(oldFileName, path1, path2, "font", true);
+                if (!string.IsNullOrEmpty(newFileName))
                 {
-                    fontRecord.BigFontFileName = newFileNmae;
+                    fontRecord.BigFontFileName = newFileName;
                     if (addCount)
                     {
                         changedEntCount[0]++;
@@ -492,7 +491,7 @@ namespace ExpressTools.Redir
 
             }
 
-            return FormatStr("STYLE", fontRecord.Name, oldFileName + "->" + newFileNmae);
+            return FormatStr("STYLE", fontRecord.Name, oldFileName + "->" + newFileName);
 
         }
 
@@ -557,13 +556,13 @@ namespace ExpressTools.Redir
             StringBuilder sb = new StringBuilder();
             using (Transaction transaction = Cad.ActiveDocument.TransactionManager.StartTransaction())
             {
-                BlockTable builtTable = (BlockTable)transaction.GetObject(Cad.Database.BlockTableId, OpenMode.ForWrite);
-                if (builtTable == null)
+                BlockTable blockTable = (BlockTable)transaction.GetObject(Cad.Database.BlockTableId, OpenMode.ForWrite);
+                if (blockTable == null)
                 {
                     return "";
                 }
                 var oldRefr_newfileName_dic = new Dictionary<BlockTableRecord, string>();
-                foreach (ObjectId id in builtTable)
+                foreach (ObjectId id in blockTable)
                 {
                     BlockTableRecord tableRecord = transaction.GetObject(id, OpenMode.ForRead) as BlockTableRecord;
                     if (tableRecord == null || !tableRecord.IsFromExternalReference)
@@ -586,7 +585,7 @@ namespace ExpressTools.Redir
                 for (int i = 0; i < oldRefr_newfileName_dic.Count; i++)
                 {
                     var pplhdr = new BlockTableRecord();
-                    var pplhdr_id = builtTable.Add(pplhdr);
+                    var pplhdr_id = blockTable.Add(pplhdr);
                     transaction.AddNewlyCreatedDBObject(pplhdr, true);
 
                     var blockRefs = new List<BlockReference>();
@@ -631,7 +630,7 @@ namespace ExpressTools.Redir
                 }
                 SelectionFilter filter = new SelectionFilter(new TypedValue[]
                 {
-                    new TypedValue(0, "IMAGE")
+                    new TypedValue((int)DxfCode.Start, "IMAGE")
                 });
 
                 PromptSelectionResult promptSelectionResult = Cad.Editor.SelectAll(filter);
@@ -917,7 +916,7 @@ namespace ExpressTools.Redir
 
         public static bool OutputMode()
         {
-            string[] nstStr = new string[] { "Styles", "Xrefs", "Images", "Rtext" };
+            string[] typeNames = new string[] { "Styles", "Xrefs", "Images", "Rtext" };
             bool[] values = new bool[4];
             if (!GetCurBoolMode(values))
             {
@@ -929,7 +928,7 @@ namespace ExpressTools.Redir
             {
                 if (values[i])
                 {
-                    sb.Append(nstStr[i] + @",");
+                    sb.Append(typeNames[i] + @",");
                 }
             }
             // The trailing comma after the last selected type is removed.

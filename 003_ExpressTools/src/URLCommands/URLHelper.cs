@@ -109,8 +109,8 @@ namespace ExpressTools.URLCommands
         {
             SelectionFilter selFltr = new SelectionFilter(
                 [
-                    new TypedValue(1001, "PE_URL"),
-                    new TypedValue(410, layoutName)
+                    new TypedValue((int)DxfCode.ExtendedDataRegAppName, "PE_URL"),
+                    new TypedValue((int)DxfCode.LayoutName, layoutName)
                 ]);
             var psr = Cad.Editor.SelectAll(selFltr);
             if (psr.Status != PromptStatus.OK) { return; }
@@ -136,7 +136,7 @@ namespace ExpressTools.URLCommands
             if (xData == null) { return ""; }
             for (int i = 0; i < xData.Length; i++)
             {
-                if (xData[i].TypeCode == 1000)
+                if (xData[i].TypeCode == (int)DxfCode.ExtendedDataAsciiString)
                 {
                     return xData[i].Value.ToString();
                 }
@@ -152,10 +152,10 @@ namespace ExpressTools.URLCommands
         {
             OrgViewInfo = new ViewInfo();
             OrgViewInfo.TabName = Cad.SysVar["ctab"].ToString();
-            OrgViewInfo.CVprot = Convert.ToInt32(Cad.SysVar["cvport"]);
+            OrgViewInfo.CVport = Convert.ToInt32(Cad.SysVar["cvport"]);
             if (OrgViewInfo.TabName != "Model")
             {
-                if (OrgViewInfo.CVprot < 2)
+                if (OrgViewInfo.CVport < 2)
                 {
                     OrgViewInfo.ViewType = ViewType.Paperspace; return;
                 }
@@ -171,7 +171,7 @@ namespace ExpressTools.URLCommands
         public static void RestoreDrawing()
         {
             Application.SetSystemVariable("ctab", OrgViewInfo.TabName);
-            if (OrgViewInfo.ViewType == ViewType.Modelspace) { Application.SetSystemVariable("cvport", OrgViewInfo.CVprot); }
+            if (OrgViewInfo.ViewType == ViewType.Modelspace) { Application.SetSystemVariable("cvport", OrgViewInfo.CVport); }
             else
             {
                 int cvPort = Convert.ToInt32(Application.GetSystemVariable("cvport"));
@@ -180,14 +180,13 @@ namespace ExpressTools.URLCommands
                     // A cvport below 2 means paper space is active, so the editor switches back
                     // into the model viewport first.
                     if (cvPort < 2) { Cad.Editor.SwitchToModelSpace(); }
-                    Application.SetSystemVariable("cvport", OrgViewInfo.CVprot); //We are doing this all over again since SwitchToModelSpace() does something strange to this variable.
+                    Application.SetSystemVariable("cvport", OrgViewInfo.CVport); //We are doing this all over again since SwitchToModelSpace() does something strange to this variable.
                     return;
                 }
                 //ViewType == PaperSpace
                 if (cvPort > 1)
                 {
-                    Editor ed = Cad.Editor;
-                    ed.SwitchToPaperSpace();
+                    Cad.Editor.SwitchToPaperSpace();
                 }
             }
         }
@@ -235,7 +234,7 @@ namespace ExpressTools.URLCommands
                 }
                 viewInfo.ViewType = ViewType.Paperspace;
             }
-            viewInfo.CVprot = Convert.ToInt32(Cad.SysVar["cvport"]);
+            viewInfo.CVport = Convert.ToInt32(Cad.SysVar["cvport"]);
             using (Transaction trans = Cad.StartTransaction)
             {
                 Entity? ent = trans.GetObject(item.Id, OpenMode.ForRead) as Entity;
@@ -257,7 +256,6 @@ namespace ExpressTools.URLCommands
                 // either.
                 if (!curLayerFlag)
                 {
-                    curLayerFlag = false;
                     curLyr.IsFrozen = false;
                 }
                 bool modelFlag = false;
@@ -358,7 +356,7 @@ namespace ExpressTools.URLCommands
         {
             try
             {
-                Application.SetSystemVariable("cvport", viewInfo.CVprot);
+                Application.SetSystemVariable("cvport", viewInfo.CVport);
                 // Passing false makes the saved height an absolute value: param / ViewHeight turns
                 // it into the factor needed to reach it.
                 ResetView(viewInfo, viewInfo.PtCenter, (double)viewInfo.Height, false);
@@ -447,8 +445,8 @@ namespace ExpressTools.URLCommands
             scale = 1;
             Point3d[] extentPts = GetExtentPts(ent);
             if (extentPts == null) { return false; }
-            Vector3d akad1 = extentPts[0].GetVectorTo(extentPts[2]);
-            double diaLength = akad1.Length;
+            Vector3d diagonal = extentPts[0].GetVectorTo(extentPts[2]);
+            double diaLength = diagonal.Length;
             ViewTableRecord? scrView = Cad.Editor.GetCurrentView();
             double shortSide = scrView.Height < scrView.Width ? scrView.Height : scrView.Width;
             scale = GetAppliedScale(shortSide, diaLength);
@@ -461,11 +459,11 @@ namespace ExpressTools.URLCommands
         /// diagonal of 10 on a short side of 200 gives 10*3/200 = 0.15. A short side near zero
         /// gives 1.
         /// </summary>
-        private static double GetAppliedScale(double shortSide, double diaLength, double idelScale = 3)
+        private static double GetAppliedScale(double shortSide, double diaLength, double idealScale = 3)
         {
             if (shortSide < 0.000001) { return 1; }
             if (diaLength < shortSide && diaLength > ((shortSide * 1) / 8)) { return 1; }
-            return (diaLength * idelScale) / shortSide;
+            return (diaLength * idealScale) / shortSide;
         }
 
         private static Point3d GetEntCenter(Entity ent)
@@ -495,7 +493,7 @@ namespace ExpressTools.URLCommands
         /// </summary>
         public static bool PublicFunction(Action<Transaction, ObjectId[]> ChOrRep)
         {
-            SelectionFilter filWithXData = new SelectionFilter([new TypedValue(1001, "PE_URL")]);
+            SelectionFilter filWithXData = new SelectionFilter([new TypedValue((int)DxfCode.ExtendedDataRegAppName, "PE_URL")]);
             PromptSelectionResult selResult = Cad.Editor.GetSelection(filWithXData);
             if (selResult.Status != PromptStatus.OK)
             {
@@ -534,8 +532,7 @@ namespace ExpressTools.URLCommands
                         bool lockedFlag = curLyr.IsLocked;
                         curLyr.IsLocked = false;
                         ent.UpgradeOpen();
-                        string? newURLName = ChOrRepFunc(ent, itemList[i].URLName);
-                        newURLNames[i] = newURLName;
+                        newURLNames[i] = ChOrRepFunc(ent, itemList[i].URLName);
                         if (lockedFlag) { curLyr.IsLocked = true; }
                         ent.DowngradeOpen();
                         curLyr.DowngradeOpen();
@@ -575,7 +572,7 @@ namespace ExpressTools.URLCommands
             // The dialog fills the list with the text to find and its replacement. Any other count
             // means the user cancelled.
             if (inPutNStr.Count != 2) { return; }
-            int i = 0;
+            int replacedCount = 0;
             string curStr = inPutNStr[0];
             string newStr = inPutNStr[1];
             foreach (ObjectId id in ids)
@@ -584,9 +581,9 @@ namespace ExpressTools.URLCommands
                 string oldURL = GetURL(ent);
                 string newURL = ReplaceURL(ent, oldURL, curStr, newStr);
                 // Counts only entities whose URL text actually changed.
-                if (oldURL != newURL) { i++; }
+                if (oldURL != newURL) { replacedCount++; }
             }
-            CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Replaced values in {0} of {1} URLs"), [i, ids.Length]);
+            CadConsole.WriteLine(RxEntryPoint<ExpressToolsLocalSetting>.L("Replaced values in {0} of {1} URLs"), [replacedCount, ids.Length]);
         }
 
         public static string ReplaceURL(Entity ent, string oldURL, string oldStr, string newStr)
@@ -605,7 +602,7 @@ namespace ExpressTools.URLCommands
         {
             if (string.IsNullOrEmpty(newURL))
             {
-                ent.XData = new ResultBuffer(new TypedValue(1001, "pe_url"));
+                ent.XData = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, "pe_url"));
                 return;
             }
             TypedValue[]? xData = ent.GetXDataForApplication("pe_url").AsArray();
